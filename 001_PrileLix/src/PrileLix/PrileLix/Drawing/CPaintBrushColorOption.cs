@@ -1,0 +1,11 @@
+using SkiaSharp;
+
+
+namespace PrileLix.Drawing
+{
+  public class CPaintBrushColorOption
+  {
+    public SKColor Color { get; set; }
+    public string Name { get; set; }
+  }
+}

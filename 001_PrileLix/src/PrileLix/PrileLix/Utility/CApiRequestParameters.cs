@@ -1,0 +1,9 @@
+using System.Net.Http;
+
+namespace PrileLix.Utility
+{
+	public class CApiRequestParameters : CRequestParameters
+	{
+        public HttpMethod RequestMethod = HttpMethod.Get;
+	}
+}

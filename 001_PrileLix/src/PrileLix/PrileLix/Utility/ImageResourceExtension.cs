@@ -1,0 +1,23 @@
+using Xamarin.Forms.Xaml;
+using Xamarin.Forms;
+using System;
+using System.Reflection;
+
+namespace PrileLix.Utility
+{
+    [ContentProperty("Source")]
+    public class ImageResourceExtension : IMarkupExtension
+    {
+        public string Source { get; set; }
+
+        public object ProvideValue( IServiceProvider serviceProvider )
+        {
+            if( Source == null )
+            {
+                return null;
+            }
+
+            return ImageSource.FromResource( Source, typeof( ImageResourceExtension ).GetTypeInfo().Assembly );
+        }
+    }
+}

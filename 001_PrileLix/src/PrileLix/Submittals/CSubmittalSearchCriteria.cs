@@ -1,0 +1,11 @@
+namespace PrileLix.Submittals
+{
+    public class CSubmittalSearchCriteria
+    {
+        public int SubmittalRevisionID;
+        public int SubmittalID;
+        public int SQLiteID;
+
+        public string Job = "";
+    }
+}

@@ -1,0 +1,21 @@
+namespace PrileLix.Droid
+{
+	
+	
+	public partial class Resource
+	{
+		
+		public partial class Style
+		{
+			
+			static Style()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Style()
+			{
+			}
+		}
+	}
+}

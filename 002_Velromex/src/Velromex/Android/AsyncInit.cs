@@ -1,0 +1,14 @@
+using Android.App;
+using Android.Runtime;
+using Xamarin.CommunityToolkit.Helpers;
+
+namespace Xamarin.CommunityToolkit.Initializer
+{
+    sealed class XCTInitCaller
+    {
+        public void CallInit()
+        {
+            XCT.Init();
+        }
+    }
+}
