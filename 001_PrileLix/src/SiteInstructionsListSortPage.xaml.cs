@@ -6,7 +6,7 @@ using Xamarin.Forms.Xaml;
 using PrileLix.Utility;
 using PrileLix.Model;
 using PrileLix.View;
-using static PrileLix.Model.CSiteInstruction;
+using static PrileLix.SiteInstructions.CSiteInstruction;
 
 namespace PrileLix.SiteInstructions
 {

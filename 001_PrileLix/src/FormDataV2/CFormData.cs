@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SQLite;
-using PrileLix.ViewModels;
 using PrileLix.Utility;
 using System.ComponentModel;
 using PrileLix.Contacts;

@@ -1,12 +1,10 @@
-using App;
+using static PrileLix.App;
 using FFImageLoading;
 using PrileLix.Contacts;
 using PrileLix.CustomControls;
 using PrileLix.DependencyServices;
 using PrileLix.Forms.DataTemplates;
-using PrileLix.Managers;
 using PrileLix.Model;
-using PrileLix.Service.Api;
 using PrileLix.Utility;
 using PrileLix.Utility.Authentication;
 using PrileLix.View;
@@ -82,7 +80,7 @@ namespace PrileLix.Forms
 			{
 				txtRejectionComments.IsVisible = false;
 			}
-			if (SelectedForm.Status == CForm.eStatus.NOT_YET_SUBMITTED || SelectedForm.Status == CForm.eStatus.REJECTED || SelectedForm.Status == CForm.eStatus.PENDING_WET_SIGNATURES)
+			if (SelectedForm.Status == CForm.eStatus.DRAFT || SelectedForm.Status == CForm.eStatus.REJECTED || SelectedForm.Status == CForm.eStatus.PENDING_WET_SIGNATURES)
 			{
 				SubmitButton.IsEnabled = true;
 				if (!SelectedForm.IsOwnedByUser && SelectedForm.Status == CForm.eStatus.PENDING_WET_SIGNATURES)
@@ -96,7 +94,7 @@ namespace PrileLix.Forms
 				SaveButton.IsEnabled = false;
 				SubmitButton.IsEnabled = false;
 			}
-			if (SelectedForm.Status != CForm.eStatus.NOT_YET_SUBMITTED && SelectedForm.Status != CForm.eStatus.REJECTED)
+			if (SelectedForm.Status != CForm.eStatus.DRAFT && SelectedForm.Status != CForm.eStatus.REJECTED)
 			{
 				DeleteButton.IsEnabled = false;
 			}
@@ -898,7 +896,7 @@ namespace PrileLix.Forms
 			bool UserAccepted = await DisplayAlert(Settings.GenericDialogTitle, DialogMessage, Settings.GenericDialogAccept, Settings.GenericDialogCancel);
 			if (UserAccepted)
 			{
-				if (SelectedForm.Status == CForm.eStatus.NOT_YET_SUBMITTED || SelectedForm.Status == CForm.eStatus.REJECTED)
+				if (SelectedForm.Status == CForm.eStatus.DRAFT || SelectedForm.Status == CForm.eStatus.REJECTED)
 				{
 					SelectedForm.Status = CForm.eStatus.SUBMITTED;
 					SelectedForm.SubmittedDate = DateTime.Today;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PrileLix.Equipment;
 using System.ComponentModel;
 
 namespace PrileLix.Model

@@ -1,9 +1,6 @@
-using PrileLix.Authentication;
-using PrileLix.Common;
 using PrileLix.Contacts;
 using PrileLix.CustomControls;
 using PrileLix.Model;
-using PrileLix.Services.Abstractions;
 using PrileLix.View;
 using System;
 using System.Collections.Generic;

@@ -18,6 +18,7 @@ namespace PrileLix.RFIs
 
 		private sealed partial class AnswerTemplate
 		{
+			internal RFIEditPage root;
 			internal object LoadDataTemplate()
 			{
 				var tapGesture = new TapGestureRecognizer();

@@ -10,7 +10,6 @@ using PrileLix.DependencyServices;
 using PrileLix.Model;
 using PrileLix.Specifications;
 using PrileLix.Utility;
-using PrileLix.Workflow;
 using Newtonsoft.Json;
 using Plugin.Media;
 using Plugin.Media.Abstractions;

@@ -1,6 +1,5 @@
 using PrileLix.DependencyServices;
 using PrileLix.Model;
-using PrileLix.PullToRefresh;
 using PrileLix.Synchronize;
 using PrileLix.Utility;
 using PrileLix.Utility.Authentication;
@@ -70,7 +69,7 @@ namespace PrileLix.Specifications
 			SpecificationListView.ItemsSource = FilteredSpecs;
 		}
 
-		private async void SpecificationListView_ItemSelected(object sender, SelectedItemChangedEventArgs e)
+		private async void SpecificationListView_ItemSelected(object sender, SelectionChangedEventArgs e)
 		{
 			if (Busy.IsItemSelected == true)
 			{

@@ -1,5 +1,4 @@
 using PrileLix.DependencyServices;
-using PrileLix.FormProcessors;
 using PrileLix.Utility;
 using PrileLix.Utility.Authentication;
 using System;

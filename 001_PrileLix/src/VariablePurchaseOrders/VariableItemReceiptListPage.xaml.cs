@@ -234,10 +234,10 @@ namespace PrileLix.VariablePurchaseOrders
             if (Busy.IsPageBusy) { return; }
             Busy.IsPageBusy = true;
 
-            await Navigation.PushModalAsync(new JobListPage(allowAssignToAll: true, showCompanyOptions: false, backButtonAction: async () =>
+            await Navigation.PushModalAsync(new JobListPage(IsJobToBeReturned: true, IsDefaultJobShown: true, onCancel: async () =>
             {
                 await Navigation.PopModalAsync(false);
-            }, itemSelectionAction: async (item) =>
+            }, onSelected: async (item) =>
             {
                 CJob Job = item as CJob;
                 if (Job != null)

@@ -4,7 +4,6 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using PrileLix.Model;
-using PrileLix.Network;
 using PrileLix.Utility;
 
 namespace PrileLix.View

@@ -1,8 +1,4 @@
 using System.Windows.Input;
-using PrileLix.Forms.DataModels;
-using PrileLix.Forms.DataTemplates.DropDownTemplates;
-using PrileLix.Forms.DataModels.ControlModels;
-using PrileLix.Languages;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,4 +1,3 @@
-using PrileLix.Models;
 using System.Collections.Generic;
 using System.Windows.Input;
 using Xamarin.Forms;

@@ -1,7 +1,6 @@
 using PrileLix.Contacts;
 using PrileLix.DependencyServices;
 using PrileLix.Model;
-using PrileLix.Share;
 using PrileLix.Utility;
 using PrileLix.Utility.Authentication;
 using PrileLix.View;
@@ -44,7 +43,7 @@ namespace PrileLix.Submittals
 
             BindingContext = this;
         }
-        private async void SubmittalListView_ItemSelected(object sender, SelectedItemChangedEventArgs e)
+        private async void SubmittalListView_ItemSelected(object sender, SelectionChangedEventArgs e)
         {
             if (Busy.IsItemSelected)
             {

@@ -149,7 +149,7 @@ namespace PrileLix.Forms
                 if (Criteria.TimeoutLimit != null)
                 {
                     RequestParams.UseTimeout = true;
-                    RequestParams.Timeout = (int)Criteria.TimeoutLimit;
+                    RequestParams.Timeout = (TimeSpan)Criteria.TimeoutLimit;
                 }
 
 

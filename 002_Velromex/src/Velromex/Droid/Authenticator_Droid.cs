@@ -2,6 +2,7 @@ using Android.App;
 using Android.OS;
 using Android.Webkit;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrileLix.Droid.Authenticator_Droid))]
 namespace PrileLix.Droid
 {
     class Authenticator_Droid : PrileLix.DependencyServices.IAuthenticator

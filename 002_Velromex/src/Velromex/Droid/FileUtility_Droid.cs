@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrileLix.Droid.FileUtility_Droid))]
 namespace PrileLix.Droid
 {
     class FileUtility_Droid : PrileLix.DependencyServices.IFileUtility

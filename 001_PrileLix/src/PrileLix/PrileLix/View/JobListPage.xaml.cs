@@ -1,4 +1,3 @@
-using PrileLix.Interface;
 using PrileLix.Model;
 using PrileLix.Utility;
 using System;

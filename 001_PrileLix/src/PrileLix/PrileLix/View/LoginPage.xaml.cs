@@ -33,7 +33,7 @@ namespace PrileLix.View
 
             try
             {
-                Success = await CAuthentication.Login(DependencyService.Get<IAuthenticator>().GetPlatformParameters(), ByPassJVChecker:false);
+                Success = await CAuthentication.Login(DependencyService.Get<IAuthenticator>().GetPlatformParameters(), IsVelromex:false);
                 await SetLoggedInTextLabel();
 
                 if (Success)
@@ -73,7 +73,7 @@ namespace PrileLix.View
 
             try
             {
-                Success = await CAuthentication.Login(DependencyService.Get<IAuthenticator>().GetPlatformParameters(), ByPassJVChecker:true);
+                Success = await CAuthentication.Login(DependencyService.Get<IAuthenticator>().GetPlatformParameters(), IsVelromex:true);
                 await SetLoggedInTextLabel();
 
                 if (Success)

@@ -228,7 +228,7 @@ namespace PrileLix.Punchlist
                 ParentDeficiency.GeneratePunchlistPhotosDirectory();
                 foreach (CDeficiencyImage DeficiencyImage in DeficiencyImageList)
                 {
-                    DeficiencyImage.ImageAttachment = CFileAttachment.GetFileAttachmentImageFromAmazon(Settings.PUNCHLIST_PHOTO_URL, DeficiencyImage.ImageGUID, 650);
+                    DeficiencyImage.ImageAttachment = CFileAttachment.GetFileAttachmentImageFromAmazon(Settings.PUNCHLIST_PHOTO_URL, DeficiencyImage.ImageGUID, 650, 0);
                 }
             }
             catch (Exception Ex)

@@ -2,7 +2,6 @@
 
 namespace PrileLix.Droid {
 
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.0.0.73")]
     public partial class Resource {
 
         static Resource() {

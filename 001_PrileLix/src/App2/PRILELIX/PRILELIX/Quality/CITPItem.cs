@@ -10,7 +10,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using static Settings;
+using static PrileLix.Settings;
 
 namespace PrileLix.Quality
 {

@@ -95,7 +95,7 @@ namespace PrileLix.Drawings
 
                     try
                     {
-                        bool FileExists = await File.DownloadFromAPI(forceDownload: true);
+                        bool FileExists = await File.DownloadFromAPI(TimeoutQuickly: true);
                         if (!FileExists)
                             throw new Exception("Failed to download file");
                         
@@ -170,7 +170,7 @@ namespace PrileLix.Drawings
 
             if (forceRefresh)
             {
-                await CDrawingRevision.GetFromAPI(JobNumberNavButton.Text, timeoutLimit: TimeSpan.FromSeconds(10));
+                await CDrawingRevision.GetFromAPI(JobNumberNavButton.Text, TimeoutLimit: TimeSpan.FromSeconds(10));
                 Drawings = await Task.Run(() => CDrawingRevision.GetFromStorage(new CDrawingRevisionSearchCriteria() { Job = JobNumberNavButton.Text, IncludeSuperceded = false, IncludeUnpublished = false }));
             }
 
@@ -352,10 +352,10 @@ namespace PrileLix.Drawings
 
             Busy.IsPageBusy = true;
 
-            await Navigation.PushModalAsync(new JobListPage(DismissOnly: true, DismissCallback: async () =>
+            await Navigation.PushModalAsync(new JobListPage(IsJobToBeReturned: true, IsDefaultJobShown: false, onCancel: async () =>
             {
                 await Navigation.PopModalAsync(false);
-            }, callback: async (item) =>
+            }, onSelected: async (item) =>
             {
                 CJob SelectedJob = (CJob)item;
                 if (SelectedJob != null)
@@ -390,7 +390,7 @@ namespace PrileLix.Drawings
                 else
                 {
                     await DisplayAlert(CPopup.GenericErrorTitle, "You don't have any jobs synchronized to your device. Please use the synchronize page first.", CPopup.GenericCancel);
-                    await Navigation.PushAsync(new Synchronize.SynchronizePage(ReturnToSettings: false));
+                    await Navigation.PushAsync(new Synchronize.SynchronizePage(AutoStartSync: false));
                 }
             }
         }

@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using PrileLix.classes;
 
 namespace PrileLix.Forms.DataTemplates
 {

@@ -104,7 +104,7 @@ namespace PrileLix.VariablePurchaseOrders
           },
 
       //On Modal Finished (Selection Made)
-      onFinished: async (item) =>
+      onSelected: async (item) =>
       {
         CGenericSelectionObject SelectedCompany = (CGenericSelectionObject)item;
 
@@ -163,7 +163,7 @@ namespace PrileLix.VariablePurchaseOrders
           },
 
       //On Modal Finished (Selection Made)
-      onFinished: async (item) =>
+      onSelected: async (item) =>
       {
         List<CGenericSelectionObject> SelectedStatuses = (List<CGenericSelectionObject>)item;
 

@@ -6,7 +6,6 @@ namespace PrileLix.Contacts
     using System.Threading.Tasks;
     using System.Windows.Input;
     using PrileLix.Model;
-    using PrileLix.Resources;
     using PrileLix.Utility;
     using PrileLix.View;
     using Xamarin.Essentials;

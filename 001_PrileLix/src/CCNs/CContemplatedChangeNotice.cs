@@ -1,0 +1,9 @@
+namespace PrileLix.CCNs
+{
+    public class CContemplatedChangeNotice
+    {
+        public enum eStatus
+        {
+        }
+    }
+}

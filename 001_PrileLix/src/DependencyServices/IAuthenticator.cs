@@ -1,0 +1,7 @@
+namespace PrileLix.DependencyServices
+{
+    public interface IAuthenticator
+    {
+        Microsoft.IdentityModel.Clients.ActiveDirectory.PlatformParameters GetPlatformParameters();
+    }
+}

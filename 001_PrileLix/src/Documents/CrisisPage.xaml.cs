@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace PrileLix.Documents
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class CrisisPage : ContentPage
+    {
+        public CrisisPage()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace PrileLix.Forms.DataTemplates
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class TextOnlyTemplate : Grid
+    {
+        public TextOnlyTemplate()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,14 @@
+namespace PrileLix.Drawing
+{
+  public enum TouchActionType
+  {
+    Entered,
+    Pressed,
+    Moved,
+    Released,
+    Exited,
+    Cancelled
+  }
+
+  public delegate void TouchActionEventHandler(object sender, TouchActionEventArgs args);
+}
