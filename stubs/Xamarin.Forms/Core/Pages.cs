@@ -220,19 +220,36 @@ namespace Xamarin.Forms
             AddLogicalChild(page);
         }
 
-        internal Task PushAsyncInner(Page page)
+        // As on a phone, a push or pop happens after the call returns (the platform animates it on the main
+        // thread); calls made in a row run in their order.
+        internal static Task<T> Later<T>(Func<T> operation)
+        {
+            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            MainLoop.Post(() =>
+            {
+                try { done.SetResult(operation()); }
+                catch (Exception e) { done.SetException(e); }
+            });
+            return done.Task;
+        }
+
+        internal Task PushAsyncInner(Page page) => Later(() => Push(page));
+        internal Task<Page> PopAsyncInner() => Later(Pop);
+        internal Task PopToRootAsyncInner() => Later(PopToRoot);
+
+        bool Push(Page page)
         {
             var previous = CurrentPage;
             if (HasAppeared) previous?.SendDisappearing();
             PushPage(page);
             if (HasAppeared) page.SendAppearing();
             Pushed?.Invoke(this, new NavigationEventArgs(page));
-            return Task.CompletedTask;
+            return true;
         }
 
-        internal Task<Page> PopAsyncInner()
+        Page Pop()
         {
-            if (stack.Count <= 1) return Task.FromResult<Page>(null);
+            if (stack.Count <= 1) return null;
             var page = stack[stack.Count - 1];
             if (HasAppeared) page.SendDisappearing();
             stack.RemoveAt(stack.Count - 1);
@@ -240,12 +257,12 @@ namespace Xamarin.Forms
             page.OwnNavigation = null;
             if (HasAppeared) CurrentPage.SendAppearing();
             Popped?.Invoke(this, new NavigationEventArgs(page));
-            return Task.FromResult(page);
+            return page;
         }
 
-        internal Task PopToRootAsyncInner()
+        bool PopToRoot()
         {
-            if (stack.Count <= 1) return Task.CompletedTask;
+            if (stack.Count <= 1) return false;
             var top = CurrentPage;
             if (HasAppeared) top.SendDisappearing();
             foreach (var page in stack.Skip(1).ToList())
@@ -256,7 +273,7 @@ namespace Xamarin.Forms
             }
             if (HasAppeared) CurrentPage.SendAppearing();
             PoppedToRoot?.Invoke(this, new NavigationEventArgs(RootPage));
-            return Task.CompletedTask;
+            return true;
         }
 
         internal void InsertPageBeforeInner(Page page, Page before)
@@ -330,7 +347,9 @@ namespace Xamarin.Forms
 
         public Task PushModalAsync(Page page) => PushModalAsync(page, true);
 
-        public Task PushModalAsync(Page page, bool animated)
+        public Task PushModalAsync(Page page, bool animated) => NavigationPage.Later(() => PushModal(page));
+
+        bool PushModal(Page page)
         {
             var app = App;
             var below = Modals.LastOrDefault() ?? app.MainPage;
@@ -339,12 +358,14 @@ namespace Xamarin.Forms
             page.Parent = app;
             if (app.IsShown) page.SendAppearing();
             ModalPushed?.Invoke(this, new ModalEventArgs(page));
-            return Task.CompletedTask;
+            return true;
         }
 
         public Task<Page> PopModalAsync() => PopModalAsync(true);
 
-        public Task<Page> PopModalAsync(bool animated)
+        public Task<Page> PopModalAsync(bool animated) => NavigationPage.Later(PopModal);
+
+        Page PopModal()
         {
             var app = App;
             if (Modals.Count == 0) throw new InvalidOperationException("PopModalAsync failed because modal stack is currently empty.");
@@ -354,7 +375,7 @@ namespace Xamarin.Forms
             page.Parent = null;
             if (app.IsShown) (Modals.LastOrDefault() ?? app.MainPage)?.SendAppearing();
             ModalPopped?.Invoke(this, new ModalEventArgs(page));
-            return Task.FromResult(page);
+            return page;
         }
 
         internal static event EventHandler<ModalEventArgs> ModalPushed;

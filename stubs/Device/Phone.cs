@@ -1,0 +1,367 @@
+// Stand-in for the phone: starts the app from its Android head as Android does (StandInPhone.StartApp), shows
+// its alerts, action sheets and the sign-in prompt, and acts as the user's fingers: each command runs until the
+// app is idle. The console program (Program.cs) and the tests drive the app through this class.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Android.App;
+using Android.Content;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+
+namespace PrileLix.Device
+{
+    // A command the phone cannot carry out (no such element, an alert is in the way...): the user's mistake, not the app's.
+    public sealed class PhoneException : Exception
+    {
+        public PhoneException(string message) : base(message) { }
+    }
+
+    // An open alert or action sheet, with its buttons in the order shown.
+    public sealed class Dialog
+    {
+        internal Dialog(string kind, string title, string message, IReadOnlyList<string> buttons, Action<string> answer, Action dismiss)
+        {
+            Dismiss = dismiss;
+            Kind = kind;
+            Title = title;
+            Message = message;
+            Buttons = buttons;
+            Answer = answer;
+        }
+
+        public string Kind { get; }        // "alert" or "action sheet"
+        public string Title { get; }
+        public string Message { get; }
+        public IReadOnlyList<string> Buttons { get; }
+        internal Action<string> Answer { get; }
+        internal Action Dismiss { get; }   // the back button: as Android cancels the dialog
+    }
+
+    public sealed partial class Phone : IDisposable
+    {
+        public const double ScreenWidth = 360, ScreenHeight = 640;
+
+        readonly object gate = new object();
+        readonly List<Dialog> dialogs = new List<Dialog>();
+        readonly List<string> reports = new List<string>();
+        readonly List<Exception> crashes = new List<Exception>();
+        int crashesShown;
+        (Activity Caller, int RequestCode, Intent Intent)? signIn;
+        long strokeId;
+
+        // The phone's storage for the app (StandInPhone.DataDirectory).
+        public Phone(string dataDirectory)
+        {
+            DataDirectory = Path.GetFullPath(dataDirectory);
+            StandInPhone.Opened += OnOpened;
+            StandInPhone.ActivityForResultHandler = OnActivityForResult;
+            MainLoop.UnhandledException += OnCrash;
+        }
+
+        public string DataDirectory { get; }
+
+        // How long one command may run before the phone gives up waiting for the app to be idle.
+        public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(60);
+
+        // False when the last command left the app still busy after Timeout.
+        public bool IsIdle { get; private set; } = true;
+
+        // ================= start =================
+
+        // Starts the app as Android starts a new process of it: the phone forgets what it held in memory, then
+        // creates the head's [Application] and its MainLauncher activity and runs them until the app is idle.
+        public void Start()
+        {
+            var previous = SynchronizationContext.Current;
+            MainLoop.Attach(); // this thread is the app's main thread; Act installs the loop's context while the app runs
+            SynchronizationContext.SetSynchronizationContext(previous);
+            MainLoop.Reset();
+            StandInPhone.Reset();
+            lock (gate) { dialogs.Clear(); reports.Clear(); crashes.Clear(); }
+            signIn = null;
+            StandInPhone.DataDirectory = DataDirectory;
+            StandInPhone.ReadManifest(Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"), Path.Combine(AppContext.BaseDirectory, "Resources"));
+            MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, OnAlert);
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, OnActionSheet);
+            var head = Assembly.Load("PrileLix.Android");
+            Act(() => StandInPhone.StartApp(head));
+        }
+
+        public void Dispose()
+        {
+            StandInPhone.Opened -= OnOpened;
+            StandInPhone.ActivityForResultHandler = null;
+            MainLoop.UnhandledException -= OnCrash;
+            MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
+            MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
+        }
+
+        // ================= what the phone holds =================
+
+        // The open alerts and action sheets, oldest first; the one on top (the last opened), or null.
+        public IReadOnlyList<Dialog> Dialogs { get { lock (gate) return dialogs.ToList(); } }
+        public Dialog OpenDialog { get { lock (gate) return dialogs.LastOrDefault(); } }
+
+        // The sign-in prompt's authority while it covers the app, else null.
+        public string SignInPrompt => signIn?.Intent.GetStringExtra(StandInPhone.ExtraAuthority);
+
+        // What the phone opened or reported (mail, dialler, browser, files, camera, errors) during the last command.
+        public IReadOnlyList<string> Reports { get { lock (gate) return reports.ToList(); } }
+
+        // Unhandled exceptions of the app since it started (on a phone: the app crashed).
+        public IReadOnlyList<Exception> Crashes { get { lock (gate) return crashes.ToList(); } }
+
+        // True while the app's activity is in the foreground.
+        public bool InForeground => StandInPhone.CurrentActivity?.State == Activity.LifeState.Resumed;
+
+        // ================= commands =================
+
+        // Taps a button, toolbar item, switch, check box, radio button, list row, or a view with a tap gesture
+        // (or the nearest such around the element named); "#N" is the N-th tappable element as printed.
+        public void Tap(string target)
+        {
+            var element = Tappable(target);
+            Act(() => Press(element));
+        }
+
+        public void Type(string name, string text)
+        {
+            RequireScreen();
+            var input = Find<InputView>(name);
+            if (!IsEnabled(input) || input.IsReadOnly) throw new PhoneException($"'{name}' does not take text");
+            Act(() => input.SetValueFromRenderer(InputView.TextProperty, text));
+        }
+
+        public void Pick(string name, string item)
+        {
+            RequireScreen();
+            var picker = Find<Picker>(name);
+            int index = IndexOf(picker.Items.ToList(), item);
+            if (index < 0) throw new PhoneException($"'{name}' has no item '{item}' (items: {string.Join(", ", picker.Items)})");
+            Act(() => picker.SetValueFromRenderer(Picker.SelectedIndexProperty, index));
+        }
+
+        // Selects a row of a list (ListView or CollectionView) by its index or one of its texts.
+        public void Select(string list, string row)
+        {
+            RequireScreen();
+            var view = Find<Xamarin.Forms.View>(list, v => v is ListView || v is CollectionView);
+            var rows = RowsOf(view);
+            int index = int.TryParse(row, NumberStyles.None, CultureInfo.InvariantCulture, out int i) && i < rows.Count ? i
+                : IndexOf(rows.Select(r => RowTexts(r)).ToList(), row);
+            if (index < 0) throw new PhoneException($"'{list}' has no row '{row}'");
+            Act(() => SelectRow(view, index));
+        }
+
+        public void Toggle(string name)
+        {
+            RequireScreen();
+            var element = Find<Xamarin.Forms.View>(name, v => v is Switch || v is CheckBox || v is RadioButton);
+            Act(() => Press(element));
+        }
+
+        public void Date(string name, DateTime date)
+        {
+            RequireScreen();
+            var picker = Find<DatePicker>(name);
+            Act(() => picker.SetValueFromRenderer(DatePicker.DateProperty, date.Date));
+        }
+
+        // Answers the sign-in prompt (the account; empty = cancel), else the open alert or action sheet (a button's text).
+        public void Answer(string text)
+        {
+            text = (text ?? "").Trim();
+            if (signIn is var (caller, requestCode, _))
+            {
+                signIn = null;
+                Act(() => StandInPhone.AnswerSignIn(caller, requestCode, text));
+                return;
+            }
+            var dialog = OpenDialog ?? throw new PhoneException("Nothing to answer: no alert, action sheet or sign-in prompt is open");
+            var button = dialog.Buttons.FirstOrDefault(b => string.Equals(b, text, StringComparison.OrdinalIgnoreCase))
+                ?? throw new PhoneException($"The {dialog.Kind} has no button '{text}' (buttons: {string.Join(", ", dialog.Buttons)})");
+            lock (gate) dialogs.Remove(dialog);
+            Act(() => dialog.Answer(button));
+        }
+
+        // The back button: it cancels the sign-in prompt or the open alert, else goes to MainActivity.OnBackPressed.
+        public void Back()
+        {
+            if (signIn != null) { Answer(""); return; }
+            var dialog = OpenDialog;
+            if (dialog != null)
+            {
+                lock (gate) dialogs.Remove(dialog);
+                Act(dialog.Dismiss);
+                return;
+            }
+            if (!InForeground) throw new PhoneException("The app is in the background: resume it first");
+            Act(StandInPhone.Back);
+        }
+
+        // What the next camera or gallery pick returns, and what the next file pick returns.
+        public void HandPhoto(string path) { string file = Existing(path); Act(() => StandInPhone.HandPhoto(file)); }
+        public void HandFile(string path) { string file = Existing(path); Act(() => StandInPhone.HandFile(file)); }
+
+        // A stroke through the touch effect on the named view (or the nearest one around it), at view coordinates.
+        public void Draw(string name, IReadOnlyList<Point> points)
+        {
+            if (points.Count == 0) throw new PhoneException("A stroke needs at least one point");
+            RequireScreen();
+            var element = Find<Element>(name);
+            Effect effect = null;
+            for (var e = element; e != null && effect == null; e = e.Parent)
+                effect = e.Effects.FirstOrDefault(f => f.GetType().GetMethod("OnTouchAction") != null);
+            if (effect == null) throw new PhoneException($"'{name}' takes no touches");
+            var onTouch = effect.GetType().GetMethod("OnTouchAction");
+            var argsType = onTouch.GetParameters()[1].ParameterType;
+            var typeEnum = argsType.GetConstructors()[0].GetParameters()[1].ParameterType;
+            long id = ++strokeId;
+            void Touch(string type, Point at, bool inContact)
+                => onTouch.Invoke(effect, new object[] { effect.Element, Activator.CreateInstance(argsType, id, Enum.Parse(typeEnum, type), at, inContact) });
+            Act(() =>
+            {
+                Touch("Pressed", points[0], true);
+                foreach (var point in points.Skip(1)) Touch("Moved", point, true);
+                Touch("Released", points[points.Count - 1], false);
+            });
+        }
+
+        public void Network(bool on) => Act(() => StandInPhone.Network = on);
+
+        // The home button, and back to the app.
+        public void Sleep() => Act(StandInPhone.MoveToBackground);
+        public void Resume() => Act(StandInPhone.BringToForeground);
+
+        // Runs the registered background jobs as the OS would; returns the identifiers of those that ran.
+        public IReadOnlyList<string> RunJobs()
+        {
+            IReadOnlyList<string> ran = Array.Empty<string>();
+            Act(() =>
+            {
+                var jobs = StandInPhone.RunJobs();
+                if (!MainLoop.RunUntil(() => jobs.IsCompleted, Timeout)) throw new PhoneException("The background jobs did not finish in time");
+                ran = jobs.Result.Select(j => j.Identifier).ToList();
+            });
+            return ran;
+        }
+
+        // ================= the machinery =================
+
+        // Runs a user action on the main thread, then lets the app run (and lays out what it shows) until idle.
+        void Act(Action action)
+        {
+            lock (gate) { reports.Clear(); crashesShown = crashes.Count; }
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(MainLoop.Context);
+            try
+            {
+                try { action(); }
+                catch (TargetInvocationException e) when (e.InnerException != null) { OnCrash(e.InnerException); }
+                catch (Exception e) when (!(e is PhoneException)) { OnCrash(e); }
+                IsIdle = MainLoop.RunUntilIdle(Timeout);
+                for (int i = 0; i < 3 && LayOut(); i++) IsIdle = MainLoop.RunUntilIdle(Timeout);
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        static string Existing(string path)
+            => File.Exists(path) ? Path.GetFullPath(path) : throw new PhoneException("No such file: " + path);
+
+        void Press(Element element)
+        {
+            switch (element)
+            {
+                case Button button:
+                    button.SendPressed();
+                    button.SendReleased();
+                    button.SendClicked();
+                    break;
+                case MenuItem item:
+                    item.Activate();
+                    break;
+                case Switch toggle:
+                    toggle.SetValueFromRenderer(Switch.IsToggledProperty, !toggle.IsToggled);
+                    break;
+                case CheckBox box:
+                    box.SetValueFromRenderer(CheckBox.IsCheckedProperty, !box.IsChecked);
+                    break;
+                case RadioButton radio:
+                    radio.SetValueFromRenderer(RadioButton.IsCheckedProperty, true);
+                    break;
+                case Cell cell:
+                    SelectRow((Xamarin.Forms.View)cell.Parent, RowsOf((Xamarin.Forms.View)cell.Parent).IndexOf(cell));
+                    break;
+                case Xamarin.Forms.View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
+                    foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList()) tap.SendTapped(view);
+                    break;
+                case Xamarin.Forms.View view when view.Parent is CollectionView list:
+                    SelectRow(list, RowsOf(list).IndexOf(view));
+                    break;
+            }
+        }
+
+        static void SelectRow(Xamarin.Forms.View list, int index)
+        {
+            if (list is ListView listView) { listView.NotifyRowTapped(index); return; }
+            var collection = (CollectionView)list; // the app's collection views select one item (or none)
+            if (collection.SelectionMode == SelectionMode.Single)
+                collection.SetValueFromRenderer(CollectionView.SelectedItemProperty, collection.RealizedItems[index].BindingContext);
+        }
+
+        // Gives the top page the screen's size and each element its requested size or its parent's.
+        bool LayOut()
+        {
+            bool changed = false;
+            void Place(Element element, double width, double height)
+            {
+                if (element is VisualElement visual)
+                {
+                    if (visual.WidthRequest > 0) width = visual.WidthRequest;
+                    if (visual.HeightRequest > 0) height = visual.HeightRequest;
+                    if (visual.Width != width || visual.Height != height)
+                    {
+                        visual.Layout(new Rectangle(0, 0, width, height));
+                        changed = true;
+                    }
+                }
+                foreach (var child in element.LogicalChildren.ToList()) Place(child, width, height);
+            }
+            var page = TopPage;
+            if (page != null) Place(page, ScreenWidth, ScreenHeight);
+            return changed;
+        }
+
+        void OnAlert(Page page, AlertArguments args)
+        {
+            var buttons = new List<string>();
+            if (args.Accept != null) buttons.Add(args.Accept);
+            buttons.Add(args.Cancel);
+            lock (gate) dialogs.Add(new Dialog("alert", args.Title, args.Message, buttons, b => args.SetResult(b == args.Accept), () => args.SetResult(false)));
+        }
+
+        void OnActionSheet(Page page, ActionSheetArguments args)
+        {
+            var buttons = new List<string>();
+            if (args.Destruction != null) buttons.Add(args.Destruction);
+            buttons.AddRange(args.Buttons);
+            if (args.Cancel != null) buttons.Add(args.Cancel);
+            lock (gate) dialogs.Add(new Dialog("action sheet", args.Title, null, buttons, args.SetResult, () => args.SetResult(null)));
+        }
+
+        void OnActivityForResult(Activity caller, Intent intent, int requestCode)
+        {
+            if (intent.Action != StandInPhone.SignInAction) throw new ActivityNotFoundException("No Activity found to handle " + intent.Action);
+            signIn = (caller, requestCode, intent);
+        }
+
+        void OnOpened(string line) { lock (gate) reports.Add(line); }
+
+        void OnCrash(Exception e) { lock (gate) crashes.Add(e); }
+    }
+}
