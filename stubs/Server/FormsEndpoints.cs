@@ -148,7 +148,7 @@ public static class FormsEndpoints
     {
         [211] = new[] { "Accepted", "Rejected" }, [212] = new[] { "Yes", "No" },
         [213] = new[] { "Complete", "Incomplete" }, [214] = new[] { "Right", "Left" },
-        [221] = new[] { "Safe", "Not Safe", "N/A" }, [222] = new[] { "High", "Medium", "Low" },
+        [221] = new[] { "N/A", "Safe", "Not Safe" }, [222] = new[] { "High", "Medium", "Low" },
         [223] = new[] { "N/A", "Yes", "No" }, [231] = new[] { "N/A", "Safe", "Warning", "Not Safe" },
     };
 

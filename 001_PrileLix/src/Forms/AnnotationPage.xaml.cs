@@ -20,7 +20,7 @@ namespace PrileLix.Forms
 
         private Dictionary<long, SKPath> InProgressPaths = new Dictionary<long, SKPath>();
         private List<SKPath> CompletedPaths = new List<SKPath>();
-        private Dictionary<int, SKPaint> CompletedPathBrushObjects = new Dictionary<int, SKPaint>();
+        private Dictionary<long, SKPaint> CompletedPathBrushObjects = new Dictionary<long, SKPaint>();
 
         private SKImageInfo CanvasSize = new SKImageInfo(0,0);
         private int? AttachmentIndex;
@@ -160,7 +160,7 @@ namespace PrileLix.Forms
                     if( InProgressPaths.ContainsKey( args.Id ) )
                     {
                         CompletedPaths.Add( InProgressPaths[args.Id] );
-                        CompletedPathBrushObjects.Add( InProgressPaths[args.Id].Handle.ToInt32(), GetPaintBrush() );
+                        CompletedPathBrushObjects.Add( InProgressPaths[args.Id].Handle.ToInt64(), GetPaintBrush() );
                         InProgressPaths.Remove( args.Id );
                         UpdateBitmap();
                     }
@@ -261,7 +261,7 @@ namespace PrileLix.Forms
 
                 foreach( var path in CompletedPaths )
                 {
-                    surface.DrawPath( path, CompletedPathBrushObjects[path.Handle.ToInt32()] );
+                    surface.DrawPath( path, CompletedPathBrushObjects[path.Handle.ToInt64()] );
                 }
 
                 foreach( var path in InProgressPaths.Values )

@@ -97,7 +97,7 @@ namespace Java.IO
 
         public string Path => path;
 
-        public string AbsolutePath => path.StartsWith("/") ? path : System.IO.Path.GetFullPath(path).Replace('\\', '/');
+        public string AbsolutePath => path.StartsWith("/") ? path : System.IO.Path.GetFullPath(path.Length == 0 ? "." : path).Replace('\\', '/');
 
         public string Name
         {
@@ -108,9 +108,10 @@ namespace Java.IO
             }
         }
 
-        public bool IsDirectory => Directory.Exists(AbsolutePath);
+        // The empty path names no file (Java: it exists not, though its absolute path is the working directory).
+        public bool IsDirectory => path.Length > 0 && Directory.Exists(AbsolutePath);
 
-        public bool IsFile => System.IO.File.Exists(AbsolutePath);
+        public bool IsFile => path.Length > 0 && System.IO.File.Exists(AbsolutePath);
 
         public bool Exists() => IsFile || IsDirectory;
 

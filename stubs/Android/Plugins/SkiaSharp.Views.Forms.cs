@@ -1,6 +1,6 @@
 // Stand-in for SkiaSharp.Views.Forms: SKCanvasView, whose InvalidateSurface() paints at once: it raises
 // PaintSurface with a real SKSurface of the view's size (one pixel per unit), kept between paints as the
-// Android view keeps its bitmap.
+// Android view keeps its bitmap. It paints too when it is laid out or resized.
 using System;
 using SkiaSharp;
 using Xamarin.Forms;
@@ -49,6 +49,13 @@ namespace SkiaSharp.Views.Forms
         }
 
         protected virtual void OnPaintSurface(SKPaintSurfaceEventArgs e) => PaintSurface?.Invoke(this, e);
+
+        // As the Android view draws itself once it is laid out and again when its size changes.
+        protected override void OnSizeAllocated(double width, double height)
+        {
+            base.OnSizeAllocated(width, height);
+            if (width > 0 && height > 0) InvalidateSurface();
+        }
 
         // The laid-out size, else the size requested, else that of the nearest container that has one
         // (the view fills it), else the phone's screen.

@@ -350,6 +350,7 @@ namespace Xamarin.Forms.Internals
         static readonly LoopContext context = new LoopContext();
         static int mainThreadId = -1;
         static int requestsInFlight;
+        static int settledWorkers; // pool threads busy when the app last went idle
         static bool listening;
 
         public static SynchronizationContext Context => context;
@@ -387,6 +388,10 @@ namespace Xamarin.Forms.Internals
             {
                 var deadline = DateTime.UtcNow + timeout;
                 var quietSince = DateTime.UtcNow;
+                // A Task.Run the app awaits keeps a pool thread busy (more than when the app was last idle), a Task.Delay
+                // whose continuation comes back to the main thread (a search debounce, a pause before a button is enabled
+                // again) is a timer: work still to come; wait for it too, some seconds at most.
+                var workUntil = DateTime.UtcNow + TimeSpan.FromSeconds(10);
                 while (DateTime.UtcNow < deadline)
                 {
                     RunDueTimers();
@@ -396,19 +401,62 @@ namespace Xamarin.Forms.Internals
                         quietSince = DateTime.UtcNow;
                         continue;
                     }
-                    if (Volatile.Read(ref requestsInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0)
+                    if (Volatile.Read(ref requestsInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0
+                        || ((BusyWorkers() > settledWorkers || DelayPending()) && DateTime.UtcNow < workUntil))
                     {
                         quietSince = DateTime.UtcNow;
                         continue;
                     }
                     if (DateTime.UtcNow - quietSince >= QuietPeriod)
+                    {
+                        Settle();
                         return true;
+                    }
                 }
                 return false;
             }
             finally
             {
                 SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        static void Settle() => settledWorkers = BusyWorkers();
+
+        // Pool threads running work now, the calling thread included.
+        static int BusyWorkers()
+        {
+            ThreadPool.GetMaxThreads(out int max, out _);
+            ThreadPool.GetAvailableThreads(out int free, out _);
+            return max - free;
+        }
+
+        // True while a Task.Delay is set whose continuation is posted to the main thread (awaited there, or continued
+        // on its scheduler), read from the runtime's timer queues.
+        static bool DelayPending()
+        {
+            const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+            var queueType = typeof(System.Threading.Timer).Assembly.GetType("System.Threading.TimerQueue");
+            var timerType = queueType?.Assembly.GetType("System.Threading.TimerQueueTimer");
+            if (timerType == null) return false;
+            try
+            {
+                foreach (var queue in (Array)queueType.GetProperty("Instances", Any).GetValue(null))
+                    if (queue != null)
+                        foreach (var timer in (System.Collections.IEnumerable)queueType.GetMethod("GetTimersForDebugger", Any).Invoke(queue, null))
+                            if (timerType.GetField("_state", Any).GetValue(timer) is Task delay && !delay.IsCompleted
+                                && RefersToLoop(typeof(Task).GetField("m_continuationObject", Any).GetValue(delay), 3))
+                                return true;
+            }
+            catch (Exception) { return true; } // the queue changed while read: look again
+            return false;
+
+            static bool RefersToLoop(object o, int depth)
+            {
+                if (o == context) return true;
+                if (o == null || depth == 0 || o is string || o.GetType().IsPrimitive) return false;
+                if (o is System.Collections.IList list) return list.Cast<object>().Any(item => RefersToLoop(item, depth - 1));
+                return o.GetType().GetFields(Any & ~BindingFlags.Static).Any(f => !f.FieldType.IsValueType && RefersToLoop(f.GetValue(o), depth - 1));
             }
         }
 
@@ -459,6 +507,7 @@ namespace Xamarin.Forms.Internals
         {
             while (queue.TryTake(out _)) { }
             lock (timers) timers.Clear();
+            Settle();
             DependencyService.Reset();
             MessagingCenter.Reset();
         }

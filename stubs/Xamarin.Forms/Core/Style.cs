@@ -69,6 +69,7 @@ namespace Xamarin.Forms
         {
             public bool Active;
             public readonly Dictionary<Setter, object> Saved = new Dictionary<Setter, object>();
+            public readonly Dictionary<Setter, object> Applied = new Dictionary<Setter, object>();
         }
 
         readonly ConditionalWeakTable<BindableObject, State> states = new ConditionalWeakTable<BindableObject, State>();
@@ -109,6 +110,7 @@ namespace Xamarin.Forms
                     if (owner == null) continue;
                     state.Saved[setter] = owner.GetValue(setter.Property);
                     setter.Apply(owner, false);
+                    state.Applied[setter] = owner.GetValue(setter.Property);
                 }
             }
             else
@@ -123,9 +125,12 @@ namespace Xamarin.Forms
                 var owner = Owner(target, setter);
                 if (owner == null || !state.Saved.TryGetValue(setter, out var old)) continue;
                 if (setter.Value is BindingBase) owner.RemoveBinding(setter.Property);
+                // A value another trigger set since stays, as the property's layered values keep the active trigger's.
+                else if (!Equals(owner.GetValue(setter.Property), state.Applied[setter])) continue;
                 owner.SetValueSilentOrigin(setter.Property, old);
             }
             state.Saved.Clear();
+            state.Applied.Clear();
         }
 
         static BindableObject Owner(BindableObject target, Setter setter)

@@ -682,7 +682,7 @@ namespace PrileLix.Forms
                         if (FormField.FieldSubType == CFormField.eFieldSubType.DROP_DOWN_EMPLOYEE ||
                             FormField.FieldSubType == CFormField.eFieldSubType.DROP_DOWN_EMPLOYEE_WITH_EXTERNAL)
                         {
-                            FormField.FieldValue.SelectedDropDownOption = new CFormFieldDropDownOption() { EmpNo = FormField.FieldValue.ValueVarChar, Text = FormField.FieldValue.ValueText };
+                            FormField.FieldValue.SelectedDropDownOption = new CFormFieldDropDownOption() { EmpNo = FormField.FieldValue.ValueVarChar, Text = FormField.FieldValue.ValueText, ContactID = FormField.FieldValue.ValueInt ?? 0 };
                         }
 
                         if (FormField.FieldSubType == CFormField.eFieldSubType.DROP_DOWN_ADDRESS_BOOK ||
@@ -792,7 +792,8 @@ namespace PrileLix.Forms
                 Database.CreateTable<CFormData>();
 
                 Database.Table<CForm>().Delete(o => o.SQLiteID == this.SQLiteID);
-                Database.Table<CFormData>().Delete(o => o.FormID == this.SQLiteID);
+                int DataFormID = this.FormID > 0 ? this.FormID.Value : this.SQLiteID.GetValueOrDefault();
+                Database.Table<CFormData>().Delete(o => o.FormID == DataFormID);
 
                 Output = true;
             }

@@ -176,7 +176,7 @@ namespace PrileLix.Forms
 					FormField.DropDownOptions.AddRange(EmployeeList.Where(Emp => !string.IsNullOrWhiteSpace(Emp.Username) && FormFieldDropDownOptionList.Exists(x => x.FieldID == FormField.FieldID && Emp.Username.ToLower() == x.Text.ToLower()))
 															  .Select(Emp => CFormFieldDropDownOption.ConvertEmployee(Emp)));
 				}
-				if (FormField.FieldType == CFormField.eFieldType.ACTION_ITEM)
+				if (FormField.FieldType == CFormField.eFieldType.ACTION_ITEM || FormField.FieldSubType == CFormField.eFieldSubType.DROP_DOWN_EMPLOYEE)
 				{
 					FormField.DropDownOptions.AddRange(EmployeeList.Select(t => CFormFieldDropDownOption.ConvertEmployee(t)));
 				}
