@@ -269,28 +269,27 @@ namespace PrileLix.Tests
             SignInAndSync();
             OpenTemplate(Daily);
             Phone.Tap("Tap to sign...");
-            Phone.Draw("CanvasGrid", new[] { new Point(10, 10), new Point(200, 120) });
+            Phone.Draw("CanvasGrid", new[] { new Point(20, 150), new Point(300, 30) });
             Phone.Tap("Save");
             Assert.Equal("A name is required.", Phone.OpenDialog.Message);
             Phone.Answer("OK");
-            Phone.Tap("Select from Address Book");
+            Phone.Tap("Sign as Jane Doe");
+            Assert.Equal("Jane Doe", Phone.Find<Entry>("SignatoryNameEntry").Text);
+            Phone.Tap("Select from Address Book"); // the stroke stays
             Phone.Type("ContactSearchBar", "Sarah");
             Phone.Select("ContactListView", "0");
             Assert.Equal("Sarah Lee (Acme Drywall Ltd.)", Phone.Find<Entry>("SignatoryNameEntry").Text);
-            Phone.Tap("Sign as Jane Doe");
-            Assert.Equal("Jane Doe", Phone.Find<Entry>("SignatoryNameEntry").Text);
-            Phone.Draw("CanvasGrid", new[] { new Point(20, 150), new Point(300, 30) });
             Phone.Tap("Save");
-            Assert.Contains(Phone.Texts(), t => t.StartsWith("Signed by Jane Doe on "));
+            Assert.Contains(Phone.Texts(), t => t.StartsWith("Signed by Sarah Lee (Acme Drywall Ltd.) on "));
             Phone.Tap("Save Draft");
             Phone.Answer("OK");
 
             var data = Db.Table<CFormData>().Single(d => d.FieldID == 3019 && d.FormID == Page.SelectedForm.SQLiteID);
-            Assert.Equal(("Jane Doe", CFormData.eSignatureType.DIGITAL), (data.ValueText, data.SignatureType));
+            Assert.Equal((701, 301), (data.ValueInt, data.ValueInt2));
             var file = Db.Table<CFileAttachment>().Single(f => f.RecordID == data.SQLiteID);
             Assert.Equal("Signature.jpeg", file.OriginalFilename);
             using var bitmap = SKBitmap.Decode(file.GetCachedFilePath());
-            Assert.True(bitmap.GetPixel(160, 90).Red < 100, "the stroke is in the JPEG");
+            Assert.True(bitmap.GetPixel(160, 90).Red < 100 && bitmap.GetPixel(300, 280).Red > 200, "the stroke is in the JPEG");
         }
 
         [Fact]
@@ -304,6 +303,7 @@ namespace PrileLix.Tests
             Phone.Pick("BrushColorPicker", "Red");
             Phone.Pick("BrushSizePicker", "10");
             Phone.Draw("CanvasGrid", new[] { new Point(0, 0), new Point(300, 300) });
+            Assert.Empty(Phone.Crashes);
             Phone.Tap("Save");
             var photo = Field("Photos and attachments").FieldValue.AttachmentFiles[0];
             using (var bitmap = SKBitmap.Decode(photo.GetCachedFilePath()))

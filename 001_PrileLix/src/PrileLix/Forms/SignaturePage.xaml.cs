@@ -329,7 +329,7 @@ namespace PrileLix.Forms
 
         protected override void OnAppearing()
         {
-            BitMapToSave = GetNewBitmap();
+            BitMapToSave = BitMapToSave ?? GetNewBitmap();
             canvasView.InvalidateSurface();
 
             if (IsPageBusy == false)
