@@ -158,6 +158,30 @@ namespace PrileLix.Device
             Act(() => SelectRow(view, index));
         }
 
+        // Pulls a list (ListView) or a RefreshView down, as the user does to refresh it.
+        public void Pull(string name)
+        {
+            RequireScreen();
+            var view = Find<Xamarin.Forms.View>(name, v => v is ListView || v is RefreshView);
+            Act(() => { if (view is ListView list) list.SendRefreshing(); else ((RefreshView)view).SendRefresh(); });
+        }
+
+        // Long-presses a row of a ListView (by index or text): its cell's context actions open, as Android shows them;
+        // 'Answer' one of them, or 'Back' to close them.
+        public void LongPress(string list, string row)
+        {
+            RequireScreen();
+            var view = Find<ListView>(list);
+            var rows = RowsOf(view);
+            int index = int.TryParse(row, NumberStyles.None, CultureInfo.InvariantCulture, out int i) && i < rows.Count ? i
+                : IndexOf(rows.Select(r => RowTexts(r)).ToList(), row);
+            if (index < 0) throw new PhoneException($"'{list}' has no row '{row}'");
+            var actions = ((Cell)rows[index]).ContextActions.Where(a => a.IsEnabled).ToList();
+            if (actions.Count == 0) throw new PhoneException($"Row '{row}' of '{list}' has no context actions");
+            lock (gate) dialogs.Add(new Dialog("context actions", "row " + index, null, actions.Select(a => a.Text).ToList(),
+                b => actions.First(a => a.Text == b).Activate(), () => { }));
+        }
+
         public void Toggle(string name)
         {
             RequireScreen();

@@ -254,6 +254,13 @@ namespace PrileLix.Punchlist
                 return;
 
             Busy.IsPageBusy = true;
+            Busy.IsUserInModal = true;
+
+            //The picker shows the new items once the area's list is handed to it again.
+            int AreaItemCount = ParentArea.AreaItems.Count;
+            NewAreaItemPage NewAreaItemModal = new NewAreaItemPage(ParentArea);
+            NewAreaItemModal.Disappearing += (s, e) => { if (ParentArea.AreaItems.Count != AreaItemCount) ParentArea.AreaItems = new List<CAreaItem>(ParentArea.AreaItems); };
+            await Navigation.PushModalAsync(NewAreaItemModal);
 
             Busy.IsPageBusy = false;
         }

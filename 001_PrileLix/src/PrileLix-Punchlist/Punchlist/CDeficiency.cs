@@ -471,7 +471,8 @@ namespace PrileLix.Punchlist
                 SQLiteConnectionObject.CreateTable<CDeficiencyImage>();
 
                 SQLiteConnectionObject.Table<CDeficiencyImage>().Delete(o => o.DeficiencyID == SQLiteID);
-                DependencyService.Get<IFileUtility>().DeleteDirectory(CDeficiencyImage.GetSavedPunchlistDeficiencyPhotosPath(SQLiteID));
+                if (!DeficiencyImageList.Any(o => (o.ImageAttachment.ImageFilePath ?? "").StartsWith(CDeficiencyImage.GetSavedPunchlistDeficiencyPhotosPath(SQLiteID))))
+                    DependencyService.Get<IFileUtility>().DeleteDirectory(CDeficiencyImage.GetSavedPunchlistDeficiencyPhotosPath(SQLiteID));
                 GeneratePunchlistPhotosDirectory();
 
                 for (int i = 0; i < DeficiencyImageList.Count; i++)

@@ -21,7 +21,7 @@ namespace PrileLix.View
         private byte[] ByteArrayOfFile;
         private Dictionary<long, SKPath> InProgressPaths = new Dictionary<long, SKPath>();
         private List<SKPath> CompletedPaths = new List<SKPath>();
-        private Dictionary<int, SKPaint> CompletedPathBrushObjects = new Dictionary<int, SKPaint>();
+        private Dictionary<long, SKPaint> CompletedPathBrushObjects = new Dictionary<long, SKPaint>();
         private string FilePath = "";
         private SKPaintStyle PaintBrushStyle = SKPaintStyle.Stroke;
         public int PaintBrushStrokeWidth { get; set; } = 5;
@@ -124,7 +124,7 @@ namespace PrileLix.View
                     if (InProgressPaths.ContainsKey(args.Id))
                     {
                         CompletedPaths.Add(InProgressPaths[args.Id]);
-                        CompletedPathBrushObjects.Add(InProgressPaths[args.Id].Handle.ToInt32(), GetPaintBrush());
+                        CompletedPathBrushObjects.Add(InProgressPaths[args.Id].Handle.ToInt64(), GetPaintBrush());
                         InProgressPaths.Remove(args.Id);
                         UpdateBitmap();
                     }
@@ -229,7 +229,7 @@ namespace PrileLix.View
                 offscreenCanvas.DrawBitmap(BitMapToSave, 0f, 0f);
                 foreach (SKPath path in CompletedPaths)
                 {
-                    offscreenCanvas.DrawPath(path, CompletedPathBrushObjects[path.Handle.ToInt32()]);
+                    offscreenCanvas.DrawPath(path, CompletedPathBrushObjects[path.Handle.ToInt64()]);
                 }
 
                 foreach (SKPath path in InProgressPaths.Values)

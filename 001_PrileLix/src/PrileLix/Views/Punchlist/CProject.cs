@@ -166,7 +166,8 @@ namespace PrileLix.Punchlist
                 ////////////////////////////////////////////////////////////////////////////////////////////////////
 
                 //Save project to the DB; the project will not have a SQLite ID so it will generate a new SQLite ID
-                DatabaseConnection.InsertOrReplace(APIProject);
+                DatabaseConnection.Table<CProject>().Delete(t => t.ProjectNumber == APIProject.ProjectNumber);
+                DatabaseConnection.Insert(APIProject);
 
                 //Save all child data (CostCodes, Companies, Areas, AreaItems) for specified project number; use Replace to allow for insertion of specified Primary Key
                 ////////////////////////////////////////////////////////////////////////////////////////////////////
