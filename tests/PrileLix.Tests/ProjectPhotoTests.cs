@@ -128,11 +128,19 @@ namespace PrileLix.Tests
             Phone.Pick("CategoryPicker", "Inspection Photos");
             Phone.HandPhoto(NewPhoto("#336699"));
             Phone.Tap("NewPhotoButton");
+            Phone.HandPhoto(NewPhoto("#993366"));
+            Phone.Tap("PickPhotoFromLibraryButton");
             Phone.Tap("Save");
             Assert.StartsWith("Success: Your project photo(s) have been successfully saved in the app. Don't forget to Synchronize", AlertText);
             Phone.Answer("OK");
-            Assert.Contains("Northgate Public Library | Inspection Photos | 24-1002 | " + DateTime.Today.ToString("yyyy-MM-dd"), RowsOf("ProjectPhotosListView"));
-            Assert.True(Db.Table<CProjectPhoto>().Single().IsMarkedForSynchronization);
+            string mine = "Northgate Public Library | Inspection Photos | 24-1002 | " + DateTime.Today.ToString("yyyy-MM-dd");
+            Assert.Equal(2, RowsOf("ProjectPhotosListView").Count(r => r == mine));
+            Assert.Equal(2, Db.Table<CProjectPhoto>().Count(p => p.IsMarkedForSynchronization));
+            Phone.LongPress("ProjectPhotosListView", "Inspection Photos");
+            Phone.Answer("Delete");
+            Phone.Answer("Yes"); // never uploaded: gone at once
+            Assert.Equal(1, RowsOf("ProjectPhotosListView").Count(r => r == mine));
+            Assert.Single(Db.Table<CProjectPhoto>().ToList());
             Phone.Back();
 
             Phone.Tap("Synchronize (1)");
@@ -203,6 +211,13 @@ namespace PrileLix.Tests
             Phone.Type("ITPItemSearchBar", "");
             Phone.Select("ITPItemListView", "Concrete delivery");
             Assert.Equal("Concrete Pour Checklist", Assert.IsType<FormPage>(Phone.TopPage).Title);
+
+            Phone.Back();
+            Phone.Back();
+            Phone.Network(false);
+            Phone.Tap("ITP"); // fetched less than 12 hours ago: kept on the phone, not asked for again
+            Assert.Equal(2, RowsOf("ITPItemListView").Count);
+            Assert.Null(Phone.OpenDialog);
             Assert.Empty(Phone.Crashes);
         }
     }

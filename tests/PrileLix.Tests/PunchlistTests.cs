@@ -430,6 +430,14 @@ namespace PrileLix.Tests
             Assert.Equal(new[] { "Level 3", "Mezzanine" }, Db.Table<CAreaItem>().Where(i => i.AreaID == 111 && i.DeficiencyID == 0 && i.AreaItemID == 0).ToList().Select(i => i.DisplayName));
             int saved = Db.Table<CDeficiency>().Single(d => d.DeficiencyID == 0).SQLiteID;
             Assert.Equal("Mezzanine", Db.Table<CAreaItem>().Single(i => i.AreaID == 111 && i.DeficiencyID == saved).DisplayName);
+
+            Phone.Back();
+            Phone.Tap("Synchronize (1)"); // the item picked goes with the record and joins the area
+            Phone.Tap("Start Syncing");
+            while (Phone.OpenDialog != null) Phone.Answer("OK");
+            var project = ServerGet("Punchlist/GetProject?Job=24-1001");
+            Assert.Equal(new[] { "Level 1", "Level 2", "Roof", "Mezzanine" }, project["Areas"][0]["Items"].Select(i => (string)i["DisplayName"]));
+            Assert.Equal(project["Areas"][0]["Items"][3]["AreaItemID"], project["Deficiencies"].Single(d => (int)d["DeficiencyNumber"] == 4)["Areas"].Single()["AreaItemID"]);
             Assert.Empty(Phone.Crashes);
         }
 
