@@ -1,22 +1,9 @@
-using System;
-using System.Globalization;
-using Xamarin.Forms;
-
 namespace PrileLix.Converters
 {
     /// <summary>
     /// Turns a FALSE value into TRUE and a TRUE value into FALSE
     /// </summary>
-    public class NegativeToPositiveBoolConverter : IValueConverter
+    public class NegativeToPositiveBoolConverter : BoolInvertedConverter
     {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return !(bool)value;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return !(bool)value;
-        }
     }
 }
