@@ -337,8 +337,18 @@ namespace PrileLix.Device
             return changed;
         }
 
+        // As Xamarin.Forms' popup manager on Android, alerts and action sheets of a page the app no longer (or not yet)
+        // shows, whose renderer is gone, are not shown (and never answered).
+        static bool IsShown(Page page)
+        {
+            Element e = page;
+            while (e != null && !(e is Xamarin.Forms.Application)) e = e.Parent;
+            return e != null && e == Xamarin.Forms.Application.Current;
+        }
+
         void OnAlert(Page page, AlertArguments args)
         {
+            if (!IsShown(page)) return;
             var buttons = new List<string>();
             if (args.Accept != null) buttons.Add(args.Accept);
             buttons.Add(args.Cancel);
@@ -347,6 +357,7 @@ namespace PrileLix.Device
 
         void OnActionSheet(Page page, ActionSheetArguments args)
         {
+            if (!IsShown(page)) return;
             var buttons = new List<string>();
             if (args.Destruction != null) buttons.Add(args.Destruction);
             buttons.AddRange(args.Buttons);

@@ -325,6 +325,7 @@ namespace PrileLix.Synchronize
         public async Task<bool> UploadDeficiencyPhotos()
         {
             bool Success = true;
+            int ImagesNotCounted = CDeficiencyImage.GetNumberOfImagesToUpload(); //upload calls not yet counted as made or failed
             HttpResponseMessage APIResponse = new HttpResponseMessage();
             SQLiteConnection DatabaseConnection = CSQLite.GetSQLiteConnectionObject();
 
@@ -339,10 +340,12 @@ namespace PrileLix.Synchronize
                         DatabaseConnection.Delete(ImageToUpload);
 
                         this.ErrorList.Add("Deficiency photo data is missing from storage. Please re-select from photo gallery and try again.");
+                        this.NumberOfFailedApiCalls += ImagesNotCounted;
                         return false;
                     }
 
                     APIResponse = await CDeficiencyImage.UploadDeficiencyImage(ImageToUpload);
+                    ImagesNotCounted--;
                     if (APIResponse.IsSuccessStatusCode)
                     {
                         this.NumberOfSuccessfulApiCalls++;
@@ -380,6 +383,7 @@ namespace PrileLix.Synchronize
             }
             catch(Exception)
             {
+                this.NumberOfFailedApiCalls += ImagesNotCounted;
                 Success = false;
             }
 

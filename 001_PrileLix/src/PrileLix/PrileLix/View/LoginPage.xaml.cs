@@ -125,8 +125,8 @@ namespace PrileLix.View
 
             Busy.IsPageBusy = true;
 
-            CAuthentication.ClearUserCache();
             DependencyService.Get<IFileUtility>().DeleteDirectory(DependencyService.Get<IFileUtility>().GetExternalRootPath()); //delete directory
+            CAuthentication.ClearUserCache();
 
             LoggedInTextLabel.Text = "Not logged in.";
             CompanyLogo.Source = ImageSource.FromResource("PrileLix.SharedResources.logo_small.png");
