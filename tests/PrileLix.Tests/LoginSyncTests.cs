@@ -61,7 +61,7 @@ namespace PrileLix.Tests
             Phone.Select("JobsListView", "24-1001");
             Phone.Tap("New Deficiency");
             Phone.Type("TitleEntry", "Cracked tile");
-            Phone.Tap("Cost Code"); // its list opens over the deficiency, which is kept as unsaved
+            Phone.Sleep(); // the home button: the page disappears and keeps what was typed; then the app is killed
             Restart();
             Assert.Equal(("24-1001", "We found unsaved data on a Deficiency you were working on, do you want to Resume or Delete the data?"),
                 (Phone.OpenDialog?.Title, Phone.OpenDialog?.Message));
@@ -70,7 +70,7 @@ namespace PrileLix.Tests
 
             Phone.Tap("FormsButton");
             Phone.Select("FormTemplateListView", "Concrete Pour Checklist");
-            Phone.Tap("Tap to select..."); // the Job field's list opens over the form
+            Phone.Sleep();
             Restart();
             Assert.Equal(new[] { "Concrete Pour Checklist" }, Phone.Dialogs.Select(d => d.Title)); // the deficiency is gone
             Phone.Answer("Resume");
@@ -346,7 +346,9 @@ namespace PrileLix.Tests
                 Assert.Contains(ApiGet("Punchlist/GetProject?Job=24-1001")["Deficiencies"], d => (string)d["Title"] == "Loose handrail");
                 Assert.Empty(Phone.Dialogs);
 
-                Phone.Resume(); // signed out, it does nothing
+                Phone.Resume(); // the menu counts again
+                Assert.Equal("Punchlist", Phone.Find<Button>("PunchlistButton").Text);
+                // Signed out, it does nothing.
                 Phone.Tap("AppVersionLabel");
                 Phone.Tap("Logout");
                 Phone.Answer("OK");

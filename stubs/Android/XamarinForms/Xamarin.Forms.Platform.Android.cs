@@ -62,10 +62,12 @@ namespace Xamarin.Forms.Platform.Android
             SetState(LifecycleState.OnResume);
             // The pages are laid out and shown once the window is attached, after the first resume.
             if (application != null && !application.IsShown) application.SendShown();
+            else FragmentPage?.SendAppearing(); // the page's fragment resumes after the activity
         }
 
         protected override void OnPause()
         {
+            FragmentPage?.SendDisappearing(); // the page's fragment pauses with the activity
             base.OnPause();
             SetState(LifecycleState.OnPause);
         }
@@ -114,6 +116,10 @@ namespace Xamarin.Forms.Platform.Android
             if (field == null) return;
             AddView(new global::AndroidX.AppCompat.Widget.Toolbar { Id = (int)field.GetValue(null) });
         }
+
+        // As Xamarin.Forms' FragmentContainer: the current page of the main NavigationPage lives in a fragment, which
+        // pauses and resumes with the activity (the page disappears and appears again: home button, camera, sign-in).
+        Page FragmentPage => application != null && application.IsShown ? (application.MainPage as IPageContainer<Page>)?.CurrentPage : null;
 
         Page TopPage => application?.MainPage == null ? null : application.MainPage.Navigation.ModalStack.LastOrDefault() ?? application.MainPage;
 
