@@ -129,6 +129,17 @@ namespace PrileLix.Device
             Act(() => Press(element));
         }
 
+        // Taps an element the phone shows (one of Visible()), or the nearest tappable element around it.
+        public void Tap(Element element)
+        {
+            RequireScreen();
+            var tappable = element;
+            while (tappable != null && !(tappable is Page) && !IsTappable(tappable)) tappable = tappable.Parent;
+            if (tappable == null || tappable is Page) throw new PhoneException($"'{element}' cannot be tapped");
+            if (!IsEnabled(tappable)) throw new PhoneException($"'{element}' is disabled");
+            Act(() => Press(tappable));
+        }
+
         public void Type(string name, string text)
         {
             RequireScreen();
@@ -156,6 +167,30 @@ namespace PrileLix.Device
                 : IndexOf(rows.Select(r => RowTexts(r)).ToList(), row);
             if (index < 0) throw new PhoneException($"'{list}' has no row '{row}'");
             Act(() => SelectRow(view, index));
+        }
+
+        // Pulls a list (ListView) or a RefreshView down, as the user does to refresh it.
+        public void Pull(string name)
+        {
+            RequireScreen();
+            var view = Find<Xamarin.Forms.View>(name, v => v is ListView || v is RefreshView);
+            Act(() => { if (view is ListView list) list.SendRefreshing(); else ((RefreshView)view).SendRefresh(); });
+        }
+
+        // Long-presses a row of a ListView (by index or text): its cell's context actions open, as Android shows them;
+        // 'Answer' one of them, or 'Back' to close them.
+        public void LongPress(string list, string row)
+        {
+            RequireScreen();
+            var view = Find<ListView>(list);
+            var rows = RowsOf(view);
+            int index = int.TryParse(row, NumberStyles.None, CultureInfo.InvariantCulture, out int i) && i < rows.Count ? i
+                : IndexOf(rows.Select(r => RowTexts(r)).ToList(), row);
+            if (index < 0) throw new PhoneException($"'{list}' has no row '{row}'");
+            var actions = ((Cell)rows[index]).ContextActions.Where(a => a.IsEnabled).ToList();
+            if (actions.Count == 0) throw new PhoneException($"Row '{row}' of '{list}' has no context actions");
+            lock (gate) dialogs.Add(new Dialog("context actions", "row " + index, null, actions.Select(a => a.Text).ToList(),
+                b => actions.First(a => a.Text == b).Activate(), () => { }));
         }
 
         public void Toggle(string name)

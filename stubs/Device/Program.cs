@@ -11,6 +11,7 @@ using Xamarin.Forms;
 const string Help = @"commands (NAME = x:Name, visible text or #N as numbered on the screen; put ""quotes"" round a NAME with spaces):
   tap NAME|TEXT|#N          type NAME TEXT           pick NAME ITEM          select LIST ROW-TEXT|INDEX
   toggle NAME               date NAME yyyy-mm-dd     answer BUTTON|ACCOUNT   answer   (cancels the sign-in)
+  hold LIST ROW-TEXT|INDEX  (long press: the row's context actions, then 'answer' one)       pull LIST (refresh)
   back                      photo PATH               file PATH               draw NAME x,y x,y ...
   network on|off            sleep                    resume                  jobs
   screen                    help                     quit";
@@ -39,6 +40,8 @@ while ((line = Console.ReadLine()) != null)
             case "pick": { var (name, item) = Split(rest); phone.Pick(name, Unquote(item)); break; }
             case "select": { var (list, row) = Split(rest); phone.Select(list, Unquote(row)); break; }
             case "toggle": phone.Toggle(Unquote(rest)); break;
+            case "pull": phone.Pull(Unquote(rest)); break;
+            case "hold": { var (list, row) = Split(rest); phone.LongPress(list, Unquote(row)); break; }
             case "date":
                 {
                     var (name, text) = Split(rest);

@@ -38,17 +38,20 @@ public static class MoneyEndpoints
             return Message(J.Str(expense, "RowKey"));
         });
 
-        // CPurchaseOrder (written on CExpense's pattern): the user's POs (wrapped); save body {CommitmentID, Job,
-        // VendorName, Description, CommitmentDate (epoch ms or date), TotalOriginal, PictureURL} answers
-        // {"Message": "\"<CommitmentNumber>\""} (no PictureURL: photo unchanged); delete by CommitmentID (or CommitmentNumber).
+        // CPurchaseOrder (written on CExpense's pattern): the user's POs (wrapped); save body {CommitmentID, CommitmentNumber,
+        // Job, VendorName, Description, CommitmentDate (epoch ms or date), TotalOriginal, PictureURL} answers
+        // {"Message": "\"<CommitmentNumber>\""} (no PictureURL: photo unchanged); a PO is known by its CommitmentID, else by
+        // its CommitmentNumber (the app learns only the number of a PO it created); delete likewise.
         routes.Get("/PurchaseOrders/GetPurchaseOrders", r => J.Wrapped(Mine(r, "PurchaseOrders")));
         routes.Post("/PurchaseOrders/SavePurchaseOrder", r =>
         {
             var body = r.BodyObject;
             int id = J.Int(body, "CommitmentID");
-            var order = id > 0 ? Mine(r, "PurchaseOrders").FirstOrDefault(p => J.Int(p, "CommitmentID") == id)
-                                 ?? throw new ApiError(404, $"Purchase order {id} not found")
-                               : NewPurchaseOrder(r, r.RequireJob(J.Str(body, "Job")));
+            string number = J.Str(body, "CommitmentNumber");
+            var order = id > 0 || number.Length > 0
+                ? Mine(r, "PurchaseOrders").FirstOrDefault(p => id > 0 ? J.Int(p, "CommitmentID") == id : J.Str(p, "CommitmentNumber") == number)
+                  ?? throw new ApiError(404, $"Purchase order {(id > 0 ? id.ToString() : number)} not found")
+                : NewPurchaseOrder(r, r.RequireJob(J.Str(body, "Job")));
             order["VendorName"] = J.Str(body, "VendorName");
             order["Description"] = J.Str(body, "Description");
             if (body["CommitmentDate"] != null || order["CommitmentDate"] == null) order["CommitmentDate"] = Date(body["CommitmentDate"]);

@@ -138,9 +138,10 @@ namespace PrileLix.Documents
 
             bool SyncScheduleValue = Settings.SynchronizeOnSchedule();
             Settings.SetSynchronizeOnSchedule(false);
+            bool Opened = false;
             try
             {
-                return DependencyService.Get<IFileUtility>().OpenPdf(DocumentID);
+                Opened = DependencyService.Get<IFileUtility>().OpenPdf(DocumentID);
             }
             catch (Exception ex)
             {
@@ -148,7 +149,7 @@ namespace PrileLix.Documents
             }
             await Task.Delay(1000);
             Settings.SetSynchronizeOnSchedule(SyncScheduleValue);
-            return false;
+            return Opened;
         }
     }
 }

@@ -173,7 +173,7 @@ namespace PrileLix.Expenses
             {
                 ShowLoadingIndicator();
 
-                if (ExpenseTypePicker?.SelectedIndex > 0)
+                if (ExpenseTypePicker?.SelectedIndex >= 0)
                 {
                     SelectedExpense.ExpenseType = ((CExpenseTypeOption)ExpenseTypePicker.SelectedItem).ExpenseType;
                 }

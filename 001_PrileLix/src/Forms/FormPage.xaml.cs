@@ -488,11 +488,11 @@ namespace PrileLix.Forms
 			{
 				if (ParentFormField.FieldSubType == CFormField.eFieldSubType.DROP_DOWN_ADDRESS_BOOK || ParentFormField.FieldSubType == CFormField.eFieldSubType.DROP_DOWN_ADDRESS_BOOK_WITH_EXTERNAL)
 				{
-					Navigation.PushAsync(new ContactSelectPage(SelectedForm.Job, ParentFormField, ParentFormField.FieldName));
+					Navigation.PushAsync(new ContactSelectPage(SelectedForm.Job, ParentFormField, ParentFormField.FieldName, false, false));
 				}
 				else if (ParentFormField.FieldSubType == CFormField.eFieldSubType.DROP_DOWN_EMPLOYEE || ParentFormField.FieldSubType == CFormField.eFieldSubType.DROP_DOWN_EMPLOYEE_WITH_EXTERNAL)
 				{
-					Navigation.PushAsync(new ContactSelectPage(SelectedForm.Job, ParentFormField, ParentFormField.FieldName, true));
+					Navigation.PushAsync(new ContactSelectPage(SelectedForm.Job, ParentFormField, ParentFormField.FieldName, true, false));
 				}
 				else
 				{

@@ -113,8 +113,8 @@ namespace PrileLix.PurchaseOrders
             if (IsDeleted == true)
             {
                 Params.RequestURL = PurchaseOrdersControllerURL + "DeletePurchaseOrder";
-                Params.UriParameterNames = new List<string>() { "CommitmentID" };
-                Params.UriParameterValues = new List<string>() { CommitmentID.ToString() };
+                Params.UriParameterNames = new List<string>() { "CommitmentID", "CommitmentNumber" };
+                Params.UriParameterValues = new List<string>() { CommitmentID.ToString(), CommitmentNumber };
                 return await new CRequests().DeleteFromApi(Params);
             }
 
@@ -135,6 +135,7 @@ namespace PrileLix.PurchaseOrders
 
             Params.RequestURL = PurchaseOrdersControllerURL + "SavePurchaseOrder";
             Params.RequestBody = new { CommitmentID = CommitmentID,
+                                       CommitmentNumber = CommitmentNumber,
                                        Job = Job,
                                        VendorName = VendorName,
                                        Description = Description,

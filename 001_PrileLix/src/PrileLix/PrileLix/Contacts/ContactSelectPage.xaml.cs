@@ -65,7 +65,7 @@ namespace PrileLix.Contacts
             if (CDevice.IsDeviceConnectedToInternet() == false)
             {
                 HideLoadingIndicator();
-                await DisplayAlert(CPopup.GenericErrorTitle, CPopup.FailedAuthenticationMessage, CPopup.GenericCancel);
+                await DisplayAlert(CPopup.GenericErrorTitle, CPopup.NoInternetMessage, CPopup.GenericCancel);
                 return;
             }
             if (FilterString != null && FilterString.Length >= 2)

@@ -125,7 +125,7 @@ namespace PrileLix.Contacts
             if (!CDevice.IsDeviceConnectedToInternet())
             {
                 this.HideLoadingIndicator();
-                await this.DisplayAlert(CPopup.GenericErrorTitle, CPopup.FailedAuthenticationMessage, CPopup.GenericCancel);
+                await this.DisplayAlert(CPopup.GenericErrorTitle, CPopup.NoInternetMessage, CPopup.GenericCancel);
                 return;
             }
 
