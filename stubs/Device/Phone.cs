@@ -152,6 +152,7 @@ namespace PrileLix.Device
         {
             RequireScreen();
             var picker = Find<Picker>(name);
+            if (!IsEnabled(picker)) throw new PhoneException($"'{name}' is disabled");
             int index = IndexOf(picker.Items.ToList(), item);
             if (index < 0) throw new PhoneException($"'{name}' has no item '{item}' (items: {string.Join(", ", picker.Items)})");
             Act(() => picker.SetValueFromRenderer(Picker.SelectedIndexProperty, index));
@@ -204,6 +205,7 @@ namespace PrileLix.Device
         {
             RequireScreen();
             var picker = Find<DatePicker>(name);
+            if (!IsEnabled(picker)) throw new PhoneException($"'{name}' is disabled");
             Act(() => picker.SetValueFromRenderer(DatePicker.DateProperty, date.Date));
         }
 

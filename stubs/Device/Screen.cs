@@ -153,11 +153,11 @@ namespace PrileLix.Device
                 case Entry entry: return Head("entry") + Quoted(entry);
                 case Editor editor: return Head("editor") + Quoted(editor);
                 case SearchBar search: return Head("search bar") + Quoted(search);
-                case Picker picker: return Head("picker") + $"\"{Clean(TextOf(picker))}\" of [{string.Join(", ", picker.Items.Select(Clean))}]" + (picker.Title == null ? "" : " (" + Clean(picker.Title) + ")");
+                case Picker picker: return Head("picker") + $"\"{Clean(TextOf(picker))}\" of [{string.Join(", ", picker.Items.Select(Clean))}]" + (picker.Title == null ? "" : " (" + Clean(picker.Title) + ")") + (IsEnabled(e) ? "" : " (disabled)");
                 case Switch toggle: return Head("switch") + (toggle.IsToggled ? "on" : "off");
                 case CheckBox box: return Head("check box") + (box.IsChecked ? "checked" : "not checked");
                 case RadioButton radio: return Head("radio button") + Clean(TextOf(radio)) + (radio.IsChecked ? " (checked)" : "");
-                case DatePicker date: return Head("date picker") + date.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                case DatePicker date: return Head("date picker") + date.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + (IsEnabled(e) ? "" : " (disabled)");
                 case ActivityIndicator busy: return busy.IsRunning ? Head("activity indicator") + "running" : null;
                 case ProgressBar bar: return Head("progress bar") + bar.Progress.ToString("P0", CultureInfo.InvariantCulture);
                 case XView view when view.Effects.Any(f => f.GetType().GetMethod("OnTouchAction") != null): return Head("drawing area") + "'draw' strokes here";
@@ -173,7 +173,7 @@ namespace PrileLix.Device
             return "[" + s.Numbered.Count + "] ";
         }
 
-        static bool IsInput(Element e) => e is InputView input && input.IsEnabled && !input.IsReadOnly || e is Picker || e is DatePicker;
+        static bool IsInput(Element e) => e is InputView input && input.IsEnabled && !input.IsReadOnly || (e is Picker || e is DatePicker) && IsEnabled(e);
 
         static bool IsTappable(Element e)
             => e is Button || e is MenuItem || e is Switch || e is CheckBox || e is RadioButton || e is Cell

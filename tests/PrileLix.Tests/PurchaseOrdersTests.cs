@@ -195,6 +195,7 @@ namespace PrileLix.Tests
             Phone.Select("VariableItemReceiptsListView", "24-1001-045");
             Assert.Equal("Edit VPO #24-1001-045", Phone.TopPage.Title);
             Assert.Equal(("24-1001-045", "T-88231", "Solid Pour Concrete"), (Phone.Find<Label>("PurchaseOrderNumberLabel").Text, Phone.Find<Label>("TicketNumberLabel").Text, Phone.Find<Label>("CompanyNameVendorLabel").Text));
+            Assert.Throws<PhoneException>(() => Phone.Pick("ItemTypePicker", "Fuel")); // the receipt itself is read-only
             Assert.Single(Phone.Rows("VariableItemReceiptListView")); // the ticket photo already saved
             Phone.HandPhoto(NewPhoto("camera.jpg"));
             Phone.Tap("NewPhotoButton");
