@@ -129,6 +129,17 @@ namespace PrileLix.Device
             Act(() => Press(element));
         }
 
+        // Taps an element the phone shows (one of Visible()), or the nearest tappable element around it.
+        public void Tap(Element element)
+        {
+            RequireScreen();
+            var tappable = element;
+            while (tappable != null && !(tappable is Page) && !IsTappable(tappable)) tappable = tappable.Parent;
+            if (tappable == null || tappable is Page) throw new PhoneException($"'{element}' cannot be tapped");
+            if (!IsEnabled(tappable)) throw new PhoneException($"'{element}' is disabled");
+            Act(() => Press(tappable));
+        }
+
         public void Type(string name, string text)
         {
             RequireScreen();
@@ -141,6 +152,7 @@ namespace PrileLix.Device
         {
             RequireScreen();
             var picker = Find<Picker>(name);
+            if (!IsEnabled(picker)) throw new PhoneException($"'{name}' is disabled");
             int index = IndexOf(picker.Items.ToList(), item);
             if (index < 0) throw new PhoneException($"'{name}' has no item '{item}' (items: {string.Join(", ", picker.Items)})");
             Act(() => picker.SetValueFromRenderer(Picker.SelectedIndexProperty, index));
@@ -193,6 +205,7 @@ namespace PrileLix.Device
         {
             RequireScreen();
             var picker = Find<DatePicker>(name);
+            if (!IsEnabled(picker)) throw new PhoneException($"'{name}' is disabled");
             Act(() => picker.SetValueFromRenderer(DatePicker.DateProperty, date.Date));
         }
 
@@ -361,8 +374,18 @@ namespace PrileLix.Device
             return changed;
         }
 
+        // As Xamarin.Forms' popup manager on Android, alerts and action sheets of a page the app no longer (or not yet)
+        // shows, whose renderer is gone, are not shown (and never answered).
+        static bool IsShown(Page page)
+        {
+            Element e = page;
+            while (e != null && !(e is Xamarin.Forms.Application)) e = e.Parent;
+            return e != null && e == Xamarin.Forms.Application.Current;
+        }
+
         void OnAlert(Page page, AlertArguments args)
         {
+            if (!IsShown(page)) return;
             var buttons = new List<string>();
             if (args.Accept != null) buttons.Add(args.Accept);
             buttons.Add(args.Cancel);
@@ -371,6 +394,7 @@ namespace PrileLix.Device
 
         void OnActionSheet(Page page, ActionSheetArguments args)
         {
+            if (!IsShown(page)) return;
             var buttons = new List<string>();
             if (args.Destruction != null) buttons.Add(args.Destruction);
             buttons.AddRange(args.Buttons);
