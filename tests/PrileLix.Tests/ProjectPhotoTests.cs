@@ -145,7 +145,7 @@ namespace PrileLix.Tests
 
             Phone.Tap("Synchronize (1)");
             Phone.Tap("Start Syncing");
-            while (Phone.OpenDialog != null) Phone.Answer("OK");
+            Phone.Answer("OK");
             Phone.Back();
             Assert.Equal("Project Photos", Phone.Find<Button>("ProjectPhotosButton").Text);
             Assert.Empty(Db.Table<CProjectPhoto>().ToList());
@@ -182,7 +182,7 @@ namespace PrileLix.Tests
             Phone.Back();
             Phone.Tap("Synchronize (1)");
             Phone.Tap("Start Syncing");
-            while (Phone.OpenDialog != null) Phone.Answer("OK");
+            Phone.Answer("OK");
             Assert.Equal(new[] { 903 }, ServerGet("Jobs/GetPhotos").Select(p => (int)p["PhotoID"]));
             Assert.Empty(Phone.Crashes);
         }

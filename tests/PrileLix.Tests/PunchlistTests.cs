@@ -8,6 +8,7 @@ using System.Net.Http;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Newtonsoft.Json.Linq;
 using PrileLix.Punchlist;
+using PrileLix.Server;
 using PrileLix.Utility;
 using PrileLix.View;
 using SkiaSharp;
@@ -79,13 +80,6 @@ namespace PrileLix.Tests
 
         // Taps the switch of the list row that shows the text (multi-select pages).
         protected void ToggleRow(string text) => Phone.Tap(At(@"row \d+: " + text + @" \| \[(\d+)\]"));
-
-        // The user waits a moment (a search throttled as one types), then the app catches up.
-        protected void Wait(int milliseconds)
-        {
-            System.Threading.Thread.Sleep(milliseconds);
-            Phone.Network(true);
-        }
     }
 
     public class PunchlistTests : FieldTest
@@ -294,12 +288,10 @@ namespace PrileLix.Tests
             Phone.Type("CorrectivePreventativeActionEditor", "Check tickets before pour");
             Phone.Tap("Written By");
             Phone.Type("ContactSearchBar", "Sarah");
-            Wait(700);
             Phone.Select("ContactListView", "Sarah Lee");
             Phone.Date("ClosureWrittenByDatePicker", new DateTime(2024, 5, 1));
             Phone.Tap("Approved By");
             Phone.Type("ContactSearchBar", "Raj");
-            Wait(700);
             Phone.Select("ContactListView", "Raj Patel");
             Assert.Equal("Raj Patel (Bright Spark Electric)", Phone.Find<Label>("ClosureApprovedByLabel").Text);
             Phone.Tap("Approved By");
@@ -434,7 +426,7 @@ namespace PrileLix.Tests
             Phone.Back();
             Phone.Tap("Synchronize (1)"); // the item picked goes with the record and joins the area
             Phone.Tap("Start Syncing");
-            while (Phone.OpenDialog != null) Phone.Answer("OK");
+            Phone.Answer("OK");
             var project = ServerGet("Punchlist/GetProject?Job=24-1001");
             Assert.Equal(new[] { "Level 1", "Level 2", "Roof", "Mezzanine" }, project["Areas"][0]["Items"].Select(i => (string)i["DisplayName"]));
             Assert.Equal(project["Areas"][0]["Items"][3]["AreaItemID"], project["Deficiencies"].Single(d => (int)d["DeficiencyNumber"] == 4)["Areas"].Single()["AreaItemID"]);
@@ -455,16 +447,17 @@ namespace PrileLix.Tests
             Phone.Answer("OK");
             Phone.Back();
 
-            Phone.Network(false);
+            Server.StopAsync().GetAwaiter().GetResult(); // the company's API is down
             Phone.Tap("Synchronize (1)");
             Phone.Tap("Start Syncing");
-            while (Phone.OpenDialog != null) Phone.Answer(Phone.OpenDialog.Buttons.Last());
+            Assert.Equal("Error: Your data failed to synchronize properly. See what went wrong below.", AlertText);
+            Phone.Answer("OK");
             Assert.Single(Db.Table<CDeficiency>().Where(d => d.DeficiencyID == 0).ToList());
             Assert.Single(Db.Table<CDeficiencyImage>().ToList());
-            Phone.Network(true);
+            using var server = ServerHost.Start(ApiUrl, ServerHost.DefaultDataFile); // and up again
             Phone.Tap("Start Syncing");
             Assert.Equal("Success: Your data has been successfully synchronized.", AlertText);
-            while (Phone.OpenDialog != null) Phone.Answer("OK");
+            Phone.Answer("OK");
             Phone.Back();
             Assert.Equal("Punchlist", Phone.Find<Button>("PunchlistButton").Text);
             Assert.Empty(Db.Table<CDeficiency>().Where(d => d.DeficiencyID == 0).ToList());

@@ -56,12 +56,12 @@ namespace PrileLix.Quality
                 return;
             }
 
-            ITPItems = await Task.Run(() => CITPItem.GetFromStorage(JobNumberNavButton.Text));
+            ITPItems = CITPItem.GetFromStorage(JobNumberNavButton.Text);
             var LastFetchDate = ITPItems.FirstOrDefault()?.LastAPIFetchDate ?? DateTime.Now;
             if (ForceRefresh == true || ITPItems.Count == 0 || LastFetchDate < DateTime.Now.AddHours(-12))
             {
                 await CITPItem.GetFromAPI(JobNumberNavButton.Text, TimeSpan.FromSeconds(10));
-                ITPItems = await Task.Run(() => CITPItem.GetFromStorage(JobNumberNavButton.Text));
+                ITPItems = CITPItem.GetFromStorage(JobNumberNavButton.Text);
             }
 
             foreach (var Item in ITPItems)
