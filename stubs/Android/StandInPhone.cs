@@ -129,8 +129,20 @@ namespace Android.App
             {
                 if (network == value) return;
                 network = value;
+                System.Net.Http.HttpClient.DefaultProxy = value ? onlineProxy : new NoNetwork();
                 Xamarin.Essentials.Connectivity.OnNetworkChanged();
             }
+        }
+
+        // Offline, the app's web requests fail as on a phone without network: each new HttpClient goes through
+        // this proxy, where nothing listens.
+        static readonly System.Net.IWebProxy onlineProxy = System.Net.Http.HttpClient.DefaultProxy;
+
+        sealed class NoNetwork : System.Net.IWebProxy
+        {
+            public System.Net.ICredentials Credentials { get; set; }
+            public Uri GetProxy(Uri destination) => new Uri("http://127.0.0.1:1/");
+            public bool IsBypassed(Uri host) => false;
         }
 
         // ================= files handed to the phone =================
@@ -337,6 +349,7 @@ namespace Android.App
             }
             App = null;
             network = true;
+            System.Net.Http.HttpClient.DefaultProxy = onlineProxy;
             Xamarin.Essentials.Preferences.Unload();
             Xamarin.Essentials.Clipboard.Reset();
             Xamarin.Essentials.Platform.Reset();

@@ -209,6 +209,7 @@ public static class DocumentEndpoints
             r.Col("RFIs").Add(rfi);
         }
         J.Copy(body, rfi, RfiFields);
+        if (J.Str(body, "CreatedByName").Length > 0) J.Copy(body, rfi, "CreatedByName", "CreatedByEmpNo"); // the "Created By" picked in the app
         rfi["LastModifiedBy"] = r.User.Username;
         rfi["LastModifiedDate"] = J.Now();
         if (J.Bool(body, "WaitForPDFCache"))

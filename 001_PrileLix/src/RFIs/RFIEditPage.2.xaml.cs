@@ -184,7 +184,7 @@ namespace PrileLix.RFIs
             try
             {
                 Results.Item2.WaitForPDFCache = true;
-                HttpResponseMessage Result = await Results.Item2.UploadToAPI();
+                HttpResponseMessage Result = Results.Item1 ? await Results.Item2.UploadToAPI() : new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest);
                 if (Result.IsSuccessStatusCode)
                 {
                     UpdatedRFI = JsonConvert.DeserializeObject<CRFI>(await Result.Content.ReadAsStringAsync());
@@ -253,7 +253,7 @@ namespace PrileLix.RFIs
 
         private async Task<Tuple<bool, CRFI>> SaveRFI()
         {
-            bool RFISuccess = true;
+            bool RFISuccess = false;
             bool FilesSuccess = true;
             bool RecordRelationSuccess = true;
 
@@ -343,7 +343,7 @@ namespace PrileLix.RFIs
                             if (dwg.Deleted && SelectedRFI.RecordRelations.Exists(t => t.ChildRecordID == dwg.DrawingID && t.ChildRecordType == CRecordRelation.eRecordType.Drawing))
                                 SelectedRFI.RecordRelations.Where(t => t.ChildRecordID == dwg.DrawingID && t.ChildRecordType == CRecordRelation.eRecordType.Drawing).FirstOrDefault().Deleted = true;
 
-                            if (!SelectedRFI.RecordRelations.Exists(t => t.ChildRecordID == dwg.DrawingID && t.ChildRecordType == CRecordRelation.eRecordType.Drawing && !t.Deleted))
+                            if (!dwg.Deleted && !SelectedRFI.RecordRelations.Exists(t => t.ChildRecordID == dwg.DrawingID && t.ChildRecordType == CRecordRelation.eRecordType.Drawing && !t.Deleted))
                             {
                                 SelectedRFI.RecordRelations.Add(new CRecordRelation
                                 {
@@ -361,7 +361,7 @@ namespace PrileLix.RFIs
                             if (spec.Deleted && SelectedRFI.RecordRelations.Exists(t => t.ChildRecordID == spec.SectionID && t.ChildRecordType == CRecordRelation.eRecordType.SpecSection))
                                 SelectedRFI.RecordRelations.Where(t => t.ChildRecordID == spec.SectionID && t.ChildRecordType == CRecordRelation.eRecordType.SpecSection).FirstOrDefault().Deleted = true;
 
-                            if (!SelectedRFI.RecordRelations.Exists(t => t.ChildRecordID == spec.SectionID && t.ChildRecordType == CRecordRelation.eRecordType.SpecSection && !t.Deleted))
+                            if (!spec.Deleted && !SelectedRFI.RecordRelations.Exists(t => t.ChildRecordID == spec.SectionID && t.ChildRecordType == CRecordRelation.eRecordType.SpecSection && !t.Deleted))
                             {
                                 SelectedRFI.RecordRelations.Add(new CRecordRelation
                                 {

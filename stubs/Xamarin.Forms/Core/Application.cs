@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Diagnostics.Tracing;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -351,6 +352,11 @@ namespace Xamarin.Forms.Internals
         static int mainThreadId = -1;
         static int requestsInFlight;
         static bool listening;
+        static DelayWatch delays;
+
+        // How long the loop waits on a Task.Delay begun on the main thread (a phone's clock keeps running while the
+        // app waits on one, e.g. a search throttled as you type); longer delays are timeouts, not waits for the user.
+        public static TimeSpan LongestDelayWaited { get; set; } = TimeSpan.FromSeconds(2);
 
         public static SynchronizationContext Context => context;
 
@@ -375,6 +381,7 @@ namespace Xamarin.Forms.Internals
             mainThreadId = Thread.CurrentThread.ManagedThreadId;
             SynchronizationContext.SetSynchronizationContext(context);
             ListenToWebRequests();
+            delays ??= new DelayWatch();
         }
 
         // Runs queued work on the calling (main) thread until the app is idle or the timeout passes.
@@ -396,7 +403,7 @@ namespace Xamarin.Forms.Internals
                         quietSince = DateTime.UtcNow;
                         continue;
                     }
-                    if (Volatile.Read(ref requestsInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0)
+                    if (Volatile.Read(ref requestsInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0 || delays.Waiting())
                     {
                         quietSince = DateTime.UtcNow;
                         continue;
@@ -476,6 +483,36 @@ namespace Xamarin.Forms.Internals
                     else if (e.Key == "System.Net.Http.HttpRequestOut.Stop") Interlocked.Decrement(ref requestsInFlight);
                 }), name => name.StartsWith("System.Net.Http.HttpRequestOut", StringComparison.Ordinal));
             }));
+        }
+
+        // The main thread's pending Task.Delays, from the runtime's task events: begun (on the main thread), then
+        // over when cancelled or when the task notifies its continuations.
+        sealed class DelayWatch : EventListener
+        {
+            readonly ConcurrentDictionary<int, DateTime> pending = new ConcurrentDictionary<int, DateTime>();
+            readonly ConcurrentDictionary<int, bool> runs = new ConcurrentDictionary<int, bool>(); // Task.Run work begun on the main thread, until it ends
+
+            public bool Waiting()
+            {
+                foreach (var delay in pending)
+                    if (DateTime.UtcNow - delay.Value >= LongestDelayWaited) pending.TryRemove(delay.Key, out _);
+                return !pending.IsEmpty || !runs.IsEmpty;
+            }
+
+            protected override void OnEventSourceCreated(EventSource source)
+            {
+                if (source.Name == "System.Threading.Tasks.TplEventSource")
+                    EnableEvents(source, EventLevel.Informational, (EventKeywords)0x28); // AsyncCausalityOperation | AsyncCausalitySynchronousWork
+            }
+
+            protected override void OnEventWritten(EventWrittenEventArgs e)
+            {
+                if (e.Payload == null || e.Payload.Count == 0 || !(e.Payload[0] is int task)) return;
+                if (e.EventName == "TraceOperationBegin" && IsMainThread && e.Payload[1] as string == "Task.Delay") pending[task] = DateTime.UtcNow;
+                else if (e.EventName == "TraceOperationEnd" || e.EventName == "TraceSynchronousWorkBegin") pending.TryRemove(task, out _);
+                if (e.EventName == "TraceOperationBegin" && IsMainThread && e.Payload[1] is string name && name.StartsWith("Task: ", StringComparison.Ordinal)) runs[task] = true;
+                else if (e.EventName == "TraceOperationEnd") runs.TryRemove(task, out _);
+            }
         }
 
         sealed class Observer<T> : IObserver<T>

@@ -15,7 +15,7 @@ using Xamarin.Forms;
 namespace PrileLix.SiteInstructions
 {
     [SQLite.Table("tSiteInstructions")]
-    public class CSiteInstruction
+    public class CSiteInstruction : INotifyPropertyChanged
     {
         private static string SiteInstructionsControllerURL = Settings.API_URL + @"SiteInstructions/";
 

@@ -152,7 +152,7 @@ namespace PrileLix.Submittals
                 {
                     FileAttachments = CFileAttachment.GetFromStorage(new CFileAttachmentSearchCriteria()
                     {
-                        RecordType = CFileAttachment.eRecordType.CCN,
+                        RecordType = CFileAttachment.eRecordType.SUBMITTAL_PDF_CACHE,
                         DocumentType = CFileAttachment.eDocumentType.ATTACHMENT,
                         Job = JobNumberNavButton.Text,
                     });
