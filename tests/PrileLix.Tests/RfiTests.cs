@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using PrileLix.Device;
-using PrileLix.Model;
 using PrileLix.RFIs;
 using PrileLix.Utility;
 using Xamarin.Forms;
