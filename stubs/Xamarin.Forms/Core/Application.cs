@@ -490,12 +490,13 @@ namespace Xamarin.Forms.Internals
         sealed class DelayWatch : EventListener
         {
             readonly ConcurrentDictionary<int, DateTime> pending = new ConcurrentDictionary<int, DateTime>();
+            readonly ConcurrentDictionary<int, bool> runs = new ConcurrentDictionary<int, bool>(); // Task.Run work begun on the main thread, until it ends
 
             public bool Waiting()
             {
                 foreach (var delay in pending)
                     if (DateTime.UtcNow - delay.Value >= LongestDelayWaited) pending.TryRemove(delay.Key, out _);
-                return !pending.IsEmpty;
+                return !pending.IsEmpty || !runs.IsEmpty;
             }
 
             protected override void OnEventSourceCreated(EventSource source)
@@ -509,6 +510,8 @@ namespace Xamarin.Forms.Internals
                 if (e.Payload == null || e.Payload.Count == 0 || !(e.Payload[0] is int task)) return;
                 if (e.EventName == "TraceOperationBegin" && IsMainThread && e.Payload[1] as string == "Task.Delay") pending[task] = DateTime.UtcNow;
                 else if (e.EventName == "TraceOperationEnd" || e.EventName == "TraceSynchronousWorkBegin") pending.TryRemove(task, out _);
+                if (e.EventName == "TraceOperationBegin" && IsMainThread && e.Payload[1] is string name && name.StartsWith("Task: ", StringComparison.Ordinal)) runs[task] = true;
+                else if (e.EventName == "TraceOperationEnd") runs.TryRemove(task, out _);
             }
         }
 
