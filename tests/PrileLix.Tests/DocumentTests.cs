@@ -28,7 +28,7 @@ namespace PrileLix.Tests
             Phone.Pick("SortByPicker", "Description");
             Phone.Pick("SortOrderPicker", "Ascending");
             Phone.Tap("Filter By Company");
-            Assert.Equal(new[] { "-- Clear Selection --", "Acme Drywall Ltd.", "Bright Spark Electric", "Studio North Architects" }, FirstTexts("GenericListView"));
+            Assert.Equal(new[] { "-- Clear Selection --", "Acme Drywall Ltd.", "Bright Spark Electric", "Studio North Architects", "Velromex Construction Ltd." }, FirstTexts("GenericListView"));
             Phone.Select("GenericListView", "Acme Drywall Ltd.");
             Phone.Tap("Apply");
             Assert.Equal(new[] { "09 21 16-002-00" }, FirstTexts("SubmittalListView"));

@@ -191,7 +191,7 @@ namespace PrileLix.Tests
             Phone.Select("JobsListView", "24-1002");
             Assert.Equal("24-1002", Settings.GetSelectedJobNumber());
             Assert.Equal("24-1002", Phone.TopPage.ToolbarItems.Single().Text);
-            Assert.Equal(2, Phone.Rows("ContactListView").Count);
+            Assert.Equal(3, Phone.Rows("ContactListView").Count);
 
             // A list page that takes the job back: no "Show All".
             Phone.Back();

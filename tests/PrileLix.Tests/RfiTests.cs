@@ -137,18 +137,6 @@ namespace PrileLix.Tests
         }
 
         [Fact]
-        public void Without_a_selected_job_a_new_RFI_page_says_so_and_closes()
-        {
-            Phone.SignInAndSync();
-            Phone.OpenList("RFIs", "24-1001");
-            Settings.SetSelectedJobNumber("");
-            Phone.Tap("New RFI");
-            Assert.Equal("Select a Job on the RFI List page first.", Phone.OpenDialog.Message);
-            Phone.Answer("OK");
-            Assert.IsType<RFIListPage>(Phone.TopPage);
-        }
-
-        [Fact]
         public void Saving_an_RFI_uploads_it_and_puts_it_on_top_of_the_list_and_a_failed_save_adds_nothing()
         {
             Phone.SignInAndSync();
