@@ -46,6 +46,9 @@ namespace PrileLix.Device
     {
         public const double ScreenWidth = 360, ScreenHeight = 640;
 
+        // The phone's language and region (a phone always has one; the process may run with none).
+        public static readonly CultureInfo Locale = CultureInfo.GetCultureInfo("en-CA");
+
         readonly object gate = new object();
         readonly List<Dialog> dialogs = new List<Dialog>();
         readonly List<string> reports = new List<string>();
@@ -84,6 +87,7 @@ namespace PrileLix.Device
             StandInPhone.Reset();
             lock (gate) { dialogs.Clear(); reports.Clear(); crashes.Clear(); }
             signIn = null;
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = Locale;
             StandInPhone.DataDirectory = DataDirectory;
             StandInPhone.ReadManifest(Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"), Path.Combine(AppContext.BaseDirectory, "Resources"));
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, OnAlert);
