@@ -45,7 +45,8 @@ namespace PrileLix.Tests
             SignInAndSync();
             OpenTemplate(Pour);
             Assert.Equal(DateTime.Today, Phone.Find<DatePicker>(At("Pour date", "date picker")).Date);
-            Assert.Matches(@"^\d{1,2}:\d\d [AP]M$", Phone.Find<Entry>(At("Pour start time", "entry")).Text);
+            var time = DateTime.ParseExact(Phone.Find<Entry>(At("Pour start time", "entry")).Text, "h:mm tt", Device.Phone.Locale);
+            Assert.InRange(DateTime.Now - time, TimeSpan.Zero, TimeSpan.FromMinutes(2));
             Assert.Equal("Jane Doe", Phone.Find<Entry>(At("Prepared by", "entry")).Text);
             Assert.DoesNotContain("Save Draft", Phone.Texts()); // the template allows no drafts
             Phone.Back();
@@ -110,7 +111,7 @@ namespace PrileLix.Tests
             Assert.Equal("|||||2024-05-01", Value(3006));
             Assert.Equal("||E1002|Mark Chen (Velromex Construction Ltd.)||", Value(3007));
             Assert.Equal("701|||Sarah Lee (Acme Drywall Ltd.)||", Value(3008));
-            Assert.Equal("-1||EXTERNAL|Bob Smith||", Value(3025));
+            Assert.Equal("-1||EXTERNAL|Bob Smith||", Value(3028));
             Assert.Equal("3902|||Overcast||", Value(3009));
             Assert.Equal(new int?[] { 1, 1, 2, 3 }, new[] { 3010, 3011, 3012, 3013 }.Select(f => data[f].ValueInt));
             Assert.Equal("|||Tidy site||", Value(3014));
@@ -402,7 +403,7 @@ namespace PrileLix.Tests
             Phone.Select("MyFormListView", "Draft");
             Phone.Tap("Save Draft");
             Phone.Answer("OK");
-            var data = Db.Table<CFormData>().Single(d => d.FieldID == 3025);
+            var data = Db.Table<CFormData>().Single(d => d.FieldID == 3028);
             Assert.Equal((706, "E1002"), (data.ValueInt, data.ValueVarChar));
         }
 

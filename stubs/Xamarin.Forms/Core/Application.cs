@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Diagnostics.Tracing;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -350,8 +351,12 @@ namespace Xamarin.Forms.Internals
         static readonly LoopContext context = new LoopContext();
         static int mainThreadId = -1;
         static int requestsInFlight;
-        static int settledWorkers; // pool threads busy when the app last went idle
         static bool listening;
+        static DelayWatch delays;
+
+        // How long the loop waits on a Task.Delay begun on the main thread (a phone's clock keeps running while the
+        // app waits on one, e.g. a search throttled as you type); longer delays are timeouts, not waits for the user.
+        public static TimeSpan LongestDelayWaited { get; set; } = TimeSpan.FromSeconds(2);
 
         public static SynchronizationContext Context => context;
 
@@ -376,6 +381,7 @@ namespace Xamarin.Forms.Internals
             mainThreadId = Thread.CurrentThread.ManagedThreadId;
             SynchronizationContext.SetSynchronizationContext(context);
             ListenToWebRequests();
+            delays ??= new DelayWatch();
         }
 
         // Runs queued work on the calling (main) thread until the app is idle or the timeout passes.
@@ -388,10 +394,6 @@ namespace Xamarin.Forms.Internals
             {
                 var deadline = DateTime.UtcNow + timeout;
                 var quietSince = DateTime.UtcNow;
-                // A Task.Run the app awaits keeps a pool thread busy (more than when the app was last idle), a Task.Delay
-                // whose continuation comes back to the main thread (a search debounce, a pause before a button is enabled
-                // again) is a timer: work still to come; wait for it too, some seconds at most.
-                var workUntil = DateTime.UtcNow + TimeSpan.FromSeconds(10);
                 while (DateTime.UtcNow < deadline)
                 {
                     RunDueTimers();
@@ -401,62 +403,19 @@ namespace Xamarin.Forms.Internals
                         quietSince = DateTime.UtcNow;
                         continue;
                     }
-                    if (Volatile.Read(ref requestsInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0
-                        || ((BusyWorkers() > settledWorkers || DelayPending()) && DateTime.UtcNow < workUntil))
+                    if (Volatile.Read(ref requestsInFlight) > 0 || ThreadPool.PendingWorkItemCount > 0 || delays.Waiting())
                     {
                         quietSince = DateTime.UtcNow;
                         continue;
                     }
                     if (DateTime.UtcNow - quietSince >= QuietPeriod)
-                    {
-                        Settle();
                         return true;
-                    }
                 }
                 return false;
             }
             finally
             {
                 SynchronizationContext.SetSynchronizationContext(previous);
-            }
-        }
-
-        static void Settle() => settledWorkers = BusyWorkers();
-
-        // Pool threads running work now, the calling thread included.
-        static int BusyWorkers()
-        {
-            ThreadPool.GetMaxThreads(out int max, out _);
-            ThreadPool.GetAvailableThreads(out int free, out _);
-            return max - free;
-        }
-
-        // True while a Task.Delay is set whose continuation is posted to the main thread (awaited there, or continued
-        // on its scheduler), read from the runtime's timer queues.
-        static bool DelayPending()
-        {
-            const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-            var queueType = typeof(System.Threading.Timer).Assembly.GetType("System.Threading.TimerQueue");
-            var timerType = queueType?.Assembly.GetType("System.Threading.TimerQueueTimer");
-            if (timerType == null) return false;
-            try
-            {
-                foreach (var queue in (Array)queueType.GetProperty("Instances", Any).GetValue(null))
-                    if (queue != null)
-                        foreach (var timer in (System.Collections.IEnumerable)queueType.GetMethod("GetTimersForDebugger", Any).Invoke(queue, null))
-                            if (timerType.GetField("_state", Any).GetValue(timer) is Task delay && !delay.IsCompleted
-                                && RefersToLoop(typeof(Task).GetField("m_continuationObject", Any).GetValue(delay), 3))
-                                return true;
-            }
-            catch (Exception) { return true; } // the queue changed while read: look again
-            return false;
-
-            static bool RefersToLoop(object o, int depth)
-            {
-                if (o == context) return true;
-                if (o == null || depth == 0 || o is string || o.GetType().IsPrimitive) return false;
-                if (o is System.Collections.IList list) return list.Cast<object>().Any(item => RefersToLoop(item, depth - 1));
-                return o.GetType().GetFields(Any & ~BindingFlags.Static).Any(f => !f.FieldType.IsValueType && RefersToLoop(f.GetValue(o), depth - 1));
             }
         }
 
@@ -507,7 +466,6 @@ namespace Xamarin.Forms.Internals
         {
             while (queue.TryTake(out _)) { }
             lock (timers) timers.Clear();
-            Settle();
             DependencyService.Reset();
             MessagingCenter.Reset();
         }
@@ -525,6 +483,36 @@ namespace Xamarin.Forms.Internals
                     else if (e.Key == "System.Net.Http.HttpRequestOut.Stop") Interlocked.Decrement(ref requestsInFlight);
                 }), name => name.StartsWith("System.Net.Http.HttpRequestOut", StringComparison.Ordinal));
             }));
+        }
+
+        // The main thread's pending Task.Delays, from the runtime's task events: begun (on the main thread), then
+        // over when cancelled or when the task notifies its continuations.
+        sealed class DelayWatch : EventListener
+        {
+            readonly ConcurrentDictionary<int, DateTime> pending = new ConcurrentDictionary<int, DateTime>();
+            readonly ConcurrentDictionary<int, bool> runs = new ConcurrentDictionary<int, bool>(); // Task.Run work begun on the main thread, until it ends
+
+            public bool Waiting()
+            {
+                foreach (var delay in pending)
+                    if (DateTime.UtcNow - delay.Value >= LongestDelayWaited) pending.TryRemove(delay.Key, out _);
+                return !pending.IsEmpty || !runs.IsEmpty;
+            }
+
+            protected override void OnEventSourceCreated(EventSource source)
+            {
+                if (source.Name == "System.Threading.Tasks.TplEventSource")
+                    EnableEvents(source, EventLevel.Informational, (EventKeywords)0x28); // AsyncCausalityOperation | AsyncCausalitySynchronousWork
+            }
+
+            protected override void OnEventWritten(EventWrittenEventArgs e)
+            {
+                if (e.Payload == null || e.Payload.Count == 0 || !(e.Payload[0] is int task)) return;
+                if (e.EventName == "TraceOperationBegin" && IsMainThread && e.Payload[1] as string == "Task.Delay") pending[task] = DateTime.UtcNow;
+                else if (e.EventName == "TraceOperationEnd" || e.EventName == "TraceSynchronousWorkBegin") pending.TryRemove(task, out _);
+                if (e.EventName == "TraceOperationBegin" && IsMainThread && e.Payload[1] is string name && name.StartsWith("Task: ", StringComparison.Ordinal)) runs[task] = true;
+                else if (e.EventName == "TraceOperationEnd") runs.TryRemove(task, out _);
+            }
         }
 
         sealed class Observer<T> : IObserver<T>
