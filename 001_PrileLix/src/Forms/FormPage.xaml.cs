@@ -1124,7 +1124,7 @@ namespace PrileLix.Forms
 							CForm NewForm = CopiedForm.CopyThisForm();
 							DisplayAlert(Settings.GenericDialogTitle, "The selected form has been copied as a new Draft", Settings.GenericCancel);
 							UnsubscribeFromAllMessages();
-							Navigation.PushAsync(new FormPage(NewForm));
+							Device.BeginInvokeOnMainThread(() => Navigation.PushAsync(new FormPage(NewForm)));
 						}
 					}
 				});
