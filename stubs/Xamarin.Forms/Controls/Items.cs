@@ -340,15 +340,6 @@ namespace Xamarin.Forms
             cell.BindingContext = item;
             return cell;
         }
-
-        // The header or footer shown: the View given, or a Label showing the object.
-        Element ReplaceDecoration(Element old, object value)
-        {
-            RemoveLogicalChild(old);
-            var element = value as View ?? (value != null ? new Label { Text = value.ToString() } : null);
-            AddLogicalChild(element);
-            return element;
-        }
     }
 
     public class CollectionView : View
@@ -441,14 +432,6 @@ namespace Xamarin.Forms
             var view = template == null ? new Label { Text = item?.ToString() } : (View)template.SelectDataTemplate(item, this).CreateContent();
             view.BindingContext = item;
             return view;
-        }
-
-        Element ReplaceDecoration(Element old, object value)
-        {
-            RemoveLogicalChild(old);
-            var element = value as View ?? (value != null ? new Label { Text = value.ToString() } : null);
-            AddLogicalChild(element);
-            return element;
         }
 
         // The empty view is shown (a logical child) only while there are no items.

@@ -62,6 +62,15 @@ namespace Xamarin.Forms
         internal void AddLogicalChild(Element child) { if (child != null) OnChildAdded(child); }
         internal void RemoveLogicalChild(Element child) { if (child != null) OnChildRemoved(child); }
 
+        // A list's header, footer or empty view shown in place of old: the View given, or a Label showing the object.
+        internal Element ReplaceDecoration(Element old, object value)
+        {
+            RemoveLogicalChild(old);
+            var element = value as View ?? (value != null ? new Label { Text = value.ToString() } : null);
+            AddLogicalChild(element);
+            return element;
+        }
+
         protected override void OnBindingContextChanged()
         {
             foreach (var child in LogicalChildren.ToList())

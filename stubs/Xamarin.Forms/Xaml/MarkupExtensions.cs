@@ -127,7 +127,6 @@ namespace Xamarin.Forms.Xaml
         public object ConverterParameter { get; set; }
         public string StringFormat { get; set; }
         public object Source { get; set; }
-        public string UpdateSourceEventName { get; set; }
         public object TargetNullValue { get; set; }
         public object FallbackValue { get; set; }
 
@@ -208,11 +207,6 @@ namespace Xamarin.Forms.Xaml
         public object Default { get; set; }
         public object Android { get; set; }
         public object iOS { get; set; }
-        public object UWP { get; set; }
-        public object macOS { get; set; }
-        public object GTK { get; set; }
-        public object Tizen { get; set; }
-        public object WPF { get; set; }
         public IValueConverter Converter { get; set; }
         public object ConverterParameter { get; set; }
 
@@ -223,7 +217,6 @@ namespace Xamarin.Forms.Xaml
             {
                 case Device.Android: value = Android ?? Default; break;
                 case Device.iOS: value = iOS ?? Default; break;
-                case Device.UWP: value = UWP ?? Default; break;
                 default: value = Default; break;
             }
             var target = serviceProvider.GetService<IProvideValueTarget>()?.TargetProperty;
