@@ -5,16 +5,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text;
 using FFImageLoading.Forms;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using PrileLix.Documents;
 using PrileLix.Model;
-using PrileLix.Server;
 using PrileLix.Utility;
-using SkiaSharp;
 using Xamarin.Forms;
 using Xunit;
 
@@ -22,15 +17,6 @@ namespace PrileLix.Tests
 {
     public abstract class MoneyTest : PhoneTest
     {
-        protected void SignIn(string button = "Login with @corp.example", string account = "jane.doe@corp.example")
-        {
-            Phone.Tap("AppVersionLabel"); // the login area of the menu's title bar
-            Phone.Tap(button);
-            Phone.Answer(account);
-            Phone.Answer("OK");
-            Phone.Back();
-        }
-
         // The job list a synchronization leaves on the phone (of the user signed in: each has a database).
         protected static void HaveJobs()
         {
@@ -40,35 +26,7 @@ namespace PrileLix.Tests
             db.Insert(new CJob { JobNumber = "24-1002", JobName = "Northgate Public Library" });
         }
 
-        protected List<string> Rows(string list) => Phone.Rows(list).Select(r => string.Join(" | ", Device.Phone.RowTexts(r))).ToList();
-
         protected static IEnumerable<Element> Inside(Element e) => e.LogicalChildren.SelectMany(c => Inside(c).Prepend(c));
-
-        protected string Alert() => Phone.OpenDialog?.Title + ": " + Phone.OpenDialog?.Message;
-
-        protected string NewPhoto(string name)
-        {
-            using var bitmap = new SKBitmap(64, 48);
-            bitmap.Erase(SKColors.Orange);
-            using var jpeg = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 80);
-            string path = Path.Combine(DataDirectory, name);
-            File.WriteAllBytes(path, jpeg.ToArray());
-            return path;
-        }
-
-        // What the server holds for jane.doe (company 0): a GET answered as a JSON string holding JSON, or a POST.
-        protected static JArray Api(string path) => JArray.Parse(JsonConvert.DeserializeObject<string>(Call(http => http.GetAsync(ApiUrl + path))));
-
-        protected static string Call(Func<HttpClient, System.Threading.Tasks.Task<HttpResponseMessage>> send)
-        {
-            string payload = Auth.B64Url(Encoding.UTF8.GetBytes("{\"upn\":\"jane.doe@corp.example\",\"tid\":\"MAIN_TENANT_ID_PLACEHOLDER\"}"));
-            string signature = Auth.B64Url(HMACSHA256.HashData(Encoding.UTF8.GetBytes("prilelix-sign-in-stand-in"), Encoding.UTF8.GetBytes("stub." + payload)));
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Add("Authorization", $"Bearer stub.{payload}.{signature}");
-            var response = send(http).GetAwaiter().GetResult();
-            Assert.True(response.IsSuccessStatusCode, response.ToString());
-            return response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-        }
 
         protected static byte[] Blob(string guid) => new HttpClient().GetByteArrayAsync(ApiUrl + "blobs/" + guid + ".jpg").GetAwaiter().GetResult();
     }
@@ -103,7 +61,7 @@ namespace PrileLix.Tests
 
             Phone.Network(false);
             Phone.Type("ContactSearchBar", "hel");
-            Assert.Equal("Error: " + CPopup.NoInternetMessage, Alert());
+            Assert.Equal("Error: " + CPopup.NoInternetMessage, AlertText);
             Assert.Empty(Phone.Crashes);
         }
 
@@ -150,7 +108,7 @@ namespace PrileLix.Tests
             Assert.Equal(new[] { "Mark Chen," }, Rows("ContactListView").Select(r => r.Split(" | ")[0].TrimEnd()));
             Phone.Network(false);
             Phone.Type("ContactSearchBar", "mar");
-            Assert.Equal("Error: " + CPopup.NoInternetMessage, Alert());
+            Assert.Equal("Error: " + CPopup.NoInternetMessage, AlertText);
             Assert.Empty(Phone.Crashes);
         }
 
@@ -174,7 +132,7 @@ namespace PrileLix.Tests
 
             Phone.Network(false);
             Phone.Tap("British Columbia");
-            Assert.Equal("Error: " + CPopup.NoPDFNoNetworkConnectionMessage, Alert());
+            Assert.Equal("Error: " + CPopup.NoPDFNoNetworkConnectionMessage, AlertText);
             Assert.DoesNotContain(Phone.Reports, r => r.Contains("2841.pdf"));
             Assert.Empty(Phone.Crashes);
         }
@@ -182,7 +140,7 @@ namespace PrileLix.Tests
         [Fact]
         public void A_JV_login_sees_that_CLAC_agreements_are_not_available()
         {
-            SignIn("Login with @jv.corp.example", "jane.doe@jv.corp.example");
+            SignIn("jane.doe@jv.corp.example", jv: true);
             Phone.Tap("CLAC Agreements");
             Assert.Contains(Phone.Texts(), t => t.Contains("not yet available in JV Policies"));
             Assert.Empty(Phone.Visible<Button>());
@@ -206,19 +164,19 @@ namespace PrileLix.Tests
             Phone.Type("VendorNameEntry", "Shell Station");
             Phone.Type("AmountEntry", "55,2x");
             Phone.Tap("Save");
-            Assert.Equal("Error: The entered amount is not a valid number.", Alert());
+            Assert.Equal("Error: The entered amount is not a valid number.", AlertText);
             Phone.Answer("OK");
             Phone.Type("AmountEntry", "55.20");
             Phone.Type("DescriptionEditor", "Generator fuel");
-            Phone.HandPhoto(NewPhoto("fuel.jpg"));
+            Phone.HandPhoto(NewPhoto("#ffa500", "fuel.jpg"));
             Phone.Tap("NewPhotoButton");
             Assert.Single(Phone.Visible<CachedImage>());
             Phone.Tap("Save");
-            Assert.Equal("Success: Your expense has been successfully saved!", Alert());
+            Assert.Equal("Success: Your expense has been successfully saved!", AlertText);
             Phone.Answer("OK");
             Assert.Contains(Rows("ExpensesListView"), r => r.StartsWith("Shell Station | Gas/Fuel | 2024-05-01"));
 
-            var saved = Api("Expenses/GetExpenses").Single(e => (string)e["Vendor"] == "Shell Station");
+            var saved = ServerGet("Expenses/GetExpenses").Single(e => (string)e["Vendor"] == "Shell Station");
             Assert.Equal((6, 55.2, new DateTime(2024, 5, 1), "Generator fuel"), ((int)saved["Type"], (double)saved["Amount"], (DateTime)saved["Date"], (string)saved["Description"]));
             Assert.Equal(0xFF, Blob((string)saved["ImageGUID"])[0]);
             Assert.Empty(Phone.Crashes);
@@ -243,37 +201,38 @@ namespace PrileLix.Tests
             Phone.Tap("Save");
             Phone.Answer("OK");
             Assert.Contains("Corner Bistro | Mileage | 2024-04-10 | 42.5 km", Rows("ExpensesListView"));
-            var bistro = Api("Expenses/GetExpenses").Single(e => (string)e["Vendor"] == "Corner Bistro");
+            var bistro = ServerGet("Expenses/GetExpenses").Single(e => (string)e["Vendor"] == "Corner Bistro");
             Assert.Equal((3, ""), ((int)bistro["Type"], (string)bistro["ImageGUID"]));
 
             Phone.Select("ExpensesListView", Rows("ExpensesListView").FindIndex(r => r.StartsWith("Mileage |")).ToString());
             Phone.Tap("Delete");
             Phone.Answer("Yes");
-            Assert.Equal("Success: Your expense has been successfully deleted!", Alert());
+            Assert.Equal("Success: Your expense has been successfully deleted!", AlertText);
             Phone.Answer("OK");
-            Assert.Equal(new[] { "Corner Bistro" }, Api("Expenses/GetExpenses").Select(e => (string)e["Vendor"]));
+            Assert.Equal(new[] { "Corner Bistro" }, ServerGet("Expenses/GetExpenses").Select(e => (string)e["Vendor"]));
 
             // Added elsewhere: a pull brings it in; deleted from the list after a confirmation.
-            Call(http => http.PostAsync(ApiUrl + "Expenses/SaveExpense", new StringContent("{\"Vendor\":\"Parkade\",\"Type\":\"5\",\"Amount\":9,\"PictureURL\":\"img/\"}", Encoding.UTF8, "application/json")));
+            using (var http = ServerClient())
+                Assert.True(http.PostAsync(ApiUrl + "Expenses/SaveExpense", new StringContent("{\"Vendor\":\"Parkade\",\"Type\":\"5\",\"Amount\":9,\"PictureURL\":\"img/\"}", Encoding.UTF8, "application/json")).GetAwaiter().GetResult().IsSuccessStatusCode);
             Assert.Single(Rows("ExpensesListView"));
             Phone.Pull("ExpensesListView");
             Assert.Contains(Rows("ExpensesListView"), r => r.StartsWith("Parkade | Parking/Transit Passes"));
             Phone.LongPress("ExpensesListView", "Parkade");
             Phone.Answer("Delete");
             Phone.Answer("No");
-            Assert.Equal(2, Api("Expenses/GetExpenses").Count);
+            Assert.Equal(2, ServerGet("Expenses/GetExpenses").Count());
             Phone.LongPress("ExpensesListView", "Parkade");
             Phone.Answer("Delete");
             Phone.Answer("Yes");
             Assert.Equal(new[] { "Corner Bistro" }, Rows("ExpensesListView").Select(r => r.Split(" | ")[0]));
-            Assert.Single(Api("Expenses/GetExpenses"));
+            Assert.Single(ServerGet("Expenses/GetExpenses"));
 
             // A new expense deleted before it was ever saved just closes.
             Phone.Tap("New Expense");
             Phone.Tap("Delete");
             Phone.Answer("Yes");
             Assert.Equal("ExpensesListPage", Phone.TopPage.GetType().Name);
-            Assert.Single(Api("Expenses/GetExpenses"));
+            Assert.Single(ServerGet("Expenses/GetExpenses"));
             Assert.Empty(Phone.Crashes);
         }
 

@@ -15,10 +15,10 @@ namespace PrileLix.Tests
         [Fact]
         public void Submittals_are_listed_searched_sorted_filtered_and_show_their_details_and_PDF()
         {
-            Phone.SignInAndSync();
+            SignInAndSync();
             Phone.OpenList("Submittals", "24-1001");
             Assert.Equal(new[] { "09 21 16-002-00", "03 30 00-001-01", "03 30 00-001-00" }, FirstTexts("SubmittalListView"));
-            Assert.EndsWith(@"\uF0C2", Phone.RowLines("SubmittalListView")[1]); // only revision 01 has its PDF
+            Assert.EndsWith(@"\uF0C2", Rows("SubmittalListView")[1]); // only revision 01 has its PDF
             Phone.Type("SubmittalSearchBar", "rar");
             Assert.Equal(new[] { "03 30 00-001-00" }, FirstTexts("SubmittalListView"));
             Phone.Type("SubmittalSearchBar", "");
@@ -66,14 +66,14 @@ namespace PrileLix.Tests
             Phone.Network(false);
             Phone.Tap("Submittals");
             Assert.Null(Phone.OpenDialog);
-            Assert.Equal(3, Phone.RowLines("SubmittalListView").Length);
+            Assert.Equal(3, Rows("SubmittalListView").Count);
             Assert.NotEqual("", ((PrileLix.Submittals.CSubmittalRevision)Phone.Rows("SubmittalListView")[1].BindingContext).DocumentAttachment.AttachmentIcon);
         }
 
         [Fact]
         public void Site_instructions_are_listed_searched_sorted_filtered_and_open_their_attachment()
         {
-            Phone.SignInAndSync();
+            SignInAndSync();
             Phone.OpenList("Site Instructions", "24-1001");
             Assert.Equal(new[] { "SI-002 Structural", "SI-001 Architectural" }, FirstTexts("SiteInstructionListView"));
             Phone.Type("SiteInstructionSearchBar", "lobby door");
@@ -105,7 +105,7 @@ namespace PrileLix.Tests
         [Fact]
         public void Specification_sections_are_listed_searched_and_open_their_file()
         {
-            Phone.SignInAndSync();
+            SignInAndSync();
             Phone.OpenList("Specifications", "24-1001");
             Assert.Equal(new[] { "03 30 00", "09 21 16" }, FirstTexts("SpecificationListView"));
             Phone.Type("SpecificationSearchBar", "gypsum");
@@ -122,7 +122,7 @@ namespace PrileLix.Tests
         [Fact]
         public void Drawings_list_current_published_revisions_search_sort_filter_by_set_and_open()
         {
-            Phone.SignInAndSync();
+            SignInAndSync();
             Phone.OpenList("Drawings", "24-1001");
             Assert.Equal(new[] { "S-201-0-Foundation Plan", "A-101-1-Ground Floor Plan" }, FirstTexts("DrawingsListView"));
             Phone.Type("DrawingsSearchBar", "ground");

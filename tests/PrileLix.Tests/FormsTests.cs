@@ -427,26 +427,6 @@ namespace PrileLix.Tests
 
         FormPage Page => (FormPage)Phone.TopPage;
 
-        void SignIn()
-        {
-            Phone.Tap("#2");
-            Phone.Tap("Login with @corp.example");
-            Phone.Answer("jane.doe@corp.example");
-            Phone.Answer("OK");
-            Phone.Back();
-        }
-
-        // Signs in as jane.doe and synchronizes (jobs, employees, templates, her forms: 5001).
-        void SignInAndSync()
-        {
-            SignIn();
-            Phone.Tap("Synchronize");
-            Phone.Tap("Start Syncing");
-            Assert.Equal("Your data has been successfully synchronized.", Phone.OpenDialog?.Message);
-            Phone.Answer("OK");
-            Phone.Back();
-        }
-
         void OpenTemplate(string name)
         {
             if (!(Phone.TopPage is FormTemplateListPage)) Phone.Tap("Forms");

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using FFImageLoading.Forms;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
@@ -17,7 +16,6 @@ using PrileLix.Server;
 using PrileLix.Synchronize;
 using PrileLix.Utility;
 using PrileLix.View;
-using SkiaSharp;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
@@ -248,7 +246,7 @@ namespace PrileLix.Tests
             Assert.Equal(Synchronized, Phone.OpenDialog?.Message);
             Assert.Equal(1, progress.Last());
             Assert.Equal(progress.OrderBy(p => p), progress);
-            Assert.Contains(ApiGet("Punchlist/GetProject?Job=24-1001")["Deficiencies"], d => (string)d["Title"] == "Loose handrail");
+            Assert.Contains(ServerGet("Punchlist/GetProject?Job=24-1001")["Deficiencies"], d => (string)d["Title"] == "Loose handrail");
 
             Phone.Answer("OK");
             Phone.Tap("Go to Home Screen");
@@ -279,7 +277,7 @@ namespace PrileLix.Tests
         {
             SignIn();
             Synchronize();
-            NewDeficiency("Cracked tile", Jpeg());
+            NewDeficiency("Cracked tile", NewPhoto("#8b4513", "photo.jpg"));
             foreach (var saved in Directory.GetFiles(Path.Combine(DataDirectory, "files"), "*.jpg", SearchOption.AllDirectories).Where(f => f.Contains("SavedPhotos")))
                 File.Delete(saved);
 
@@ -306,7 +304,7 @@ namespace PrileLix.Tests
         {
             SignIn();
             Synchronize();
-            NewDeficiency("Cracked tile", Jpeg()); // its photo is counted as failed when the deficiency is
+            NewDeficiency("Cracked tile", NewPhoto("#8b4513", "photo.jpg")); // its photo is counted as failed when the deficiency is
             Server.StopAsync().GetAwaiter().GetResult();
 
             Phone.Tap("SynchronizeButton");
@@ -343,7 +341,7 @@ namespace PrileLix.Tests
                 Phone.RunJobs();
                 Assert.True(runs > 0);
                 Assert.Equal(0, CDeficiency.GetNumberOfDeficienciesToUpload());
-                Assert.Contains(ApiGet("Punchlist/GetProject?Job=24-1001")["Deficiencies"], d => (string)d["Title"] == "Loose handrail");
+                Assert.Contains(ServerGet("Punchlist/GetProject?Job=24-1001")["Deficiencies"], d => (string)d["Title"] == "Loose handrail");
                 Assert.Empty(Phone.Dialogs);
 
                 Phone.Resume(); // the menu counts again
@@ -361,18 +359,6 @@ namespace PrileLix.Tests
         }
 
         // ================= helpers =================
-
-        // Signs in from the menu through the login page, and back to the menu.
-        void SignIn(string account = "jane.doe@corp.example", bool jv = false, string company = null)
-        {
-            Phone.Tap("AppVersionLabel"); // the login area of the title bar
-            Phone.Tap(jv ? "Login with @jv.corp.example" : "Login with @corp.example");
-            Phone.Answer(account);
-            Assert.Equal("Welcome!", Phone.OpenDialog?.Message);
-            Phone.Answer("OK");
-            if (company != null) Phone.Pick("CompanyPicker", company);
-            Phone.Back();
-        }
 
         // Synchronizes from the menu and goes back to it.
         void Synchronize()
@@ -407,27 +393,6 @@ namespace PrileLix.Tests
         Label LoginIcon() => ((Grid)Phone.Find<Label>("AppVersionLabel").Parent).Children.OfType<Label>().Last();
 
         List<string> Jobs() => Phone.Rows("JobsListView").Select(r => ((CJob)r.BindingContext).JobNumber).ToList();
-
-        string Jpeg()
-        {
-            string path = Path.Combine(DataDirectory, "photo.jpg");
-            using var bitmap = new SKBitmap(64, 48);
-            bitmap.Erase(SKColors.SaddleBrown);
-            using var image = SKImage.FromBitmap(bitmap);
-            File.WriteAllBytes(path, image.Encode(SKEncodedImageFormat.Jpeg, 80).ToArray());
-            return path;
-        }
-
-        // The server's answer to a GET as the signed-in user of the main company (a JSON string holding JSON is unwrapped).
-        JToken ApiGet(string pathAndQuery)
-        {
-            using var http = new HttpClient();
-            var request = new HttpRequestMessage(HttpMethod.Get, ApiUrl + pathAndQuery);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", TokenCache.DefaultShared.ReadItems().First().AccessToken);
-            request.Headers.Add("CompanyID", "0");
-            var answer = JToken.Parse(http.Send(request).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result);
-            return answer.Type == JTokenType.String ? JToken.Parse((string)answer) : answer;
-        }
 
         // Serves the shipped data with other Android app versions, in place of the test's server.
         WebApplication ServeVersions(string minimum, string latest)

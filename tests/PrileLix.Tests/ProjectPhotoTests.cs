@@ -27,27 +27,27 @@ namespace PrileLix.Tests
         {
             SignInAndSync();
             Phone.Tap("Project Photos"); // no job chosen: every photo
-            Assert.Equal(new[] { Logs, Library, Slab }, RowsOf("ProjectPhotosListView"));
+            Assert.Equal(new[] { Logs, Library, Slab }, Rows("ProjectPhotosListView"));
             var thumbnail = (UriImageSource)((CProjectPhoto)Phone.Rows("ProjectPhotosListView")[0].BindingContext).ImageAttachment.ImagePreviewImageSource;
             Assert.StartsWith(Settings.DAILY_JOB_LOG_PHOTO_URL, thumbnail.Uri.ToString());
             Assert.EndsWith("_300.jpg", thumbnail.Uri.ToString());
             Assert.True(new HttpClient().GetAsync(thumbnail.Uri).GetAwaiter().GetResult().IsSuccessStatusCode);
 
             Phone.Type("ProjectPhotosSearchBar", "progress");
-            Assert.Equal(new[] { Library }, RowsOf("ProjectPhotosListView"));
+            Assert.Equal(new[] { Library }, Rows("ProjectPhotosListView"));
             Phone.Type("ProjectPhotosSearchBar", "");
             Phone.Tap("JobNumberNavButton");
             Phone.Select("JobsListView", "24-1001");
-            Assert.Equal(new[] { Logs, Slab }, RowsOf("ProjectPhotosListView"));
+            Assert.Equal(new[] { Logs, Slab }, Rows("ProjectPhotosListView"));
 
             Phone.Network(false);
             Phone.Pull("ProjectPhotosListView");
             Assert.Equal("Error: " + CPopup.NoInternetMessage, AlertText);
             Phone.Answer("OK");
-            Assert.Empty(RowsOf("ProjectPhotosListView"));
+            Assert.Empty(Rows("ProjectPhotosListView"));
             Phone.Network(true);
             Phone.Pull("ProjectPhotosListView");
-            Assert.Equal(new[] { Logs, Slab }, RowsOf("ProjectPhotosListView"));
+            Assert.Equal(new[] { Logs, Slab }, Rows("ProjectPhotosListView"));
             Assert.Empty(Phone.Crashes);
         }
 
@@ -63,7 +63,7 @@ namespace PrileLix.Tests
             ToggleRow("Construction Photos");
             Phone.Tap("Save");
             Phone.Tap("Apply");
-            Assert.Equal(new[] { Slab, Library }, RowsOf("ProjectPhotosListView"));
+            Assert.Equal(new[] { Slab, Library }, Rows("ProjectPhotosListView"));
             Assert.Equal(Color.Orange, Phone.Find<Label>("SortIcon").TextColor);
 
             Phone.Tap("SortIcon");
@@ -72,7 +72,7 @@ namespace PrileLix.Tests
             Phone.Tap("Clear All");
             Phone.Tap("Save");
             Phone.Tap("Apply");
-            Assert.Equal(new[] { Logs, Library, Slab }, RowsOf("ProjectPhotosListView"));
+            Assert.Equal(new[] { Logs, Library, Slab }, Rows("ProjectPhotosListView"));
             Assert.Equal(Color.DarkGray, Phone.Find<Label>("SortIcon").TextColor);
             Assert.Empty(Phone.Crashes);
         }
@@ -105,7 +105,7 @@ namespace PrileLix.Tests
             Assert.Equal("Success: Your project photo(s) have been successfully uploaded to the portal. ", AlertText);
             Phone.Answer("OK");
 
-            Assert.Equal(2, RowsOf("ProjectPhotosListView").Count(r => r == "Riverside Medical Centre | Daily Job Logs | 24-1001 | 2024-04-16"));
+            Assert.Equal(2, Rows("ProjectPhotosListView").Count(r => r == "Riverside Medical Centre | Daily Job Logs | 24-1001 | 2024-04-16"));
             var uploaded = ServerGet("Jobs/GetPhotos").Where(p => (string)p["Description"] == "Crane lift, north side").ToList();
             Assert.Equal(2, uploaded.Count);
             Assert.All(uploaded, p => Assert.Equal(((int)CProjectPhoto.eCategory.Daily_Job_Logs, "24-1001"), ((int)p["Category"], (string)p["ProjectNumber"])));
@@ -134,12 +134,12 @@ namespace PrileLix.Tests
             Assert.StartsWith("Success: Your project photo(s) have been successfully saved in the app. Don't forget to Synchronize", AlertText);
             Phone.Answer("OK");
             string mine = "Northgate Public Library | Inspection Photos | 24-1002 | " + DateTime.Today.ToString("yyyy-MM-dd");
-            Assert.Equal(2, RowsOf("ProjectPhotosListView").Count(r => r == mine));
+            Assert.Equal(2, Rows("ProjectPhotosListView").Count(r => r == mine));
             Assert.Equal(2, Db.Table<CProjectPhoto>().Count(p => p.IsMarkedForSynchronization));
             Phone.LongPress("ProjectPhotosListView", "Inspection Photos");
             Phone.Answer("Delete");
             Phone.Answer("Yes"); // never uploaded: gone at once
-            Assert.Equal(1, RowsOf("ProjectPhotosListView").Count(r => r == mine));
+            Assert.Equal(1, Rows("ProjectPhotosListView").Count(r => r == mine));
             Assert.Single(Db.Table<CProjectPhoto>().ToList());
             Phone.Back();
 
@@ -177,7 +177,7 @@ namespace PrileLix.Tests
             Phone.Answer("Delete");
             Assert.Equal("Confirm: Do you really want to remove this project photo?", AlertText);
             Phone.Answer("Yes"); // deleted on the server at the next sync
-            Assert.Equal(new[] { Logs }, RowsOf("ProjectPhotosListView"));
+            Assert.Equal(new[] { Logs }, Rows("ProjectPhotosListView"));
             Assert.Equal(1, Db.Table<CProjectPhoto>().Count(p => p.Deleted == 1 && p.IsMarkedForSynchronization));
             Phone.Back();
             Phone.Tap("Synchronize (1)");
@@ -201,11 +201,11 @@ namespace PrileLix.Tests
             {
                 "03 30 00 - 1:  | Concrete delivery tickets checked | Contractor H, Consultant W",
                 "03 30 00 - 2:  | Rebar placement inspected before pour | Contractor H, Consultant W",
-            }, RowsOf("ITPItemListView"));
+            }, Rows("ITPItemListView"));
             Assert.Equal(new[] { 2201, 2202 }, Db.Table<CITPItem>().ToList().Select(i => i.ItemID));
 
             Phone.Type("ITPItemSearchBar", "REBAR");
-            Assert.Equal(new[] { "03 30 00 - 2:  | Rebar placement inspected before pour | Contractor H, Consultant W" }, RowsOf("ITPItemListView"));
+            Assert.Equal(new[] { "03 30 00 - 2:  | Rebar placement inspected before pour | Contractor H, Consultant W" }, Rows("ITPItemListView"));
             Phone.Select("ITPItemListView", "Rebar placement"); // verified by a document, not a form
             Assert.IsType<ITPItemListPage>(Phone.TopPage);
             Phone.Type("ITPItemSearchBar", "");
@@ -216,7 +216,7 @@ namespace PrileLix.Tests
             Phone.Back();
             Phone.Network(false);
             Phone.Tap("ITP"); // fetched less than 12 hours ago: kept on the phone, not asked for again
-            Assert.Equal(2, RowsOf("ITPItemListView").Count);
+            Assert.Equal(2, Rows("ITPItemListView").Count);
             Assert.Null(Phone.OpenDialog);
             Assert.Empty(Phone.Crashes);
         }

@@ -6,70 +6,18 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
-using Newtonsoft.Json.Linq;
 using PrileLix.Punchlist;
 using PrileLix.Server;
 using PrileLix.Utility;
 using PrileLix.View;
-using SkiaSharp;
 using Xamarin.Forms;
 using Xunit;
 
 namespace PrileLix.Tests
 {
-    // What the tests of this area share: signing in and synchronizing as a user, photos to hand the phone, the server's records.
+    // What the tests of this area share: the number the screen shows for an element, and switching a row on.
     public abstract class FieldTest : PhoneTest
     {
-        protected void SignIn()
-        {
-            Phone.Tap("AppVersionLabel"); // the login area of the menu's title bar
-            Phone.Tap("Login with @corp.example");
-            Phone.Answer("jane.doe@corp.example");
-            Phone.Answer("OK");
-            Phone.Back();
-        }
-
-        protected void SignInAndSync()
-        {
-            SignIn();
-            Phone.Tap("Synchronize");
-            Phone.Tap("Start Syncing");
-            Phone.Answer("OK");
-            Phone.Back();
-        }
-
-        // A menu page; its job picker, when it opens, answered with the job.
-        protected void Open(string menuButton, string job)
-        {
-            Phone.Tap(menuButton);
-            if (Phone.TopPage is JobListPage) Phone.Select("JobsListView", job);
-        }
-
-        protected List<string> RowsOf(string list) => Phone.Rows(list).Select(r => string.Join(" | ", PrileLix.Device.Phone.RowTexts(r))).ToList();
-
-        protected string AlertText => Phone.OpenDialog == null ? null : Phone.OpenDialog.Title + ": " + Phone.OpenDialog.Message;
-
-        // A JPEG as a camera would hand it over.
-        protected string NewPhoto(string colour)
-        {
-            string path = Path.Combine(DataDirectory, colour + ".jpg");
-            using var bitmap = new SKBitmap(64, 48);
-            bitmap.Erase(SKColor.Parse(colour));
-            using var data = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 90);
-            File.WriteAllBytes(path, data.ToArray());
-            return path;
-        }
-
-        // A GET to the server as the signed-in user of the main company (JSON strings holding JSON are opened).
-        protected JToken ServerGet(string pathAndQuery)
-        {
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", TokenCache.DefaultShared.ReadItems().First().AccessToken);
-            http.DefaultRequestHeaders.Add("CompanyID", "0");
-            var body = JToken.Parse(http.GetStringAsync(ApiUrl + pathAndQuery).GetAwaiter().GetResult());
-            return body.Type == JTokenType.String ? JToken.Parse((string)body) : body;
-        }
-
         // "#N": the number the screen shows for what the pattern's group catches (elements without a name or text of their own).
         protected string At(string pattern)
         {
@@ -100,7 +48,7 @@ namespace PrileLix.Tests
                 "003 | New | Solid Pour Concrete | 2024-04-10 | Honeycombing at roof curb",
                 "001 | Open | Acme Drywall Ltd. | 2024-04-08 | Drywall damage at lobby corner",
                 "002 | Closed | Bright Spark Electric | 2024-04-02 | Missing cover plate in reception",
-            }, RowsOf("DeficiencyListView"));
+            }, Rows("DeficiencyListView"));
             var thumbnail = (UriImageSource)((CDeficiency)Phone.Rows("DeficiencyListView")[1].BindingContext).ImageAttachment.ImagePreviewImageSource;
             string image = (string)ServerGet("Punchlist/GetDeficiencyImages?DeficiencyGUID=deficiency-501")[0]["ImageGUID"];
             Assert.Equal(Settings.PUNCHLIST_PHOTO_URL + image + "_650.jpg", thumbnail.Uri.ToString());
@@ -108,7 +56,7 @@ namespace PrileLix.Tests
 
             Phone.Back();
             Open("NCRs", "24-1001");
-            Assert.Equal(new[] { "NCR-001 | Issued To Trade | Solid Pour Concrete | 2024-04-08 | Slab cylinder breaks below spec" }, RowsOf("DeficiencyListView"));
+            Assert.Equal(new[] { "NCR-001 | Issued To Trade | Solid Pour Concrete | 2024-04-08 | Slab cylinder breaks below spec" }, Rows("DeficiencyListView"));
             Phone.Tap("JobNumberNavButton");
             Phone.Select("JobsListView", "24-1002"); // no NCR there
             Assert.Equal("Where are my records?: We don't have any downloaded on your phone yet. Try again on wifi, once we manage to get the list it will be kept for access on a slower connection.", AlertText);
@@ -146,16 +94,16 @@ namespace PrileLix.Tests
             SignInAndSync();
             Open("Punchlist", "24-1001");
             Phone.Type("DeficiencySearchBar", "bright spark");
-            Assert.Equal(new[] { "002 | Closed | Bright Spark Electric | 2024-04-02 | Missing cover plate in reception" }, RowsOf("DeficiencyListView"));
+            Assert.Equal(new[] { "002 | Closed | Bright Spark Electric | 2024-04-02 | Missing cover plate in reception" }, Rows("DeficiencyListView"));
 
             Db.Execute("UPDATE tDeficiencies SET Description = 'changed here' WHERE DeficiencyID = 504");
             Phone.Tap("Refresh"); // the server's records again, the search cleared
-            Assert.Equal(3, RowsOf("DeficiencyListView").Count);
+            Assert.Equal(3, Rows("DeficiencyListView").Count);
             Assert.Equal("Blank cover plate missing at reception desk.", Db.Table<CDeficiency>().First(d => d.DeficiencyID == 504).Description);
 
             Phone.Tap("JobNumberNavButton");
             Phone.Select("JobsListView", "24-1002");
-            Assert.Equal(new[] { "001 | New | Cool Air Mechanical | 2024-04-08 | Missing duct insulation" }, RowsOf("DeficiencyListView"));
+            Assert.Equal(new[] { "001 | New | Cool Air Mechanical | 2024-04-08 | Missing duct insulation" }, Rows("DeficiencyListView"));
             Assert.Equal("24-1002", Settings.GetSelectedJobNumber());
             Assert.Empty(Phone.Crashes);
         }
@@ -166,7 +114,7 @@ namespace PrileLix.Tests
             SignInAndSync();
             Open("Punchlist", "24-1001");
             var icon = Phone.Find<Label>("DeficiencySortIcon");
-            string Numbers() => string.Join(" ", RowsOf("DeficiencyListView").Select(r => r.Split(' ')[0]));
+            string Numbers() => string.Join(" ", Rows("DeficiencyListView").Select(r => r.Split(' ')[0]));
             void Sort(string by, string order)
             {
                 Phone.Tap("DeficiencySortIcon");
@@ -223,7 +171,7 @@ namespace PrileLix.Tests
             Phone.Network(false);
             Phone.Tap("JobNumberNavButton");
             Phone.Select("JobsListView", "24-1002");
-            Assert.Equal(new[] { "001 | New | Cool Air Mechanical | 2024-04-08 | Missing duct insulation" }, RowsOf("DeficiencyListView"));
+            Assert.Equal(new[] { "001 | New | Cool Air Mechanical | 2024-04-08 | Missing duct insulation" }, Rows("DeficiencyListView"));
             Assert.Equal(new[] { "24-1001", "24-1002" }, Db.Table<CProject>().ToList().Select(p => p.ProjectNumber).OrderBy(n => n));
             Phone.Tap("New Deficiency");
             Assert.Equal("Deficiency Edit", Phone.TopPage.Title);
@@ -254,7 +202,7 @@ namespace PrileLix.Tests
             Assert.Equal("Success: Your Deficiency has been saved.", AlertText);
             Phone.Answer("OK");
 
-            Assert.Equal($"Unsynchronized | Issued To Trade | Bright Spark Electric | {DateTime.Today:yyyy-MM-dd} | Cracked floor tile", RowsOf("DeficiencyListView")[0]);
+            Assert.Equal($"Unsynchronized | Issued To Trade | Bright Spark Electric | {DateTime.Today:yyyy-MM-dd} | Cracked floor tile", Rows("DeficiencyListView")[0]);
             var saved = Db.Table<CDeficiency>().Single(d => d.DeficiencyID == 0);
             Assert.True(saved.Synchronize);
             Assert.Equal(("09-250", 302, CDeficiency.eDeficiencyStatus.ISSUED_TO_TRADE, 3, 250.5m, new DateTime(2024, 6, 30)),
@@ -381,7 +329,7 @@ namespace PrileLix.Tests
             Phone.Tap("Delete");
             Phone.Answer("Yes");
             Assert.Equal(new[] { "Loose handrail" }, Db.Table<CDeficiency>().Where(d => d.DeficiencyID == 0).ToList().Select(d => d.Title));
-            Assert.DoesNotContain(RowsOf("DeficiencyListView"), r => r.EndsWith("stair 2"));
+            Assert.DoesNotContain(Rows("DeficiencyListView"), r => r.EndsWith("stair 2"));
 
             Phone.Tap("New Deficiency");
             Phone.Back(); // no change: no question
@@ -467,7 +415,7 @@ namespace PrileLix.Tests
             Assert.Single(ServerGet("Punchlist/GetDeficiencyImages?DeficiencyGUID=" + uploaded["DeficiencyGUID"]));
 
             Open("Punchlist", "24-1001"); // the record comes back from the server, with its thumbnail
-            Assert.StartsWith("004 | New |", RowsOf("DeficiencyListView").Single(r => r.EndsWith("Scratched door")));
+            Assert.StartsWith("004 | New |", Rows("DeficiencyListView").Single(r => r.EndsWith("Scratched door")));
             Assert.Empty(Phone.Crashes);
         }
     }

@@ -30,17 +30,17 @@ namespace PrileLix.Tests
             Assert.Equal(("New PO", "--- Select ---"), (Phone.TopPage.Title, Phone.Find<Label>("JobSelectionLabel").Text));
             Phone.Type("VendorNameEntry", "Home Depot");
             Phone.Tap("Save");
-            Assert.Equal("Error: You need both a job and a vendor to save a purchase order.", Alert());
+            Assert.Equal("Error: You need both a job and a vendor to save a purchase order.", AlertText);
             Phone.Answer("OK");
             Phone.Tap("JobSelectionLabel");
             Phone.Select("JobsListView", "24-1002");
             Phone.Type("EstimatedAmountEntry", "3l0");
             Phone.Tap("Save");
-            Assert.Equal("Error: The entered amount is not a valid number.", Alert());
+            Assert.Equal("Error: The entered amount is not a valid number.", AlertText);
             Phone.Answer("OK");
             Phone.Type("EstimatedAmountEntry", "310.75");
             Phone.Type("DescriptionEditor", "Fasteners");
-            Phone.HandPhoto(NewPhoto("receipt.jpg"));
+            Phone.HandPhoto(NewPhoto("#ffa500", "receipt.jpg"));
             Phone.Tap("PickPhotoFromLibraryButton");
             Assert.Single(Phone.Visible<CachedImage>());
             Phone.Tap("Save");
@@ -48,7 +48,7 @@ namespace PrileLix.Tests
             Phone.Answer("OK");
             Assert.Equal(new[] { "24-1002-PO-002", "24-1002-PO-001" }, Numbers("PurchaseOrdersListView")); // the job saved is now the list's
             Assert.Equal("24-1002", Settings.GetSelectedJobNumber());
-            var saved = Api("PurchaseOrders/GetPurchaseOrders").Single(p => (string)p["CommitmentNumber"] == "24-1002-PO-002");
+            var saved = ServerGet("PurchaseOrders/GetPurchaseOrders").Single(p => (string)p["CommitmentNumber"] == "24-1002-PO-002");
             Assert.Equal(("24-1002", "Home Depot", 310.75m, "Fasteners"), ((string)saved["Job"], (string)saved["VendorName"], (decimal)saved["TotalOriginal"], (string)saved["Description"]));
             Assert.Equal(0xFF, Blob((string)saved["ImageGUID"])[0]);
 
@@ -57,7 +57,7 @@ namespace PrileLix.Tests
             Phone.Answer("Delete");
             Phone.Answer("Yes");
             Assert.Equal(new[] { "24-1002-PO-001" }, Numbers("PurchaseOrdersListView"));
-            Assert.DoesNotContain(Api("PurchaseOrders/GetPurchaseOrders"), p => (string)p["CommitmentNumber"] == "24-1002-PO-002");
+            Assert.DoesNotContain(ServerGet("PurchaseOrders/GetPurchaseOrders"), p => (string)p["CommitmentNumber"] == "24-1002-PO-002");
             Assert.Empty(Phone.Crashes);
         }
 
@@ -73,10 +73,10 @@ namespace PrileLix.Tests
             Assert.Equal("PurchaseOrderEditPage", Phone.TopPage.GetType().Name);
             Phone.Type("VendorNameEntry", "Northern Rentals Inc.");
             Phone.Tap("Save");
-            Assert.Equal("Success: Your purchase order has been successfully saved!", Alert());
+            Assert.Equal("Success: Your purchase order has been successfully saved!", AlertText);
             Phone.Answer("OK");
             Assert.Contains(Rows("PurchaseOrdersListView"), r => r.Contains("24-1002-PO-001 | Northern Rentals Inc. | 2024-04-12 | Scissor lift, one week"));
-            var edited = Api("PurchaseOrders/GetPurchaseOrders").Single(p => (string)p["CommitmentNumber"] == "24-1002-PO-001");
+            var edited = ServerGet("PurchaseOrders/GetPurchaseOrders").Single(p => (string)p["CommitmentNumber"] == "24-1002-PO-001");
             Assert.Equal(("Northern Rentals Inc.", "Scissor lift, one week", 1200m), ((string)edited["VendorName"], (string)edited["Description"], (decimal)edited["TotalOriginal"]));
 
             Assert.Single(Rows("PurchaseOrdersListView")); // the list went to the job saved
@@ -88,13 +88,13 @@ namespace PrileLix.Tests
             Phone.Tap("ImagePreviewImage");
             Phone.Tap("Delete");
             Phone.Answer("No");
-            Assert.Equal(3, Api("PurchaseOrders/GetPurchaseOrders").Count);
+            Assert.Equal(3, ServerGet("PurchaseOrders/GetPurchaseOrders").Count());
             Phone.Tap("Delete");
             Phone.Answer("Yes");
-            Assert.Equal("Success: Your purchase order has been successfully deleted.", Alert());
+            Assert.Equal("Success: Your purchase order has been successfully deleted.", AlertText);
             Phone.Answer("OK");
             Assert.DoesNotContain("24-1001-PO-001", Numbers("PurchaseOrdersListView"));
-            Assert.DoesNotContain(Api("PurchaseOrders/GetPurchaseOrders"), p => (string)p["CommitmentNumber"] == "24-1001-PO-001");
+            Assert.DoesNotContain(ServerGet("PurchaseOrders/GetPurchaseOrders"), p => (string)p["CommitmentNumber"] == "24-1001-PO-001");
             Assert.Empty(Phone.Crashes);
         }
 
@@ -104,7 +104,7 @@ namespace PrileLix.Tests
             Phone.Tap("Purchase Orders");
             Phone.Tap("SortIcon");
             Phone.Tap("Filter By Company");
-            Assert.Equal("Error: You must select a job from the list page before we can find a list of Companies", Alert());
+            Assert.Equal("Error: You must select a job from the list page before we can find a list of Companies", AlertText);
             Phone.Answer("OK");
             Phone.Tap("Back");
             Phone.Tap("JobNumberNavButton");
@@ -143,7 +143,7 @@ namespace PrileLix.Tests
         public void Variable_PO_receipts_of_a_job_in_their_four_layouts_searched_sorted_and_filtered()
         {
             Phone.Tap("Variable POs");
-            Assert.Equal("Error: The selected job doesn't have any variable purchase orders.", Alert()); // Show All
+            Assert.Equal("Error: The selected job doesn't have any variable purchase orders.", AlertText); // Show All
             Phone.Answer("OK");
             Phone.Tap("JobNumberNavButton");
             Phone.Select("JobsListView", "24-1001");
@@ -197,10 +197,10 @@ namespace PrileLix.Tests
             Assert.Equal(("24-1001-045", "T-88231", "Solid Pour Concrete"), (Phone.Find<Label>("PurchaseOrderNumberLabel").Text, Phone.Find<Label>("TicketNumberLabel").Text, Phone.Find<Label>("CompanyNameVendorLabel").Text));
             Assert.Throws<PhoneException>(() => Phone.Pick("ItemTypePicker", "Fuel")); // the receipt itself is read-only
             Assert.Single(Phone.Rows("VariableItemReceiptListView")); // the ticket photo already saved
-            Phone.HandPhoto(NewPhoto("camera.jpg"));
+            Phone.HandPhoto(NewPhoto("#ffa500", "camera.jpg"));
             Phone.Tap("NewPhotoButton");
-            Phone.HandPhoto(NewPhoto("one.jpg"));
-            Phone.HandPhoto(NewPhoto("two.jpg"));
+            Phone.HandPhoto(NewPhoto("#ffa500", "one.jpg"));
+            Phone.HandPhoto(NewPhoto("#ffa500", "two.jpg"));
             Phone.Tap("PickPhotoFromLibraryButton");
             Assert.Equal(4, Phone.Rows("VariableItemReceiptListView").Count);
             Assert.Equal(3, Phone.Visible<Button>().Count(b => b.Text.StartsWith("Remove"))); // only the new ones
@@ -210,10 +210,10 @@ namespace PrileLix.Tests
             Assert.EndsWith("one.jpg", ((FileImageSource)Phone.Find<CachedImage>("ImagePreviewImage").Source).File);
             Phone.Tap("ImagePreviewImage");
             Phone.Tap("Save");
-            Assert.Equal("Success: Your Variable Item Receipt(s) have been successfully saved!", Alert());
+            Assert.Equal("Success: Your Variable Item Receipt(s) have been successfully saved!", AlertText);
             Phone.Answer("OK");
             Assert.Equal("VariableItemReceiptListPage", Phone.TopPage.GetType().Name);
-            var receipt = Api("VariablePurchaseOrders/GetVariableItemReceipts?Job=24-1001").Single(v => (int)v["ReceiptID"] == 2401);
+            var receipt = ServerGet("VariablePurchaseOrders/GetVariableItemReceipts?Job=24-1001").Single(v => (int)v["ReceiptID"] == 2401);
             Assert.Equal(3, receipt["FileAttachments"].Count());
             Assert.Empty(Phone.Crashes);
         }
@@ -224,7 +224,7 @@ namespace PrileLix.Tests
             CSQLite.GetSQLiteConnectionObject().DeleteAll<Model.CJob>();
             Phone.Tap("Purchase Orders");
             Phone.Tap("New Purchase Order");
-            Assert.Equal("Error: You don't have any jobs synchronized to your device. Please synchronize at the synchronize page prior to using purchase orders.", Alert());
+            Assert.Equal("Error: You don't have any jobs synchronized to your device. Please synchronize at the synchronize page prior to using purchase orders.", AlertText);
             Phone.Answer("OK");
             Assert.Equal("PurchaseOrderListPage", Phone.TopPage.GetType().Name);
             Assert.Empty(Phone.Crashes);

@@ -22,12 +22,12 @@ namespace PrileLix.Tests
         [Fact]
         public void The_RFI_list_of_a_job_comes_from_the_server_into_SQLite_searches_and_changes_job()
         {
-            Phone.SignInAndSync();
+            SignInAndSync();
             Phone.Network(false);
             Phone.OpenList("RFIs", "24-1001");
             Assert.Equal(("Error", CPopup.NoInternetMessage), (Phone.OpenDialog.Title, Phone.OpenDialog.Message));
             Phone.Answer("OK");
-            Assert.Empty(Phone.RowLines("RFIListView"));
+            Assert.Empty(Rows("RFIListView"));
 
             Phone.Network(true);
             Phone.Tap("Refresh");
@@ -35,7 +35,7 @@ namespace PrileLix.Tests
             {
                 "I-002 - Issued For Response | Date: 2024-04-03 | Slab edge embed spacing | Due: 2024-04-12",
                 "001 - <span style='color:blue;'>Complete</span> | Date: 2024-03-18 | Lobby ceiling height conflict | Due: 2024-03-27 | " + Pdf,
-            }, Phone.RowLines("RFIListView"));
+            }, Rows("RFIListView"));
             var stored = Db.Table<CRFI>().Where(r => r.Job == "24-1001").ToList();
             Assert.Equal(new int?[] { 1701, 1702 }, stored.Select(r => r.RFIID).OrderBy(i => i));
             Assert.All(stored, r => Assert.True(r.LastAPIFetchDate > DateTime.Now.AddMinutes(-5)));
@@ -58,7 +58,7 @@ namespace PrileLix.Tests
         [InlineData(1, new[] { "Kept on the phone" })]
         public void A_stored_RFI_list_is_fetched_again_once_older_than_12_hours(int hoursOld, string[] subjects)
         {
-            Phone.SignIn();
+            SignIn();
             StoreRfi(new CRFI { RFIID = 1799, RFINumber = 9, Subject = "Kept on the phone", LastAPIFetchDate = DateTime.Now.AddHours(-hoursOld) });
             Phone.Tap("RFIs");
             Assert.Equal(subjects, Phone.RowSubjects());
@@ -67,7 +67,7 @@ namespace PrileLix.Tests
         [Fact]
         public void RFIs_sort_by_date_or_number_and_filter_by_status_and_type()
         {
-            Phone.SignInAndSync();
+            SignInAndSync();
             Phone.OpenList("RFIs", "24-1001");
             Assert.Equal(new[] { "Slab edge embed spacing", "Lobby ceiling height conflict" }, Phone.RowSubjects());
 
@@ -97,7 +97,7 @@ namespace PrileLix.Tests
         [Fact]
         public void A_new_RFI_takes_its_fields_and_three_contacts_and_an_existing_one_shows_its_answers_read_only()
         {
-            Phone.SignInAndSync();
+            SignInAndSync();
             Phone.OpenList("RFIs", "24-1002");
             Phone.Tap("New RFI");
             Assert.Equal("New RFI", Phone.TopPage.Title);
@@ -139,7 +139,7 @@ namespace PrileLix.Tests
         [Fact]
         public void Saving_an_RFI_uploads_it_and_puts_it_on_top_of_the_list_and_a_failed_save_adds_nothing()
         {
-            Phone.SignInAndSync();
+            SignInAndSync();
             Phone.OpenList("RFIs", "24-1001");
             Phone.Tap("New RFI");
             Phone.Type("SubjectEntry", "Stair nosing detail");
@@ -148,7 +148,7 @@ namespace PrileLix.Tests
             Assert.Equal(("Success", "Your RFI I-003 has been successfully uploaded "), (Phone.OpenDialog.Title, Phone.OpenDialog.Message));
             Phone.Answer("OK");
             Assert.IsType<RFIListPage>(Phone.TopPage);
-            Assert.StartsWith("I-003 - Draft | Date: " + DateTime.Now.ToString("yyyy-MM-dd") + " | Stair nosing detail", Phone.RowLines("RFIListView")[0]);
+            Assert.StartsWith("I-003 - Draft | Date: " + DateTime.Now.ToString("yyyy-MM-dd") + " | Stair nosing detail", Rows("RFIListView")[0]);
             Assert.Equal("Orange", ((CRFI)Phone.Rows("RFIListView")[0].BindingContext).CollectionViewBackgroundColor);
 
             Phone.Tap("New RFI");
@@ -159,7 +159,7 @@ namespace PrileLix.Tests
             Phone.Answer("OK");
             Assert.IsType<RFIEditPage>(Phone.TopPage);
             Phone.Back();
-            Assert.Equal(3, Phone.RowLines("RFIListView").Length);
+            Assert.Equal(3, Rows("RFIListView").Count);
 
             Phone.Network(true);
             Phone.Tap("Refresh");
@@ -175,7 +175,7 @@ namespace PrileLix.Tests
         [InlineData(1, 10, 20, "You have to enter a priority to save an RFI")]
         public void An_RFI_without_type_status_or_priority_is_neither_saved_nor_printed(int type, int status, int urgency, string alert)
         {
-            Phone.SignIn();
+            SignIn();
             StoreRfi(new CRFI { RFIID = 1702, RFINumber = 2, Subject = "Unknown choice", Type = (CRFI.eType)type, Status = (CRFI.eStatus)status, Urgency = (CRFI.eUrgency)urgency, LastAPIFetchDate = DateTime.Now });
             Phone.Tap("RFIs");
             Phone.Select("RFIListView", "0");
@@ -195,7 +195,7 @@ namespace PrileLix.Tests
         [Fact]
         public void Attachment_and_reference_files_are_added_opened_and_deleted_with_the_RFI()
         {
-            Phone.SignInAndSync();
+            SignInAndSync();
             Phone.OpenList("RFIs", "24-1001");
             Phone.Select("RFIListView", "001");
             Phone.Tap("ceiling-clash.jpg");
@@ -232,7 +232,7 @@ namespace PrileLix.Tests
         [Fact]
         public void Drawings_and_spec_sections_are_linked_opened_and_unlinked()
         {
-            Phone.SignInAndSync();
+            SignInAndSync();
             Phone.OpenList("RFIs", "24-1001");
             Phone.Select("RFIListView", "I-002");
             Phone.Tap("Link Drawing");
@@ -267,7 +267,7 @@ namespace PrileLix.Tests
         [Fact]
         public void The_RFI_PDF_is_made_on_save_then_downloaded_and_opened_and_offline_it_is_refused()
         {
-            Phone.SignInAndSync();
+            SignInAndSync();
             Phone.OpenList("RFIs", "24-1001");
             Phone.Select("RFIListView", "001");
             Phone.Tap("PDFButton");
@@ -313,26 +313,6 @@ namespace PrileLix.Tests
     // What the user does and sees on the document pages, shared by the RFI and document tests.
     static class DocumentPhone
     {
-        // Signs in as jane.doe on the login page (from the menu's title bar) and returns to the menu.
-        public static void SignIn(this Phone phone)
-        {
-            phone.Tap("AppVersionLabel");
-            phone.Tap("Login with @corp.example");
-            phone.Answer("jane.doe@corp.example");
-            phone.Answer("OK");
-            phone.Back();
-        }
-
-        // Signs in, then Synchronize brings the jobs down; back on the menu.
-        public static void SignInAndSync(this Phone phone)
-        {
-            phone.SignIn();
-            phone.Tap("Synchronize");
-            phone.Tap("SyncButton");
-            phone.Answer("OK");
-            phone.Back();
-        }
-
         // A menu list page, and the job picked in the job list it opens with.
         public static void OpenList(this Phone phone, string menuButton, string job)
         {
@@ -340,8 +320,6 @@ namespace PrileLix.Tests
             phone.Select("JobsListView", job);
         }
 
-        public static string[] RowLines(this Phone phone, string list)
-            => phone.Rows(list).Select(r => string.Join(" | ", Phone.RowTexts(r))).ToArray();
 
         public static string Picked(this Phone phone, string picker)
         {
