@@ -82,82 +82,65 @@ namespace PrileLix
         }
         #endregion
 
-        #region Unsaved Records
-        public static CForm GetUnsavedForm()
+        #region Objects
+        //Objects are kept as JSON; a null one is removed
+        private static T GetJsonObject<T>(string Key, T DefaultValue)
         {
-            string JsonString = Preferences.Get("UNSAVED_FORM", "");
+            string JsonString = Preferences.Get(Key, "");
             if (JsonString.Length > 0)
             {
-                return JsonConvert.DeserializeObject<CForm>(JsonString);
+                return JsonConvert.DeserializeObject<T>(JsonString);
             }
             else
             {
-                return null;
+                return DefaultValue;
             }
+        }
+
+        private static void SetJsonObject(string Key, object Value)
+        {
+            if (Value == null)
+            {
+                Preferences.Remove(Key);
+            }
+            else
+            {
+                Preferences.Set(Key, JsonConvert.SerializeObject(Value));
+            }
+        }
+        #endregion
+
+        #region Unsaved Records
+        public static CForm GetUnsavedForm()
+        {
+            return GetJsonObject<CForm>("UNSAVED_FORM", null);
         }
 
         public static void SetUnsavedForm(CForm UnsavedForm)
         {
-            if (UnsavedForm == null)
-            {
-                Preferences.Remove("UNSAVED_FORM");
-            }
-            else
-            {
-                Preferences.Set("UNSAVED_FORM", JsonConvert.SerializeObject(UnsavedForm));
-            }
+            SetJsonObject("UNSAVED_FORM", UnsavedForm);
         }
 
         public static CDeficiency GetUnsavedDeficiency()
         {
-            string JsonString = Preferences.Get("UNSAVED_DEFICIENCY", "");
-            if (JsonString.Length > 0)
-            {
-                return JsonConvert.DeserializeObject<CDeficiency>(JsonString);
-            }
-            else
-            {
-                return null;
-            }
+            return GetJsonObject<CDeficiency>("UNSAVED_DEFICIENCY", null);
         }
 
         public static void SetUnsavedDeficiency(CDeficiency UnsavedDeficiency)
         {
-            if (UnsavedDeficiency == null)
-            {
-                Preferences.Remove("UNSAVED_DEFICIENCY");
-            }
-            else
-            {
-                Preferences.Set("UNSAVED_DEFICIENCY", JsonConvert.SerializeObject(UnsavedDeficiency));
-            }
+            SetJsonObject("UNSAVED_DEFICIENCY", UnsavedDeficiency);
         }
         #endregion
 
         #region Punchlist Projects
         public static List<CProject> GetSelectedPunchlistProjects()
         {
-            string JsonString = Preferences.Get("SELECTED_PUNCHLIST_PROJECTS", "");
-            if (JsonString.Length > 0)
-            {
-                return JsonConvert.DeserializeObject<List<CProject>>(JsonString);
-            }
-            else
-            {
-                return new List<CProject>();
-            }
+            return GetJsonObject<List<CProject>>("SELECTED_PUNCHLIST_PROJECTS", new List<CProject>());
         }
 
         public static void SetSelectedPunchlistProjects(List<CProject> SelectedProjects)
         {
-            if (SelectedProjects == null)
-            {
-                Preferences.Remove("SELECTED_PUNCHLIST_PROJECTS");
-            }
-            else
-            {
-                Preferences.Set("SELECTED_PUNCHLIST_PROJECTS", JsonConvert.SerializeObject(SelectedProjects));
-            }
+            SetJsonObject("SELECTED_PUNCHLIST_PROJECTS", SelectedProjects);
         }
         #endregion
 
