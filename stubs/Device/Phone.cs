@@ -45,6 +45,7 @@ namespace PrileLix.Device
     public sealed partial class Phone : IDisposable
     {
         public const double ScreenWidth = 360, ScreenHeight = 640;
+        const string DateDialog = "date dialog", DayFormat = "yyyy-MM-dd";
 
         // The phone's language and region (a phone always has one; the process may run with none).
         public static readonly CultureInfo Locale = CultureInfo.GetCultureInfo("en-CA");
@@ -202,15 +203,23 @@ namespace PrileLix.Device
         {
             RequireScreen();
             var element = Find<Xamarin.Forms.View>(name, v => v is Switch || v is CheckBox || v is RadioButton);
+            if (!IsEnabled(element)) throw new PhoneException($"'{name}' is disabled");
             Act(() => Press(element));
         }
 
+        // Picks the date in the open date dialog, else taps the date picker to open its dialog and picks it there.
         public void Date(string name, DateTime date)
         {
-            RequireScreen();
-            var picker = Find<DatePicker>(name);
-            if (!IsEnabled(picker)) throw new PhoneException($"'{name}' is disabled");
-            Act(() => picker.SetValueFromRenderer(DatePicker.DateProperty, date.Date));
+            if (OpenDialog?.Kind != DateDialog)
+            {
+                RequireScreen();
+                var picker = Find<DatePicker>(name);
+                if (!IsEnabled(picker)) throw new PhoneException($"'{name}' is disabled");
+                Act(() => picker.Focus());
+            }
+            var dialog = OpenDialog is { Kind: DateDialog } open ? open : throw new PhoneException($"'{name}' opened no date dialog");
+            lock (gate) dialogs.Remove(dialog);
+            Act(() => dialog.Answer(date.ToString(DayFormat, CultureInfo.InvariantCulture)));
         }
 
         // Answers the sign-in prompt (the account; empty = cancel), else the open alert or action sheet (a button's text).
@@ -307,6 +316,7 @@ namespace PrileLix.Device
                 catch (Exception e) when (!(e is PhoneException)) { OnCrash(e); }
                 IsIdle = MainLoop.RunUntilIdle(Timeout);
                 for (int i = 0; i < 3 && LayOut(); i++) IsIdle = MainLoop.RunUntilIdle(Timeout);
+                ShowDateDialog();
             }
             finally { SynchronizationContext.SetSynchronizationContext(previous); }
         }
@@ -404,6 +414,22 @@ namespace PrileLix.Device
             buttons.AddRange(args.Buttons);
             if (args.Cancel != null) buttons.Add(args.Cancel);
             lock (gate) dialogs.Add(new Dialog("action sheet", args.Title, null, buttons, args.SetResult, () => args.SetResult(null)));
+        }
+
+        // As Android's date picker renderer, a date picker that takes the focus (the user's tap, or the app's Focus(); hidden
+        // or not) opens its date dialog at its date; the dialog sets the date picked, and OK, Cancel or back close it.
+        void ShowDateDialog()
+        {
+            var page = TopPage;
+            var picker = page == null ? null : Below(page, hiddenToo: true).OfType<DatePicker>().FirstOrDefault(p => p.IsFocused);
+            lock (gate)
+                if (picker != null && !dialogs.Any(d => d.Kind == DateDialog))
+                    dialogs.Add(new Dialog(DateDialog, picker.StyleId, picker.Date.ToString(DayFormat, CultureInfo.InvariantCulture), new[] { "OK", "Cancel" }, b =>
+                    {
+                        if (DateTime.TryParseExact(b, DayFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var day))
+                            picker.SetValueFromRenderer(DatePicker.DateProperty, day);
+                        picker.Unfocus();
+                    }, picker.Unfocus));
         }
 
         void OnActivityForResult(Activity caller, Intent intent, int requestCode)

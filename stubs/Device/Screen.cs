@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using PrileLix.CustomControls;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using XView = Xamarin.Forms.View;
@@ -145,6 +146,7 @@ namespace PrileLix.Device
             string Head(string kind) => kind + (string.IsNullOrEmpty(e.StyleId) ? "" : " " + e.StyleId) + ": ";
             string Quoted(InputView input) => $"\"{Clean(input.Text)}\"" + (string.IsNullOrEmpty(input.Text) && !string.IsNullOrEmpty(input.Placeholder) ? $" (placeholder: {Clean(input.Placeholder)})" : "")
                 + (input.IsEnabled && !input.IsReadOnly ? "" : " (read-only)");
+            string disabled = IsEnabled(e) ? "" : " (disabled)";
             switch (e)
             {
                 case Page _: return null;
@@ -153,11 +155,12 @@ namespace PrileLix.Device
                 case Entry entry: return Head("entry") + Quoted(entry);
                 case Editor editor: return Head("editor") + Quoted(editor);
                 case SearchBar search: return Head("search bar") + Quoted(search);
-                case Picker picker: return Head("picker") + $"\"{Clean(TextOf(picker))}\" of [{string.Join(", ", picker.Items.Select(Clean))}]" + (picker.Title == null ? "" : " (" + Clean(picker.Title) + ")") + (IsEnabled(e) ? "" : " (disabled)");
-                case Switch toggle: return Head("switch") + (toggle.IsToggled ? "on" : "off");
-                case CheckBox box: return Head("check box") + (box.IsChecked ? "checked" : "not checked");
+                case Picker picker: return Head("picker") + $"\"{Clean(TextOf(picker))}\" of [{string.Join(", ", picker.Items.Select(Clean))}]" + (picker.Title == null ? "" : " (" + Clean(picker.Title) + ")") + disabled;
+                case Switch toggle: return Head("switch") + (toggle.IsToggled ? "on" : "off") + disabled;
+                case CheckBox box: return Head("check box") + (box.IsChecked ? "checked" : "not checked") + disabled;
                 case RadioButton radio: return Head("radio button") + Clean(TextOf(radio)) + (radio.IsChecked ? " (checked)" : "");
-                case DatePicker date: return Head("date picker") + date.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + (IsEnabled(e) ? "" : " (disabled)");
+                case DatePickerCtrl empty when empty.Date == null: return Head("date picker") + $"(placeholder: {Clean(empty.Placeholder)})" + disabled; // the app's control, as on Android
+                case DatePicker date: return Head("date picker") + date.Date.ToString(DayFormat, CultureInfo.InvariantCulture) + disabled;
                 case ActivityIndicator busy: return busy.IsRunning ? Head("activity indicator") + "running" : null;
                 case ProgressBar bar: return Head("progress bar") + bar.Progress.ToString("P0", CultureInfo.InvariantCulture);
                 case XView view when view.Effects.Any(f => f.GetType().GetMethod("OnTouchAction") != null): return Head("drawing area") + "'draw' strokes here";
@@ -206,14 +209,14 @@ namespace PrileLix.Device
         static List<Element> RowsOf(XView list)
             => (list is ListView listView ? listView.RealizedItems : ((CollectionView)list).RealizedItems).ToList();
 
-        // The visible elements inside an element (not the element itself).
-        static IEnumerable<Element> Below(Element element)
+        // The visible elements inside an element (not the element itself); the hidden ones too if asked.
+        static IEnumerable<Element> Below(Element element, bool hiddenToo = false)
         {
             foreach (var child in element.LogicalChildren.ToList())
             {
-                if (child is VisualElement v && !v.IsVisible) continue;
+                if (child is VisualElement v && !v.IsVisible && !hiddenToo) continue;
                 yield return child;
-                foreach (var e in Below(child)) yield return e;
+                foreach (var e in Below(child, hiddenToo)) yield return e;
             }
         }
 

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
+using PrileLix.CustomControls;
 using PrileLix.Forms;
 using PrileLix.Model;
 using PrileLix.Utility;
@@ -44,7 +45,7 @@ namespace PrileLix.Tests
         {
             SignInAndSync();
             OpenTemplate(Pour);
-            Assert.Equal(DateTime.Today, Phone.Find<DatePicker>(At("Pour date", "date picker")).Date);
+            Assert.Equal(DateTime.Today, Phone.Find<DatePickerCtrl>(At("Pour date", "date picker")).Date);
             var time = DateTime.ParseExact(Phone.Find<Entry>(At("Pour start time", "entry")).Text, "h:mm tt", Device.Phone.Locale);
             Assert.InRange(DateTime.Now - time, TimeSpan.Zero, TimeSpan.FromMinutes(2));
             Assert.Equal("Jane Doe", Phone.Find<Entry>(At("Prepared by", "entry")).Text);
@@ -55,6 +56,14 @@ namespace PrileLix.Tests
             Assert.Equal("", Phone.Find<Entry>(At("Form Number", "entry")).Text ?? ""); // no time: these fields prefill nothing
             Assert.Equal("", Phone.Find<Entry>(At("Location on site", "entry")).Text ?? "");
             Assert.Contains("Save Draft", Phone.Texts());
+            Assert.Contains("date picker: (placeholder: Tap to select...)", Phone.Screen()); // Inspection Date: no default
+            Phone.Tap("Submit");
+            Phone.Answer("OK");
+            Assert.True(Field("Inspection Date").IsNotFilled);
+            Phone.Date(At("Inspection Date", "date picker"), DateTime.Today); // the day the dialog opens at
+            Phone.Tap("Submit");
+            Phone.Answer("OK");
+            Assert.False(Field("Inspection Date").IsNotFilled);
             // Opened for a parent record, the job field takes the record's job.
             var template = CFormTemplate.GetFromStorage(new CFormTemplateSearchCriteria { TemplateID = 101 }).Single();
             var page = new FormPage(template, new CRecordRelation { Job = "24-1002" });

@@ -265,7 +265,10 @@ namespace PrileLix.Tests
             Assert.True(Phone.Find<Button>("SyncButton").IsEnabled && !Settings.IsSyncPageBusy());
 
             Phone.Network(true);
-            Phone.Tap("Start Syncing");
+            Phone.Back();
+            Phone.Tap("#1"); // the gear
+            Phone.Toggle("AutoSyncSwitch");
+            Restart(); // the sync page starts syncing as it opens
             Assert.Equal("Failed to authenticate you. Please log in.", Phone.OpenDialog?.Message);
             Phone.Answer("OK");
             Assert.IsType<LoginPage>(Phone.TopPage);

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
+using PrileLix.CustomControls;
 using PrileLix.Punchlist;
 using PrileLix.Server;
 using PrileLix.Utility;
@@ -229,6 +230,7 @@ namespace PrileLix.Tests
             SignInAndSync();
             Open("NCRs", "24-1001");
             Phone.Tap("New NCR");
+            Assert.Equal(new DateTime?[4], Phone.Visible<DatePickerCtrl>().Select(d => d.Date)); // the closure dates show their placeholders
             Phone.Pick("DispositionPicker", "Repair/Rework");
             Assert.DoesNotContain(Phone.Visible<Editor>(), e => e.StyleId == "RootCauseAnalysisEditor");
             Phone.Toggle("RootCauseCheckBox");
@@ -255,6 +257,7 @@ namespace PrileLix.Tests
             Assert.Equal((701, "Sarah Lee (Acme Drywall Ltd.)", new DateTime(2024, 5, 1), 0, ""),
                 (ncr.ClosureWrittenByID, ncr.ClosureWrittenByName, ncr.ClosureWrittenByDate.Value, ncr.ClosureApprovedByID, ncr.ClosureApprovedByName));
             Phone.Select("DeficiencyListView", "Unsynchronized");
+            Assert.Equal(new DateTime?[] { new DateTime(2024, 5, 1), null, null, null }, Phone.Visible<DatePickerCtrl>().Select(d => d.Date));
             Phone.Toggle("RootCauseCheckBox");
             Assert.DoesNotContain(Phone.Visible<Editor>(), e => e.StyleId == "RootCauseAnalysisEditor");
             Assert.Empty(Phone.Crashes);

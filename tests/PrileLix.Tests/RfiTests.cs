@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using PrileLix.CustomControls;
 using PrileLix.Device;
 using PrileLix.RFIs;
 using PrileLix.Utility;
@@ -107,8 +108,11 @@ namespace PrileLix.Tests
             Phone.Pick("StatusPicker", "Issued For Response");
             Phone.Pick("PriorityPicker", "High");
             Phone.Toggle("PreConstructionCheckBox");
+            Assert.Contains("date picker ReceivedDate: (placeholder: Tap to select...)", Phone.Screen());
+            Assert.DoesNotContain(Phone.Visible<DatePicker>(), d => d.StyleId == "DueDate"); // not set, not shown
+            Phone.Tap("Due Date"); // the row opens the date dialog
             Phone.Date("DueDate", new DateTime(2025, 1, 15));
-            Phone.Date("ReceivedDate", new DateTime(2025, 1, 2));
+            Phone.Date("ReceivedDate", DateTime.Today); // the day the dialog opens at
             Phone.PickContact("AssignedToLabel", "oli");
             Phone.PickContact("ReceivedFromLabel", "ben");
             Phone.Tap("CreatedByLabel");
@@ -125,9 +129,12 @@ namespace PrileLix.Tests
             Phone.Tap("Refresh");
             var saved = Db.Table<CRFI>().Single(r => r.Subject == "Louvre size at AHU-2");
             Assert.Equal((CRFI.eType.Subcontractors, CRFI.eStatus.Issued_For_Response, CRFI.eUrgency.High, true), (saved.Type, saved.Status, saved.Urgency, saved.PreConstruction));
-            Assert.Equal((new DateTime(2025, 1, 15), new DateTime(2025, 1, 2)), (saved.DueDate, saved.ReceivedDate.Value));
+            Assert.Equal((new DateTime(2025, 1, 15), DateTime.Today), (saved.DueDate, saved.ReceivedDate.Value));
             Assert.Equal((703, 704, "Mark Chen", "E1002"), (saved.AssignedToContactID, saved.ReceivedFromContactID, saved.CreatedByName, saved.CreatedByEmpNo));
 
+            Phone.Select("RFIListView", "Louvre size");
+            Assert.Equal(DateTime.Today, Phone.Find<DatePickerCtrl>("ReceivedDate").Date);
+            Phone.Back();
             Phone.Select("RFIListView", "001");
             Assert.Equal("Edit RFI #1", Phone.TopPage.Title);
             Assert.False(Phone.Find<Picker>("TypePicker").IsEnabled);

@@ -38,6 +38,8 @@ namespace PrileLix.CustomControls
         public DatePickerCtrl()
         {
             DateSelected += DatePickerCtrl_DateSelected;
+            // The date dialog closes when a date is picked: the one shown, unchanged, becomes the Date too
+            Unfocused += (sender, e) => Date = base.Date;
         }
 
         private static void OnDateChanged(BindableObject bindable, object oldValue, object newValue)

@@ -90,9 +90,11 @@ namespace Xamarin.Forms
 
         protected virtual void OnSizeAllocated(double width, double height) { }
 
+        // As on Android, a hidden view takes the focus too (a hidden date picker opens its dialog).
         public bool Focus()
         {
-            if (!IsEnabled || !IsVisible) return false;
+            if (IsFocused) return true;
+            if (!IsEnabled) return false;
             SetValueSilentOrigin(IsFocusedProperty, true);
             Focused?.Invoke(this, new FocusEventArgs(this, true));
             return true;
