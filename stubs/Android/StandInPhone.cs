@@ -120,8 +120,7 @@ namespace Android.App
 
         // ================= network =================
 
-        // Whether the phone is online (Connectivity.NetworkAccess Internet) or not (None); a change raises
-        // Connectivity.ConnectivityChanged.
+        // Whether the phone is online (Connectivity.NetworkAccess Internet) or not (None).
         public static bool Network
         {
             get => network;
@@ -130,7 +129,6 @@ namespace Android.App
                 if (network == value) return;
                 network = value;
                 System.Net.Http.HttpClient.DefaultProxy = value ? onlineProxy : new NoNetwork();
-                Xamarin.Essentials.Connectivity.OnNetworkChanged();
             }
         }
 
@@ -160,9 +158,6 @@ namespace Android.App
             if (!File.Exists(path)) throw new FileNotFoundException("No such file", path);
             lock (gate) handedFiles.Enqueue(Path.GetFullPath(path));
         }
-
-        public static IReadOnlyList<string> HandedPhotos { get { lock (gate) return handedPhotos.ToList(); } }
-        public static IReadOnlyList<string> HandedFiles { get { lock (gate) return handedFiles.ToList(); } }
 
         internal static string TakeHandedPhoto() { lock (gate) return handedPhotos.Count > 0 ? handedPhotos.Dequeue() : null; }
 
@@ -336,7 +331,7 @@ namespace Android.App
 
         // Forgets everything held in memory, as when the app's process is killed and started again: the app and
         // its activities, loaded Preferences and token cache (read again from the data folder on next use),
-        // handed files, reports, clipboard, registered jobs, network back on. Phone settings (data folder,
+        // handed files, reports, registered jobs, network back on. Phone settings (data folder,
         // manifest values) and the device's handlers and subscriptions stay.
         public static void Reset()
         {
@@ -351,7 +346,6 @@ namespace Android.App
             network = true;
             System.Net.Http.HttpClient.DefaultProxy = onlineProxy;
             Xamarin.Essentials.Preferences.Unload();
-            Xamarin.Essentials.Clipboard.Reset();
             Xamarin.Essentials.Platform.Reset();
             Microsoft.IdentityModel.Clients.ActiveDirectory.TokenCache.Unload();
             Microsoft.IdentityModel.Clients.ActiveDirectory.AuthenticationAgentContinuationHelper.Reset();

@@ -1,5 +1,5 @@
 // Stand-in for the phone: starts the app from its Android head as Android does (StandInPhone.StartApp), shows
-// its alerts, action sheets and the sign-in prompt, and acts as the user's fingers: each command runs until the
+// its alerts, context actions and the sign-in prompt, and acts as the user's fingers: each command runs until the
 // app is idle. The console program (Program.cs) and the tests drive the app through this class.
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ namespace PrileLix.Device
         public PhoneException(string message) : base(message) { }
     }
 
-    // An open alert or action sheet, with its buttons in the order shown.
+    // An open alert or a row's context actions, with its buttons in the order shown.
     public sealed class Dialog
     {
         internal Dialog(string kind, string title, string message, IReadOnlyList<string> buttons, Action<string> answer, Action dismiss)
@@ -34,7 +34,7 @@ namespace PrileLix.Device
             Answer = answer;
         }
 
-        public string Kind { get; }        // "alert" or "action sheet"
+        public string Kind { get; }        // "alert" or "context actions"
         public string Title { get; }
         public string Message { get; }
         public IReadOnlyList<string> Buttons { get; }
@@ -91,7 +91,6 @@ namespace PrileLix.Device
             StandInPhone.DataDirectory = DataDirectory;
             StandInPhone.ReadManifest(Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"), Path.Combine(AppContext.BaseDirectory, "Resources"));
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, OnAlert);
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, OnActionSheet);
             var head = Assembly.Load("PrileLix.Android");
             Act(() => StandInPhone.StartApp(head));
         }
@@ -102,12 +101,11 @@ namespace PrileLix.Device
             StandInPhone.ActivityForResultHandler = null;
             MainLoop.UnhandledException -= OnCrash;
             MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
-            MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
         }
 
         // ================= what the phone holds =================
 
-        // The open alerts and action sheets, oldest first; the one on top (the last opened), or null.
+        // The open alerts and context actions, oldest first; the one on top (the last opened), or null.
         public IReadOnlyList<Dialog> Dialogs { get { lock (gate) return dialogs.ToList(); } }
         public Dialog OpenDialog { get { lock (gate) return dialogs.LastOrDefault(); } }
 
@@ -213,7 +211,7 @@ namespace PrileLix.Device
             Act(() => picker.SetValueFromRenderer(DatePicker.DateProperty, date.Date));
         }
 
-        // Answers the sign-in prompt (the account; empty = cancel), else the open alert or action sheet (a button's text).
+        // Answers the sign-in prompt (the account; empty = cancel), else the open alert or context actions (a button's text).
         public void Answer(string text)
         {
             text = (text ?? "").Trim();
@@ -223,7 +221,7 @@ namespace PrileLix.Device
                 Act(() => StandInPhone.AnswerSignIn(caller, requestCode, text));
                 return;
             }
-            var dialog = OpenDialog ?? throw new PhoneException("Nothing to answer: no alert, action sheet or sign-in prompt is open");
+            var dialog = OpenDialog ?? throw new PhoneException("Nothing to answer: no alert, context actions or sign-in prompt is open");
             var button = dialog.Buttons.FirstOrDefault(b => string.Equals(b, text, StringComparison.OrdinalIgnoreCase))
                 ?? throw new PhoneException($"The {dialog.Kind} has no button '{text}' (buttons: {string.Join(", ", dialog.Buttons)})");
             lock (gate) dialogs.Remove(dialog);
@@ -378,8 +376,8 @@ namespace PrileLix.Device
             return changed;
         }
 
-        // As Xamarin.Forms' popup manager on Android, alerts and action sheets of a page the app no longer (or not yet)
-        // shows, whose renderer is gone, are not shown (and never answered).
+        // As Xamarin.Forms' popup manager on Android, alerts of a page the app no longer (or not yet) shows, whose
+        // renderer is gone, are not shown (and never answered).
         static bool IsShown(Page page)
         {
             Element e = page;
@@ -394,16 +392,6 @@ namespace PrileLix.Device
             if (args.Accept != null) buttons.Add(args.Accept);
             buttons.Add(args.Cancel);
             lock (gate) dialogs.Add(new Dialog("alert", args.Title, args.Message, buttons, b => args.SetResult(b == args.Accept), () => args.SetResult(false)));
-        }
-
-        void OnActionSheet(Page page, ActionSheetArguments args)
-        {
-            if (!IsShown(page)) return;
-            var buttons = new List<string>();
-            if (args.Destruction != null) buttons.Add(args.Destruction);
-            buttons.AddRange(args.Buttons);
-            if (args.Cancel != null) buttons.Add(args.Cancel);
-            lock (gate) dialogs.Add(new Dialog("action sheet", args.Title, null, buttons, args.SetResult, () => args.SetResult(null)));
         }
 
         void OnActivityForResult(Activity caller, Intent intent, int requestCode)

@@ -44,15 +44,12 @@ namespace Shiny
             ShinyHost.Start(application, startup);
         }
 
-        // The activity events Shiny's modules listen to (none of the modules the app uses waits for one).
-        public static void ShinyOnRequestPermissionsResult(this global::Android.App.Activity activity, int requestCode, string[] permissions, global::Android.Content.PM.Permission[] grantResults)
-            => ShinyHost.Platform?.RaisePermissionResult(requestCode, permissions, grantResults);
+        // The activity events Shiny's modules listen to: none of the modules the app uses waits for one, so they are dropped.
+        public static void ShinyOnRequestPermissionsResult(this global::Android.App.Activity activity, int requestCode, string[] permissions, global::Android.Content.PM.Permission[] grantResults) { }
 
-        public static void ShinyOnActivityResult(this global::Android.App.Activity activity, int requestCode, global::Android.App.Result resultCode, global::Android.Content.Intent data)
-            => ShinyHost.Platform?.RaiseActivityResult(requestCode, resultCode, data);
+        public static void ShinyOnActivityResult(this global::Android.App.Activity activity, int requestCode, global::Android.App.Result resultCode, global::Android.Content.Intent data) { }
 
-        public static void ShinyOnNewIntent(this global::Android.App.Activity activity, global::Android.Content.Intent intent)
-            => ShinyHost.Platform?.RaiseNewIntent(intent);
+        public static void ShinyOnNewIntent(this global::Android.App.Activity activity, global::Android.Content.Intent intent) { }
     }
 
     internal sealed class AndroidPlatform : IPlatform
@@ -60,14 +57,6 @@ namespace Shiny
         public AndroidPlatform(global::Android.App.Application application) { Application = application; }
 
         public global::Android.App.Application Application { get; }
-
-        public event Action<int, string[], global::Android.Content.PM.Permission[]> PermissionResult;
-        public event Action<int, global::Android.App.Result, global::Android.Content.Intent> ActivityResult;
-        public event Action<global::Android.Content.Intent> NewIntent;
-
-        public void RaisePermissionResult(int requestCode, string[] permissions, global::Android.Content.PM.Permission[] grantResults) => PermissionResult?.Invoke(requestCode, permissions, grantResults);
-        public void RaiseActivityResult(int requestCode, global::Android.App.Result resultCode, global::Android.Content.Intent data) => ActivityResult?.Invoke(requestCode, resultCode, data);
-        public void RaiseNewIntent(global::Android.Content.Intent intent) => NewIntent?.Invoke(intent);
     }
 
     // Shiny's host in the app's process: the services the startup configured and the scheduled jobs.
@@ -76,8 +65,6 @@ namespace Shiny
         static readonly object gate = new object();
         static readonly List<JobInfo> jobs = new List<JobInfo>();
         static IServiceProvider services;
-
-        internal static AndroidPlatform Platform { get; private set; }
 
         internal static IReadOnlyList<JobInfo> Jobs { get { lock (gate) return jobs.ToList(); } }
 
@@ -90,7 +77,6 @@ namespace Shiny
             var registered = collection.Where(d => d.ServiceType == typeof(JobInfo)).Select(d => (JobInfo)d.ImplementationInstance).ToList();
             lock (gate)
             {
-                Platform = platform;
                 services = collection.BuildServiceProvider();
                 jobs.Clear();
                 // One job per identifier: a later registration replaces an earlier one.
@@ -130,7 +116,6 @@ namespace Shiny
                 }
                 finally
                 {
-                    jobInfo.LastRunUtc = DateTime.UtcNow;
                     (job as IDisposable)?.Dispose();
                 }
                 ran.Add(jobInfo);
@@ -145,7 +130,6 @@ namespace Shiny
                 jobs.Clear();
                 (services as IDisposable)?.Dispose();
                 services = null;
-                Platform = null;
             }
         }
     }
@@ -180,7 +164,6 @@ namespace Shiny.Jobs
         public Type Type { get; }
         public InternetAccess RequiredInternetAccess { get; set; } = InternetAccess.None;
         public bool Repeat { get; set; } = true;
-        public DateTime? LastRunUtc { get; internal set; }
 
         public override string ToString() => Identifier;
     }

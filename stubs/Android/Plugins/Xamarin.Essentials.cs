@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Android.App;
-using Xamarin.Forms.Internals;
 
 namespace Xamarin.Essentials
 {
@@ -172,8 +171,6 @@ namespace Xamarin.Essentials
     {
         public static DevicePlatform Platform => DevicePlatform.Android;
         public static string Model => "Device stand-in";
-        public static string Manufacturer => "PrileLix";
-        public static string Name => "Stand-in phone";
         public static string VersionString => "11";
     }
 
@@ -186,26 +183,10 @@ namespace Xamarin.Essentials
         Internet = 4,
     }
 
-    public class ConnectivityChangedEventArgs : EventArgs
-    {
-        public ConnectivityChangedEventArgs(NetworkAccess access) { NetworkAccess = access; }
-        public NetworkAccess NetworkAccess { get; }
-        public override string ToString() => $"{nameof(NetworkAccess)}: {NetworkAccess}";
-    }
-
     public static class Connectivity
     {
         // Internet while the phone's network is on, else none.
         public static NetworkAccess NetworkAccess => StandInPhone.Network ? NetworkAccess.Internet : NetworkAccess.None;
-
-        // Raised on the main thread when the network goes on or off.
-        public static event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
-
-        internal static void OnNetworkChanged()
-        {
-            var args = new ConnectivityChangedEventArgs(NetworkAccess);
-            MainLoop.Post(() => ConnectivityChanged?.Invoke(null, args));
-        }
     }
 
     public enum PermissionStatus
@@ -333,17 +314,10 @@ namespace Xamarin.Essentials
 
     public static class Clipboard
     {
-        static string text;
-
         public static Task SetTextAsync(string text)
         {
-            Clipboard.text = text;
             StandInPhone.Report("Copied to the clipboard", text ?? "");
             return Task.CompletedTask;
         }
-
-        public static Task<string> GetTextAsync() => Task.FromResult(text);
-
-        internal static void Reset() => text = null;
     }
 }

@@ -43,13 +43,7 @@ namespace Xamarin.Forms
 
     public class Easing
     {
-        readonly Func<double, double> easingFunc;
-
-        public Easing(Func<double, double> easingFunc) { this.easingFunc = easingFunc ?? throw new ArgumentNullException(nameof(easingFunc)); }
-
-        public static readonly Easing Linear = new Easing(x => x);
-
-        public double Ease(double v) => easingFunc(v);
+        public static readonly Easing Linear = new Easing();
     }
 
     public class TappedEventArgs : EventArgs

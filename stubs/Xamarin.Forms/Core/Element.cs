@@ -18,8 +18,6 @@ namespace Xamarin.Forms
         Element parent;
         internal Internals.NameScope NameScope { get; set; }
 
-        public string AutomationId { get; set; }
-        public string ClassId { get; set; }
         public string StyleId { get; set; }
 
         public Element Parent

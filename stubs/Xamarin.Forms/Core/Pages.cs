@@ -31,7 +31,6 @@ namespace Xamarin.Forms
     public class Page : VisualElement
     {
         public const string AlertSignalName = "Xamarin.SendAlert";
-        public const string ActionSheetSignalName = "Xamarin.SendActionSheet";
         public const string BusySetSignalName = "Xamarin.BusySet";
 
         public static readonly BindableProperty TitleProperty = BindableProperty.Create(nameof(Title), typeof(string), typeof(Page), null);
@@ -100,13 +99,6 @@ namespace Xamarin.Forms
             if (string.IsNullOrEmpty(cancel)) throw new ArgumentNullException(nameof(cancel));
             var args = new AlertArguments(title, message, accept, cancel);
             MessagingCenter.Send(this, AlertSignalName, args);
-            return args.Result.Task;
-        }
-
-        public Task<string> DisplayActionSheet(string title, string cancel, string destruction, params string[] buttons)
-        {
-            var args = new ActionSheetArguments(title, cancel, destruction, buttons);
-            MessagingCenter.Send(this, ActionSheetSignalName, args);
             return args.Result.Task;
         }
 
@@ -455,24 +447,5 @@ namespace Xamarin.Forms.Internals
         public string Cancel { get; }
         public TaskCompletionSource<bool> Result { get; }
         public void SetResult(bool result) => Result.TrySetResult(result);
-    }
-
-    public class ActionSheetArguments
-    {
-        public ActionSheetArguments(string title, string cancel, string destruction, IEnumerable<string> buttons)
-        {
-            Title = title;
-            Cancel = cancel;
-            Destruction = destruction;
-            Buttons = buttons?.Where(b => b != null).ToList() ?? new List<string>();
-            Result = new TaskCompletionSource<string>();
-        }
-
-        public string Title { get; }
-        public string Cancel { get; }
-        public string Destruction { get; }
-        public IEnumerable<string> Buttons { get; }
-        public TaskCompletionSource<string> Result { get; }
-        public void SetResult(string result) => Result.TrySetResult(result);
     }
 }

@@ -50,9 +50,6 @@ namespace Xamarin.Forms
             }
         }
 
-        public Color MultiplyAlpha(double alpha) => new Color(R, G, B, A * alpha);
-        public Color WithLuminosity(double luminosity) => new Color(R * luminosity, G * luminosity, B * luminosity, A);
-
         public string ToHex()
         {
             int c(double x) => (int)Math.Round(x * 255);
@@ -337,8 +334,6 @@ namespace Xamarin.Forms
     public enum LineBreakMode { NoWrap, WordWrap, CharacterWrap, HeadTruncation, TailTruncation, MiddleTruncation }
 
     public enum TextDecorations { None = 0, Underline = 1, Strikethrough = 2 }
-
-    public enum TextTransform { None, Default, Lowercase, Uppercase }
 
     public sealed class FontSizeConverter : TypeConverter
     {

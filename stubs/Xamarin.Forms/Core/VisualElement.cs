@@ -47,7 +47,6 @@ namespace Xamarin.Forms
         public double TranslationY { get => (double)GetValue(TranslationYProperty); set => SetValue(TranslationYProperty, value); }
         public Style Style { get => (Style)GetValue(StyleProperty); set => SetValue(StyleProperty, value); }
         public bool IsFocused => (bool)GetValue(IsFocusedProperty);
-        public IList<string> StyleClass { get; set; }
 
         public double X { get; private set; }
         public double Y { get; private set; }

@@ -769,7 +769,6 @@ namespace Xamarin.Forms
         public T Default { get => defaultValue; set { hasDefault = true; defaultValue = value; } }
         public T Android { get => android; set { hasAndroid = true; android = value; } }
         public T iOS { get => ios; set { hasiOS = true; ios = value; } }
-        public T WinPhone { get; set; }
         public IList<On> Platforms { get; private set; }
 
         public static implicit operator T(OnPlatform<T> onPlatform)
