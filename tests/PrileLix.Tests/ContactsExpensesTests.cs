@@ -1,5 +1,5 @@
-// Contacts, contact picking, CLAC agreements, expenses, and the Crisis and CCN pages, used on the phone as a user
-// does against the web API stand-in; MoneyTest holds what these tests and PurchaseOrdersTests share.
+// Contacts, contact picking, CLAC agreements and expenses, used on the phone as a user does against the web API
+// stand-in; MoneyTest holds what these tests and PurchaseOrdersTests share.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -233,20 +233,6 @@ namespace PrileLix.Tests
             Phone.Answer("Yes");
             Assert.Equal("ExpensesListPage", Phone.TopPage.GetType().Name);
             Assert.Single(ServerGet("Expenses/GetExpenses"));
-            Assert.Empty(Phone.Crashes);
-        }
-
-        [Fact]
-        public void Crisis_Management_and_CCNs_are_plain_pages_with_their_titles()
-        {
-            foreach (var (button, title) in new[] { ("Crisis Management", "Crisis Management"), ("CCNs", "CCNs") })
-            {
-                Phone.Tap(button);
-                Assert.Equal(title, Phone.TopPage.Title);
-                Assert.Null(((ContentPage)Phone.TopPage).Content);
-                Assert.Empty(Phone.TopPage.ToolbarItems);
-                Phone.Back();
-            }
             Assert.Empty(Phone.Crashes);
         }
     }

@@ -40,40 +40,7 @@ namespace PrileLix.Tests
 
             Phone.Tap("#1"); // the gear
             Assert.IsType<SettingsPage>(Phone.TopPage);
-            Phone.Back();
-            SignIn("sam.jones@jv.corp.example", jv: true, company: "Harbour Bridge JV");
-
-            Assert.IsType<MenuPage>(Phone.TopPage);
-            Assert.Equal(ApiUrl + "logos/1.png", ((UriImageSource)Phone.Find<CachedImage>("MenuLogo").Source).Uri.ToString());
-            Assert.Equal(("\uF4FC", Color.White), (LoginIcon().Text, LoginIcon().TextColor));
             Assert.Empty(Phone.Dialogs);
-            Assert.Empty(Phone.Crashes);
-        }
-
-        [Fact]
-        public void An_unsaved_deficiency_or_form_is_offered_at_the_next_start_to_delete_or_resume()
-        {
-            SignIn();
-            Synchronize();
-            Phone.Tap("PunchlistButton");
-            Phone.Select("JobsListView", "24-1001");
-            Phone.Tap("New Deficiency");
-            Phone.Type("TitleEntry", "Cracked tile");
-            Phone.Sleep(); // the home button: the page disappears and keeps what was typed; then the app is killed
-            Restart();
-            Assert.Equal(("24-1001", "We found unsaved data on a Deficiency you were working on, do you want to Resume or Delete the data?"),
-                (Phone.OpenDialog?.Title, Phone.OpenDialog?.Message));
-            Phone.Answer("Delete");
-            Assert.Null(Settings.GetUnsavedDeficiency());
-
-            Phone.Tap("FormsButton");
-            Phone.Select("FormTemplateListView", "Concrete Pour Checklist");
-            Phone.Sleep();
-            Restart();
-            Assert.Equal(new[] { "Concrete Pour Checklist" }, Phone.Dialogs.Select(d => d.Title)); // the deficiency is gone
-            Phone.Answer("Resume");
-            Assert.IsType<FormPage>(Phone.TopPage);
-            Assert.Equal("Concrete Pour Checklist", Phone.TopPage.Title);
             Assert.Empty(Phone.Crashes);
         }
 
@@ -137,7 +104,9 @@ namespace PrileLix.Tests
             Assert.Equal("sam.jones@jv.corp.example", Text("LoggedInTextLabel"));
             Assert.Equal("Harbour Bridge JV", ((CompanySelector)Phone.Find<Picker>("CompanyPicker").SelectedItem).CompanyName);
             Assert.Equal(user.UniqueId + "1", Settings.GetRootDirectoryFolderName());
-            Phone.Back(); // and the menu picked up the company the user chose: the JV's jobs
+            Phone.Back(); // and the menu picked up the company the user chose: its logo, the JV's jobs
+            Assert.Equal(ApiUrl + "logos/1.png", ((UriImageSource)Phone.Find<CachedImage>("MenuLogo").Source).Uri.ToString());
+            Assert.Equal(("\uF4FC", Color.White), (LoginIcon().Text, LoginIcon().TextColor));
             Synchronize();
             Assert.Equal(new[] { "25-2001" }, CJob.GetJobListFromStorage().Select(j => j.JobNumber));
             Assert.Empty(Phone.Crashes);

@@ -51,15 +51,14 @@ namespace PrileLix.Tests
             StartPhone();
         }
 
-        // Signs in from the menu's title bar through the login page (a JV user may pick a company), back on the menu.
-        protected void SignIn(string account = "jane.doe@corp.example", bool jv = false, string company = null)
+        // Signs in from the menu's title bar through the login page, back on the menu.
+        protected void SignIn(string account = "jane.doe@corp.example", bool jv = false)
         {
             Phone.Tap("AppVersionLabel"); // the login area of the title bar
             Phone.Tap(jv ? "Login with @jv.corp.example" : "Login with @corp.example");
             Phone.Answer(account);
             Assert.Equal("Welcome!", Phone.OpenDialog?.Message);
             Phone.Answer("OK");
-            if (company != null) Phone.Pick("CompanyPicker", company);
             Phone.Back();
         }
 

@@ -342,6 +342,10 @@ namespace PrileLix.Tests
             Assert.Equal("24-1001: We found unsaved data on a Deficiency you were working on, do you want to Resume or Delete the data?", AlertText);
             Phone.Answer("Resume");
             Assert.Equal("Patch by Friday", Phone.Find<Editor>("CommentsEditor").Text);
+            Phone.Sleep(); // the home button: the page keeps what was typed; then the app is killed
+            Restart();
+            Phone.Answer("Delete");
+            Assert.Null(Settings.GetUnsavedDeficiency());
             Assert.Empty(Phone.Crashes);
         }
 

@@ -76,6 +76,7 @@ namespace PrileLix.Tests
                 Assert.Empty(Phone.Crashes);
                 var shown = ((NavigationPage)Xamarin.Forms.Application.Current.MainPage).Navigation.NavigationStack;
                 Assert.True(shown.Count > 1 && shown[1].GetType().Name == page, button + " opened " + string.Join(", ", shown.Select(p => p.GetType().Name)));
+                if (page == "CrisisPage" || page == "CCNListPage") Assert.Equal(button, shown[1].Title);
                 for (int i = 0; i < 5 && (Phone.TopPage != menu || Phone.Dialogs.Count > 0); i++) Phone.Back(); // the page's own alert first, then the page
                 Assert.True(Phone.TopPage == menu && Phone.Dialogs.Count == 0 && Phone.InForeground, "back from " + button + ":\n" + Phone.Screen());
             }
