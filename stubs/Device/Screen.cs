@@ -195,7 +195,7 @@ namespace PrileLix.Device
         void RequireScreen()
         {
             if (signIn != null) throw new PhoneException("The sign-in prompt covers the app: 'answer ACCOUNT', or 'answer' to cancel");
-            if (OpenDialog != null) throw new PhoneException($"An {OpenDialog.Kind} is open: answer it first");
+            if (OpenDialog != null) throw new PhoneException($"The {OpenDialog.Kind} is open: answer it first");
             if (!InForeground) throw new PhoneException("The app is in the background: resume it first");
         }
 
