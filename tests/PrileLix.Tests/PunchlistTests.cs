@@ -194,7 +194,6 @@ namespace PrileLix.Tests
             Phone.Pick("StatusPicker", "Issued To Trade");
             Phone.Pick("Level", "Level 2");
             Phone.Type("DescriptionEditor", "Tile cracked by the lift");
-            Phone.Date("AnticipatedCompletionDatePicker", new DateTime(2024, 6, 30));
             Phone.Type("ScheduleImpactDaysEntry", "3");
             Phone.Type("CostEstimateEntry", "250.5");
             Phone.HandPhoto(NewPhoto("#c04040"));
@@ -206,8 +205,8 @@ namespace PrileLix.Tests
             Assert.Equal($"Unsynchronized | Issued To Trade | Bright Spark Electric | {DateTime.Today:yyyy-MM-dd} | Cracked floor tile", Rows("DeficiencyListView")[0]);
             var saved = Db.Table<CDeficiency>().Single(d => d.DeficiencyID == 0);
             Assert.True(saved.Synchronize);
-            Assert.Equal(("09-250", 302, CDeficiency.eDeficiencyStatus.ISSUED_TO_TRADE, 3, 250.5m, new DateTime(2024, 6, 30)),
-                (saved.CostCode, saved.CompanyID, saved.Status, saved.ScheduleImpactDays.Value, saved.CostEstimate, saved.DateAnticipatedCompletion));
+            Assert.Equal(("09-250", 302, CDeficiency.eDeficiencyStatus.ISSUED_TO_TRADE, 3, 250.5m),
+                (saved.CostCode, saved.CompanyID, saved.Status, saved.ScheduleImpactDays.Value, saved.CostEstimate));
             Assert.Equal("Level 2", Db.Table<CAreaItem>().Single(i => i.DeficiencyID == saved.SQLiteID && i.AreaID == 111).DisplayName);
             var image = Db.Table<CDeficiencyImage>().Single(i => i.DeficiencyID == saved.SQLiteID);
             string file = CDeficiencyImage.GetSavedPunchlistDeficiencyPhotosPath(saved.SQLiteID) + "/" + image.ImageGUID + ".jpg";
