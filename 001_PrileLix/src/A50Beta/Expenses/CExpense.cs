@@ -193,9 +193,13 @@ namespace PrileLix.Expenses
             {
                 CRequestParameters Params = new CRequestParameters();
           
-                if (IsDeleted == true &&
-                    RowKey.Length > 0)  //new receipt may have been deleted before it was ever saved.  In that case just skip the upload process
+                if (IsDeleted == true)  //new receipt may have been deleted before it was ever saved.  In that case just skip the upload process
                 {
+                    if (RowKey.Length == 0)
+                    {
+                        return true;
+                    }
+
                     Params.RequestURL = ExpensesControllerURL + "/DeleteExpense";
                     Params.UriParameterNames = new List<string>() { "ExpenseGUID" };
                     Params.UriParameterValues = new List<string>() { RowKey };
