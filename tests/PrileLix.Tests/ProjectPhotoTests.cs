@@ -218,6 +218,11 @@ namespace PrileLix.Tests
             Phone.Tap("ITP"); // fetched less than 12 hours ago: kept on the phone, not asked for again
             Assert.Equal(2, Rows("ITPItemListView").Count);
             Assert.Null(Phone.OpenDialog);
+
+            Phone.Network(true);
+            Phone.Tap("24-1001"); // another job's items are stored beside this job's, which stay on the phone
+            Phone.Select("JobsListView", "24-1002");
+            Assert.Equal(new[] { 2201, 2202, 2203 }, Db.Table<CITPItem>().ToList().Select(i => i.ItemID));
             Assert.Empty(Phone.Crashes);
         }
     }

@@ -125,7 +125,6 @@ namespace PrileLix.Quality
         public static async Task<HttpResponseMessage> GetFromAPI(string Job, TimeSpan? TimeoutLimit = null)
         {
             SQLiteConnection DatabaseConnection = CSQLite.GetSQLiteConnectionObject();
-            DatabaseConnection.DropTable<CITPItem>();
             DatabaseConnection.CreateTable<CITPItem>();
 
             var ResponseMessage = new HttpResponseMessage(HttpStatusCode.NotFound);
