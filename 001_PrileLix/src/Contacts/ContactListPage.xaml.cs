@@ -192,7 +192,7 @@ namespace PrileLix.Contacts
             LoadingIndicator.IsVisible = true;
             LoadingIndicator.IsRunning = true;
 
-            this.BindingContext = await GetData(e.NewTextValue);
+            this.BindingContext = ContactListView.ItemsSource = await GetData(e.NewTextValue);
 
             LoadingIndicator.IsVisible = false;
             LoadingIndicator.IsRunning = false;
