@@ -385,6 +385,7 @@ namespace PrileLix.Tests
             Assert.True(Unfilled(CFormField.eFieldType.DROP_DOWN, CFormField.eFieldSubType.DROP_DOWN_CUSTOM));
             Assert.True(Unfilled(CFormField.eFieldType.DROP_DOWN, CFormField.eFieldSubType.DROP_DOWN_EMPLOYEE_WITH_EXTERNAL, d => { d.SelectedDropDownOption = option; d.ValueVarChar = "EXTERNAL"; }));
             Assert.False(Unfilled(CFormField.eFieldType.DROP_DOWN, CFormField.eFieldSubType.DROP_DOWN_EMPLOYEE_WITH_EXTERNAL, d => { d.SelectedDropDownOption = option; d.ValueVarChar = "EXTERNAL"; d.ValueText = "Bob"; }));
+            Assert.True(Unfilled(CFormField.eFieldType.DROP_DOWN, CFormField.eFieldSubType.DROP_DOWN_EQUIPMENT_WITH_EXTERNAL, d => { d.SelectedDropDownOption = option; d.ValueInt = -1; }));
             Assert.True(Unfilled(CFormField.eFieldType.DATE, none));
             Assert.True(Unfilled(CFormField.eFieldType.TEXTBOX, none, d => d.ValueVarChar = " "));
             Assert.True(Unfilled(CFormField.eFieldType.TEXTAREA, none));

@@ -78,7 +78,7 @@ namespace PrileLix.Forms
         public double FixedDisplayOrder
         {
             get {
-                return DisplayOrder + (TailboardDisplayOrder / 10);
+                return DisplayOrder + (TailboardDisplayOrder / 10.0);
             }
         }
         [Ignore]
@@ -513,7 +513,7 @@ namespace PrileLix.Forms
                 //external options have to be separately check if mandatory.  if mandatory is true, external must be selected and some value typed for external block
                 if (FieldSubType == eFieldSubType.DROP_DOWN_EMPLOYEE_WITH_EXTERNAL || FieldSubType == eFieldSubType.DROP_DOWN_EQUIPMENT_WITH_EXTERNAL)
                 {
-                    if (FieldValue.ValueVarChar == "EXTERNAL" && string.IsNullOrWhiteSpace(FieldValue.ValueText))
+                    if ((FieldValue.ValueVarChar == "EXTERNAL" || (FieldSubType == eFieldSubType.DROP_DOWN_EQUIPMENT_WITH_EXTERNAL && FieldValue.ValueInt == -1)) && string.IsNullOrWhiteSpace(FieldValue.ValueText))
                     {
                         IsNotFilled = true;
                         return;
