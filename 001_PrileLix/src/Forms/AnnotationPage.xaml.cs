@@ -295,7 +295,7 @@ namespace PrileLix.Forms
             {
                 string FilePath = this.SelectedFormField.FieldValue.AttachmentFiles[ this.AttachmentIndex ?? 9999 ].GetCachedFilePath();
                 ByteArrayOfFile = File.ReadAllBytes( FilePath );
-                Image = SKBitmap.Decode( ByteArrayOfFile );
+                Image = SKBitmap.Decode( ByteArrayOfFile ) ?? new SKBitmap( CanvasSize.Width, CanvasSize.Height, SKImageInfo.PlatformColorType, SKAlphaType.Premul );
             }
             catch( System.Exception )
             {
