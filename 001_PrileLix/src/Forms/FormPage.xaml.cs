@@ -459,7 +459,10 @@ namespace PrileLix.Forms
 
 		public async void HandleWebsiteLinkTapped(CFormField ParentFormField)
 		{
-			await Browser.OpenAsync(new Uri(ParentFormField.FieldValue.ValueVarChar), BrowserLaunchMode.SystemPreferred);
+			if (Uri.TryCreate(ParentFormField.FieldValue.ValueVarChar, UriKind.Absolute, out Uri WebsiteUri))
+			{
+				await Browser.OpenAsync(WebsiteUri, BrowserLaunchMode.SystemPreferred);
+			}
 		}
 
 		public void HandleCommentsButtonClick(CFormField ParentFormField)
@@ -1154,11 +1157,11 @@ namespace PrileLix.Forms
 							}
 							else
 							{
-								if (FormField.FieldValue.SignatureStatus == CFormData.eSignatureStatus.SKIPPED)
+								if (FormField.FieldValue?.SignatureStatus == CFormData.eSignatureStatus.SKIPPED)
 								{
 									FormField.CustomStatus = "Signature Skipped" + (FormField.FieldValue.ValueDate.HasValue ? " on " + FormField.FieldValue.ValueDate.Value.ToString("MMM dd yyyy @ hh:mm tt") : "");
 								}
-								else if (FormField.FieldValue.SignatureStatus == CFormData.eSignatureStatus.SIGN_LATER)
+								else if (FormField.FieldValue?.SignatureStatus == CFormData.eSignatureStatus.SIGN_LATER)
 								{
 									FormField.CustomStatus = "Set to Sign later";
 								}
