@@ -75,8 +75,8 @@ namespace PrileLix.Drawings
             foreach (var Set in DrawingSets)
                     DrawingSetSelection.Add(new CGenericSelectionObject { Name = Set.Name + (Set.IsActive == false ? " [Inactive]" : ""), ObjectID = (int)Set.SetID });
 
-            foreach (var Set in this.SortCriteria.DrawingSets)
-                DrawingSetSelection.First(t => t.ObjectID == Set.SetID ).IsSelected = true;
+            foreach (var Selection in DrawingSetSelection.Where(t => this.SortCriteria.DrawingSets.Exists(Set => t.ObjectID == Set.SetID)))
+                Selection.IsSelected = true;
 
             await this.Navigation.PushModalAsync(new GenericMultiSelectPage(DrawingSetSelection, true, "Select Statuses", async () => await this.Navigation.PopModalAsync(false), async (item) =>
             {
