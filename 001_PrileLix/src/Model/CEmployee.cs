@@ -27,9 +27,9 @@ public event PropertyChangedEventHandler PropertyChanged;public void TriggerAllP
 if(Criteria.HREmpNo.Length>0)Results.RemoveAll(t=>{return t.HREmpNo!=Criteria.HREmpNo;});return Results;}public static async Task<HttpResponseMessage>GetFromAPI(TimeSpan?TimeoutLimit=null){
 SQLite.SQLiteConnection DatabaseConnection=Utility.CSQLite.GetSQLiteConnectionObject();HttpResponseMessage ResponseMessage=new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);string RequestURL=EmployeesControllerURL+"GetEmployees";List<CEmployee>Results=new List<CEmployee>();try{Utility.CRequestParameters RequestParameters=new Utility.CRequestParameters();RequestParameters.RequestURL=RequestURL;if(TimeoutLimit.HasValue){RequestParameters.UseTimeout=true;RequestParameters.Timeout=TimeoutLimit.Value;}ResponseMessage=await new Utility.CRequests().GetDataFromApi(RequestParameters);if(!ResponseMessage.IsSuccessStatusCode)return ResponseMessage;
 // timeout reached
-DatabaseConnection.DropTable<CEmployee>();DatabaseConnection.CreateTable<CEmployee>(SQLite.CreateFlags.None);Results=Newtonsoft.Json.JsonConvert.DeserializeObject<List<CEmployee>>(await ResponseMessage.Content.ReadAsStringAsync());DatabaseConnection.InsertAll(Results,true);}catch(Exception e){
+Results=Newtonsoft.Json.JsonConvert.DeserializeObject<List<CEmployee>>(await ResponseMessage.Content.ReadAsStringAsync());DatabaseConnection.RunInTransaction(()=>{DatabaseConnection.DropTable<CEmployee>();DatabaseConnection.CreateTable<CEmployee>(SQLite.CreateFlags.None);DatabaseConnection.InsertAll(Results,false);});}catch(Exception e){
 // Log the error
-Raygun4Xamarin.Forms.RaygunClient.Current.Send(e);}return ResponseMessage;}
+Raygun4Xamarin.Forms.RaygunClient.Current.Send(e);if(ResponseMessage.IsSuccessStatusCode)ResponseMessage=new HttpResponseMessage(System.Net.HttpStatusCode.InternalServerError);}return ResponseMessage;}
 public enum eAuthorityScope{PROJECT=1,DIVISION=2,COMPANY=3}
 public enum eDefaultPhone{Office_Phone=1,Work_Mobile=2}
 public enum eEmployeeSelfServiceStatus{Not_Set=0,Deactivated=5,Invited=10,Active=20}
