@@ -21,6 +21,7 @@ namespace PrileLix.Contacts
 
         public ICommand EmailIconTappedCommand { get; set; }
         private CancellationTokenSource throttleCts = new CancellationTokenSource();
+        private int searchVersion = 0;
 
         public ContactListPage()
         {
@@ -120,6 +121,7 @@ namespace PrileLix.Contacts
         }
         private async void PerformSearch(string FilterString)
         {
+            int searchId = ++this.searchVersion;
             ShowLoadingIndicator();
 
             if (!CDevice.IsDeviceConnectedToInternet())
@@ -136,6 +138,8 @@ namespace PrileLix.Contacts
             if (CJob.IsValidJobNumber(this.JobNumberNavButton.Text))
             {
                 List<CContact> Contacts = await CContact.QueryApiForJobContacts(this.JobNumberNavButton.Text, FilterString ?? "");
+                if (searchId != this.searchVersion)
+                    return;
 
                 this.ContactList = Contacts;
             }
@@ -144,6 +148,8 @@ namespace PrileLix.Contacts
                 if (FilterString != null && FilterString.Length >= 2)
                 {
                     List<CContact> Contacts = await CContact.QueryApiForContacts(FilterString, "");
+                    if (searchId != this.searchVersion)
+                        return;
                     this.ContactList = Contacts;
                 }
             }
