@@ -35,7 +35,8 @@ namespace PrileLix.Contacts
                     Orientation = StackOrientation.Horizontal,
                     Children = { companyLabel, companyEmailIcon }
                 };
-                companyRow.SetBinding(VisualElement.IsVisibleProperty, "IsPhoneNumberPopulated");
+                companyRow.Triggers.Add(new DataTrigger(typeof(StackLayout)) { Binding = new Binding("CompanyName"), Value = null, Setters = { new Setter { Property = VisualElement.IsVisibleProperty, Value = false } } });
+                companyRow.Triggers.Add(new DataTrigger(typeof(StackLayout)) { Binding = new Binding("CompanyName"), Value = string.Empty, Setters = { new Setter { Property = VisualElement.IsVisibleProperty, Value = false } } });
 
                 var roleLabel = new Label();
                 roleLabel.SetBinding(Label.TextProperty, "RoleText");
