@@ -72,14 +72,17 @@ namespace PrileLix.Contacts
             {
                 ContactList = new List<CContact>();
                 ContactListView.ItemsSource = ContactList;
+                List<CContact> results;
                 if (string.IsNullOrWhiteSpace(JobNumber))
                 {
-                    ContactList = await CContact.QueryApiForContacts(FilterString, "");
+                    results = await CContact.QueryApiForContacts(FilterString, "");
                 }
                 else
                 {
-                    ContactList = await CContact.QueryApiForJobContacts(JobNumber, FilterString);
+                    results = await CContact.QueryApiForJobContacts(JobNumber, FilterString);
                 }
+                if (FilterString != ContactSearchBar.Text) { return; }
+                ContactList = results;
 
                 if (EmployeesOnly == true)
                 {
