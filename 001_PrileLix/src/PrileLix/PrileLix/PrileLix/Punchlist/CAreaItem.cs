@@ -31,7 +31,7 @@ namespace PrileLix.Punchlist
 
             GUID = System.Guid.NewGuid().ToString();
 
-            dbConnection.Insert(this);
+            ret = dbConnection.Insert(this) > 0;
 
             return ret;
         }
