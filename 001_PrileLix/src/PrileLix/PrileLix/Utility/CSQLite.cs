@@ -48,22 +48,18 @@ namespace PrileLix.Utility
 			var c = 0; //number of rows affected
 			if (objects == null)
 				return c; //if we pass in a null list, its ok, just reutnr
-			try
-			{
-				if (runInTransaction)
-					connection.RunInTransaction(() => {
-						foreach (var r in objects)
-						{
-							c += connection.Insert(r, "OR REPLACE", SQLite.Orm.GetType(r));
-						}
-					});
-				else
+			if (runInTransaction)
+				connection.RunInTransaction(() => {
 					foreach (var r in objects)
 					{
 						c += connection.Insert(r, "OR REPLACE", SQLite.Orm.GetType(r));
 					}
-			}
-			catch (System.Exception e) { }
+				});
+			else
+				foreach (var r in objects)
+				{
+					c += connection.Insert(r, "OR REPLACE", SQLite.Orm.GetType(r));
+				}
 			return c;
 		}
 	}
