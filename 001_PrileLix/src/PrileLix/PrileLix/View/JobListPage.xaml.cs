@@ -72,6 +72,12 @@ namespace PrileLix.View
 
             var item = (CJob)((ListView)sender).SelectedItem;
 
+            if (item == null)
+            {
+                Busy.IsPageBusy = false;
+                return;
+            }
+
             if (IsJobToBeReturned == true)
             {
                 if (onSelected != null)
