@@ -73,6 +73,7 @@ namespace PrileLix.View
             if (!await DependencyService.Get<IFileUtility>().SaveFileAsync(FilePath, data.ToArray()))
             {
                 await DisplayAlert(CPopup.GenericErrorTitle, "An error occurred while trying to save", CPopup.GenericCancel);
+                return;
             }
 
             //Clear any images that are cached
