@@ -181,7 +181,7 @@ namespace PrileLix.Punchlist
                 Deficiencies = new List<CDeficiency>();
                 Deficiencies.AddRange(APIProject.Deficiencies);
                 //Remove deficiencies from API return object that have locally modified changes
-                Deficiencies.RemoveAll(t => LocalDeficiencies.Exists(x => x.DeficiencyGUID == t.DeficiencyGUID && x.Synchronize == true));
+                Deficiencies.RemoveAll(t => LocalDeficiencies.Exists(x => x.DeficiencyGUID == t.DeficiencyGUID && (x.Synchronize == true || LocalDeficiencyImages.Exists(y => y.DeficiencyGUID == x.DeficiencyGUID))));
                 DatabaseConnection.InsertAll(Deficiencies, true);
 
                 //Update all associated areaitems with their corresponding deficiency id to platform sqlite id
@@ -201,6 +201,8 @@ namespace PrileLix.Punchlist
             catch (Exception Ex)
             {
                 Raygun4Xamarin.Forms.RaygunClient.Current.Send(Ex);
+                if (ResponseMessage.IsSuccessStatusCode)
+                    ResponseMessage = new HttpResponseMessage(HttpStatusCode.InternalServerError);
             }
             
             return ResponseMessage;
