@@ -194,6 +194,7 @@ namespace PrileLix.ProjectPhotos
             this.ShowLoadingIndicator();
 
             List<CProjectPhoto> ErrorPhotos = new List<CProjectPhoto>();
+            int ProcessedCount = 0;
             try
             {
                 foreach(CProjectPhoto ProjectPhoto in ProjectPhotoList)
@@ -230,12 +231,14 @@ namespace PrileLix.ProjectPhotos
                         Success = false;
                         ErrorPhotos.Add(ProjectPhoto);
                     }
+                    ProcessedCount++;
                 }
             }
             catch (Exception ex)
             {
                 RaygunClient.Current.Send(ex);
                 Success = false;
+                ErrorPhotos.AddRange(ProjectPhotoList.Skip(ProcessedCount));
             }
             this.HideLoadingIndicator();
             if (Success)
