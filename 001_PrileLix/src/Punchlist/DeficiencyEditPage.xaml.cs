@@ -412,14 +412,13 @@ namespace PrileLix.Punchlist
             if (SaveDeficiency())
             {
                 await DisplayAlert(CPopup.GenericSuccessTitle, "Your " + (SelectedDeficiency.Type == CDeficiency.eDeficiencyType.NCR ? "NCR" : "Deficiency") + " has been saved.", CPopup.GenericCancel);
+                CacheUnsavedForm = false;
+                await Navigation.PopAsync();
             }
             else
             {
                 await DisplayAlert(CPopup.GenericErrorTitle, "An exception was thrown while saving your " + (SelectedDeficiency.Type == CDeficiency.eDeficiencyType.NCR ? "NCR" : "Deficiency") + ". If this issue persists please contact IT Helpdesk.", CPopup.GenericCancel);
             }
-
-            CacheUnsavedForm = false;
-            await Navigation.PopAsync();
 
             Busy.IsPageBusy = false;
             HideLoadingIndicator();
@@ -440,6 +439,9 @@ namespace PrileLix.Punchlist
             else
             {
                 await DisplayAlert(CPopup.GenericErrorTitle, "An exception was thrown while saving your " + (SelectedDeficiency.Type == CDeficiency.eDeficiencyType.NCR ? "NCR" : "Deficiency") + ". If this issue persists please contact IT Helpdesk.", CPopup.GenericCancel);
+                Busy.IsPageBusy = false;
+                HideLoadingIndicator();
+                return;
             }
 
             SelectedDeficiency = (CDeficiency)SelectedDeficiency.Clone();
