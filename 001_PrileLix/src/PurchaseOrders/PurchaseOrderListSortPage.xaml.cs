@@ -134,7 +134,7 @@ namespace PrileLix.PurchaseOrders
 
             Busy.IsPageBusy = true;
 
-            onSelected.Invoke(SortCriteria);
+            onSelected?.Invoke(SortCriteria);
 
             await Navigation.PopModalAsync(false);
             Busy.IsPageBusy = false;
