@@ -237,6 +237,12 @@ namespace PrileLix.Forms
                 {
                     SQLite.SQLiteConnection Database = CSQLite.GetSQLiteConnectionObject();
 
+                    Database.CreateTable<CForm>();
+                    Database.CreateTable<CFormData>();
+                    List<CForm> UnsynchronizedForms = Database.Table<CForm>().Where(t => t.IsSynchronized == false).ToList();
+                    List<int?> KeptFormIDs = UnsynchronizedForms.Select(f => f.FormID > 0 ? f.FormID : f.SQLiteID).ToList();
+                    Output.RemoveAll(t => UnsynchronizedForms.Exists(x => x.FormID == t.FormID));
+
                     List<CFormData> AllFormData = new List<CFormData>();
                     List<CFileAttachment> AllAttachmentFiles = new List<CFileAttachment>();
 
@@ -250,11 +256,14 @@ namespace PrileLix.Forms
                         AllAttachmentFiles.AddRange(FormData.AttachmentFiles);
                     }
 
-                    Database.DropTable<CForm>();
+                    Database.Table<CForm>().Delete(t => t.IsSynchronized == true);
                     Database.CreateTable<CForm>();
                     Database.InsertAll(Output, true);
 
-                    Database.DropTable<CFormData>();
+                    foreach (CFormData StoredData in Database.Table<CFormData>().ToList().Where(d => !KeptFormIDs.Contains(d.FormID)))
+                    {
+                        Database.Delete(StoredData);
+                    }
                     Database.CreateTable<CFormData>();
                     Database.InsertAll(AllFormData, true);
 
@@ -519,6 +528,11 @@ namespace PrileLix.Forms
             foreach (CForm Form in InvalidForms)
             {
                 Output.Remove(Form);
+
+                if (!Form.IsSynchronized)
+                {
+                    continue;
+                }
 
                 List<CFormData> FormDatas = new List<CFormData>();
 
