@@ -262,6 +262,9 @@ namespace PrileLix.RFIs
                 string RFIIDs = String.Join(", ", TableRFIs.Select(t => t.RFIID));
                 string RFIAnswerIDs = String.Join(", ", DeletableRFIAnswers.Select(t => t.SQLiteID));
 
+                string ResultContent = await ResponseMessage.Content.ReadAsStringAsync();
+
+                DatabaseConnection.BeginTransaction();
                 if (TableRFIs.Count > 0)
                 {
                     DatabaseConnection.Execute("DELETE FROM tRFIs WHERE _id IN ( " + DatabaseIDs + ");");
@@ -272,8 +275,6 @@ namespace PrileLix.RFIs
                 {
                     DatabaseConnection.Execute("DELETE FROM tRFIAnswers WHERE _id IN ( " + RFIAnswerIDs + " );");
                 }
-
-                string ResultContent = await ResponseMessage.Content.ReadAsStringAsync();
 
                 
                 RFIs = JsonConvert.DeserializeObject<List<CRFI>>(ResultContent);
@@ -304,9 +305,15 @@ namespace PrileLix.RFIs
                 DatabaseConnection.InsertOrReplaceAll(APIDrawingDisciplines, true);
                 DatabaseConnection.InsertOrReplaceAll(APIDrawingSets, true);
                 DatabaseConnection.InsertOrReplaceAll(APISpecs, true);
+                DatabaseConnection.Commit();
             }
             catch(Exception e)
             {
+                if (DatabaseConnection.IsInTransaction)
+                {
+                    DatabaseConnection.Rollback();
+                }
+                ResponseMessage = new HttpResponseMessage(HttpStatusCode.InternalServerError);
                 Raygun4Xamarin.Forms.RaygunClient.Current.Send(e);
             }
 
