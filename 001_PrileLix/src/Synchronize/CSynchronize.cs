@@ -156,15 +156,21 @@ namespace PrileLix.Synchronize
         public async Task SynchronizeAll()
         {
             Settings.SetIsSyncPageBusy(true);
-            await this.SynchronizeEmployees();
-            await this.SynchronizeJobs();
-            await this.SynchronizeForms();
-            await this.SynchronizeFormTemplates();
-            await this.SynchronizePunchlist();
-            await this.SynchronizeProjectPhotos();
+            try
+            {
+                await this.SynchronizeEmployees();
+                await this.SynchronizeJobs();
+                await this.SynchronizeForms();
+                await this.SynchronizeFormTemplates();
+                await this.SynchronizePunchlist();
+                await this.SynchronizeProjectPhotos();
 
-            await this.SynchronizeRecordRelations();
-            Settings.SetIsSyncPageBusy(false);
+                await this.SynchronizeRecordRelations();
+            }
+            finally
+            {
+                Settings.SetIsSyncPageBusy(false);
+            }
         }
 
         public async Task SynchronizeJobs()
@@ -381,8 +387,9 @@ namespace PrileLix.Synchronize
                     DatabaseConnection.Update(Project);
                 }
             }
-            catch(Exception)
+            catch(Exception e)
             {
+                this.ErrorList.Add(String.Format("Failed to upload deficiency photos - {0}", e.Message));
                 this.NumberOfFailedApiCalls += ImagesNotCounted;
                 Success = false;
             }
