@@ -50,7 +50,7 @@ namespace PrileLix.Synchronize
 
                     UpdateProgressLabel(Sender);
 
-                    if (Sender.LoadingPercent == 1 || Sender.ErrorList.Count == 0)
+                    if (Sender.LoadingPercent == 1 && Sender.ErrorList.Count == 0)
                     {
                         SyncButton.IsEnabled = true;
                         ResetPageElements();
@@ -246,7 +246,7 @@ namespace PrileLix.Synchronize
 
         private void HomeButton_Clicked(object sender, EventArgs e)
         {
-            for (int i = 0; i < this.Navigation.NavigationStack.Count; i++)
+            for (int i = 0, count = this.Navigation.NavigationStack.Count; i < count; i++)
             {
                 Navigation.PopAsync();
             }
