@@ -151,7 +151,6 @@ namespace PrileLix.VariablePurchaseOrders
             ShowLoadingIndicator();
 
             bool successful = true;
-            onSaveRecord.Invoke(true);
 
             try
             {
@@ -179,6 +178,7 @@ namespace PrileLix.VariablePurchaseOrders
             HideLoadingIndicator();
             if (successful)
             {
+                onSaveRecord?.Invoke(true);
                 await DisplayAlert(CPopup.GenericSuccessTitle, "Your Variable Item Receipt(s) have been successfully saved!", CPopup.GenericCancel);
                 await this.Navigation.PopAsync();
             }
