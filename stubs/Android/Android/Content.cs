@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using Android.App;
 
 namespace Android.Content
@@ -284,30 +283,9 @@ namespace Android.Webkit
             ["apk"] = "application/vnd.android.package-archive",
         };
 
-        static readonly Regex fileNamePattern = new Regex(@"^[a-zA-Z_0-9\.\-\(\)\%]+$");
-
         MimeTypeMap() { }
 
         public static MimeTypeMap Singleton { get; } = new MimeTypeMap();
-
-        // The extension of the file a URL names, as Android finds it: after the last '/', without query or
-        // fragment, and only when the file name holds nothing but letters, digits and "_.-()%".
-        public static string GetFileExtensionFromUrl(string url)
-        {
-            if (string.IsNullOrEmpty(url)) return "";
-            int fragment = url.LastIndexOf('#');
-            if (fragment > 0) url = url.Substring(0, fragment);
-            int query = url.LastIndexOf('?');
-            if (query > 0) url = url.Substring(0, query);
-            int slash = url.LastIndexOf('/');
-            string fileName = slash >= 0 ? url.Substring(slash + 1) : url;
-            if (fileName.Length > 0 && fileNamePattern.IsMatch(fileName))
-            {
-                int dot = fileName.LastIndexOf('.');
-                if (dot >= 0) return fileName.Substring(dot + 1);
-            }
-            return "";
-        }
 
         // The MIME type for an extension (any case), or null when none is known.
         public string GetMimeTypeFromExtension(string extension)

@@ -223,6 +223,8 @@ namespace PrileLix.Droid
             {
                 string NewFilePath = GetExternalFilePath(NewFileName, NewFolder, false);
 
+                Directory.CreateDirectory(Path.GetDirectoryName(NewFilePath));
+
                 System.IO.File.Copy(ExistingFilePath, NewFilePath, true);
             }
             catch (Exception)
@@ -265,7 +267,7 @@ namespace PrileLix.Droid
                 return "";
             }
 
-            string Extension = MimeTypeMap.GetFileExtensionFromUrl(FileName);
+            string Extension = Path.GetExtension(FileName).TrimStart('.').ToLowerInvariant();
             return MimeTypeMap.Singleton.GetMimeTypeFromExtension(Extension);
         }
     }
