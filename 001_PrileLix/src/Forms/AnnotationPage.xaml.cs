@@ -123,6 +123,7 @@ namespace PrileLix.Forms
             else
             {
                 await this.DisplayAlert( CPopup.GenericErrorTitle, "An error occurred while trying to save", CPopup.GenericCancel );
+                return;
             }
 
             await CachedImage.InvalidateCache( ImageSource.FromFile( FileFolder + "/" + FileName ), FFImageLoading.Cache.CacheType.Disk, true );
