@@ -267,7 +267,7 @@ namespace PrileLix.View
             try
             {
                 ByteArrayOfFile = File.ReadAllBytes(FilePath);
-                NewBitMap = SKBitmap.Decode(ByteArrayOfFile);
+                NewBitMap = SKBitmap.Decode(ByteArrayOfFile) ?? NewBitMap;
 
             }
             catch (Exception)
