@@ -52,6 +52,8 @@ namespace PrileLix.Model
             catch (Exception e)
             {
                 Raygun4Xamarin.Forms.RaygunClient.Current.Send(e);
+                if (ResponseMessage.IsSuccessStatusCode)
+                    ResponseMessage = new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.InternalServerError);
             }
 
             return ResponseMessage;
