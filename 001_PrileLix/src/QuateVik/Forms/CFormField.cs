@@ -110,11 +110,14 @@ namespace PrileLix.Forms
 				catch (Exception ex)
 				{
 					RaygunClient.Current.Send(ex);
+					ResponseMessage = new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.InternalServerError);
 				}
 			}
 			catch (Exception ex)
 			{
 				RaygunClient.Current.Send(ex);
+				if (ResponseMessage.IsSuccessStatusCode)
+					ResponseMessage = new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.InternalServerError);
 			}
 			return ResponseMessage;
 		}
