@@ -123,6 +123,7 @@ namespace PrileLix.Forms
             else
             {
                 await this.DisplayAlert( CPopup.GenericErrorTitle, "An error occurred while trying to save", CPopup.GenericCancel );
+                return;
             }
 
             await CachedImage.InvalidateCache( ImageSource.FromFile( FileFolder + "/" + FileName ), FFImageLoading.Cache.CacheType.Disk, true );
@@ -295,7 +296,7 @@ namespace PrileLix.Forms
             {
                 string FilePath = this.SelectedFormField.FieldValue.AttachmentFiles[ this.AttachmentIndex ?? 9999 ].GetCachedFilePath();
                 ByteArrayOfFile = File.ReadAllBytes( FilePath );
-                Image = SKBitmap.Decode( ByteArrayOfFile );
+                Image = SKBitmap.Decode( ByteArrayOfFile ) ?? new SKBitmap( CanvasSize.Width, CanvasSize.Height, SKImageInfo.PlatformColorType, SKAlphaType.Premul );
             }
             catch( System.Exception )
             {

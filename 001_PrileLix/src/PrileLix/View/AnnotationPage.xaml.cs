@@ -73,6 +73,7 @@ namespace PrileLix.View
             if (!await DependencyService.Get<IFileUtility>().SaveFileAsync(FilePath, data.ToArray()))
             {
                 await DisplayAlert(CPopup.GenericErrorTitle, "An error occurred while trying to save", CPopup.GenericCancel);
+                return;
             }
 
             //Clear any images that are cached
@@ -266,7 +267,7 @@ namespace PrileLix.View
             try
             {
                 ByteArrayOfFile = File.ReadAllBytes(FilePath);
-                NewBitMap = SKBitmap.Decode(ByteArrayOfFile);
+                NewBitMap = SKBitmap.Decode(ByteArrayOfFile) ?? NewBitMap;
 
             }
             catch (Exception)
