@@ -1,201 +1,211 @@
-using PrileLix.Converters;
-using PrileLix.Helper;
-using PrileLix.Models;
-using System;
-using System.Collections.Generic;
-using System.ComponentModel;
-using System.Linq;
-using System.Threading.Tasks;
-using Xamarin.CommunityToolkit.Extensions;
-using Xamarin.Essentials;
-using Xamarin.Forms;
-
 namespace PrileLix.Contacts
 {
-    public partial class ContactListPage : ContentPage
-    {
-        private List<JobContactListViewModel> contactListVMs = new List<JobContactListViewModel>();
+    using System;
+    using System.Collections.Generic;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using System.Windows.Input;
+    using PrileLix.Model;
+    using PrileLix.Utility;
+    using PrileLix.View;
+    using Xamarin.Essentials;
+    using Xamarin.Forms;
+    using Xamarin.Forms.Xaml;
 
-        private ContentPage ContactListContentPage;
-        private ToolbarItem JobNumberNavButton;
-        private SearchBar ContactSearchBar;
-        private ListView ContactListView;
-        private ActivityIndicator LoadingIndicator;
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ContactListPage
+    {
+        public bool IsPageBusy = false;
+        public List<CContact> ContactList = new List<CContact>();
+        public List<CContact> FilteredContactList = new List<CContact>();
+
+        public ICommand EmailIconTappedCommand { get; set; }
+        private CancellationTokenSource throttleCts = new CancellationTokenSource();
+        private int searchVersion = 0;
 
         public ContactListPage()
         {
-            InitializeComponent();
+            this.InitializeComponent();
 
-            this.Title = "Job Contacts";
+            this.BindingContext = this;
+
+            this.JobNumberNavButton.Text = Settings.GetSelectedJobNumber();
+
+            this.EmailIconTappedCommand = new Command<CContact>(this.HandleEmailIconTapped);
         }
 
-        private void InitializeComponent()
+        public async void HandleEmailIconTapped(CContact ParentContact)
         {
-            ContactListContentPage = this;
-
-            var nameCompanyPhoneTemplate = new DataTemplate(LoadNameCompanyPhoneTemplate);
-            var nameCompanyPhoneMobileTemplate = new DataTemplate(LoadNameCompanyPhoneMobileTemplate);
-            var nameCompanyRolePhoneTemplate = new DataTemplate(LoadNameCompanyRolePhoneTemplate);
-            var nameCompanyRolePhoneMobileTemplate = new DataTemplate(LoadNameCompanyRolePhoneMobileTemplate);
-            var defaultTemplate = new DataTemplate(LoadDefaultTemplate);
-
-            var contactTemplateSelector = new ContactTemplateSelector()
+            try
             {
-                DefaultTemplate = defaultTemplate,
-                NameCompanyPhoneTemplate = nameCompanyPhoneTemplate,
-                NameCompanyPhoneMobileTemplate = nameCompanyPhoneMobileTemplate,
-                NameCompanyRolePhoneTemplate = nameCompanyRolePhoneTemplate,
-                NameCompanyRolePhoneMobileTemplate = nameCompanyRolePhoneMobileTemplate
-            };
-
-            this.Resources = new ResourceDictionary()
-            {
-                { "nameCompanyPhoneTemplate", nameCompanyPhoneTemplate },
-                { "nameCompanyPhoneMobileTemplate", nameCompanyPhoneMobileTemplate },
-                { "nameCompanyRolePhoneTemplate", nameCompanyRolePhoneTemplate },
-                { "nameCompanyRolePhoneMobileTemplate", nameCompanyRolePhoneMobileTemplate },
-                { "defaultTemplate", defaultTemplate },
-                { "contactTemplateSelector", contactTemplateSelector },
-                { "StringToBool", new StringToBoolConverter() }
-            };
-
-            this.SetValue(Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.UseSafeAreaProperty, true);
-            this.Title = "Job Contacts";
-
-            JobNumberNavButton = new ToolbarItem();
-            JobNumberNavButton.Clicked += JobNumberNavButton_Clicked;
-            this.ToolbarItems.Add(JobNumberNavButton);
-
-            ContactSearchBar = new SearchBar()
-            {
-                Placeholder = "Who are you looking for?"
-            };
-            ContactSearchBar.TextChanged += ContactSearchBar_TextChanged;
-
-            ContactListView = new ListView(ListViewCachingStrategy.RecycleElement)
-            {
-                IsPullToRefreshEnabled = false,
-                HasUnevenRows = true,
-                VerticalOptions = LayoutOptions.FillAndExpand,
-                ItemTemplate = contactTemplateSelector,
-                Footer = new Label()
-            };
-            AbsoluteLayout.SetLayoutFlags(ContactListView, AbsoluteLayoutFlags.All);
-            AbsoluteLayout.SetLayoutBounds(ContactListView, new Rectangle(0, 0, 1, 1));
-
-            LoadingIndicator = new ActivityIndicator()
-            {
-                Color = Color.FromHex("#034490"),
-                IsVisible = false
-            };
-            AbsoluteLayout.SetLayoutFlags(LoadingIndicator, AbsoluteLayoutFlags.All);
-            AbsoluteLayout.SetLayoutBounds(LoadingIndicator, new Rectangle(0, 0, 1, 1));
-
-            var contentLayout = new AbsoluteLayout()
-            {
-                VerticalOptions = LayoutOptions.FillAndExpand
-            };
-            contentLayout.Children.Add(ContactListView);
-            contentLayout.Children.Add(LoadingIndicator);
-
-            var pageLayout = new StackLayout();
-            pageLayout.Children.Add(ContactSearchBar);
-            pageLayout.Children.Add(contentLayout);
-
-            this.Content = pageLayout;
-        }
-
-        protected async override void OnAppearing()
-        {
-            base.OnAppearing();
-
-            this.BindingContext = await GetData();
-        }
-        
-        private async Task<List<JobContactListViewModel>> GetData(bool forceRefresh = false)
-        {
-            LoadingIndicator.IsVisible = true;
-            LoadingIndicator.IsRunning = true;
-
-            string jobNumber = ContentHelper.CheckForValue(await SecureStorageHelper.GetLocalValueOnly("LastEmployeeJobNumber"));
-            JobNumberNavButton.Text = "Job#: " + jobNumber;
-
-            JobContacts jobContacts = await CosmosRestHelper.GetContactList(jobNumber);
-
-            contactListVMs.Clear();
-
-            foreach (int shopNumber in Enum.GetValues(typeof(WorkshopLocation)))
-            {
-                foreach (JobContact contact in jobContacts.Union(jobContacts.Where(x => x.Ccti.Equals(DefaultValues.CompanyNumber())).ToList()).Where(y => y.Shop.Equals(shopNumber)))
+                await Email.ComposeAsync(new EmailMessage
                 {
-                    var contactListVM = new JobContactListViewModel()
-                    {
-                        IsJobSmallWorkOrder = jobContacts.Header.IsSmallHeader(),
-                        Shop = contact.GetShop(),
-                        Shopnumber = shopNumber,
-                        Employee = contact.GetEmployee(),
-                        Company = contact.GetCompany(),
-
-                        Dept = contact.GetDept(),
-                        Role = contact.GetRole(),
-
-                        OfficePhoneNumbers = contact.Phone,
-                        MobileNumbers = contact.Cellphone,
-                        EmailAddress = contact.Email
-                    };
-
-                    contactListVMs.Add(contactListVM);
-                }
+                    To = new List<string> { ParentContact.Email },
+                    Subject = "",
+                    Body = "",
+                });
             }
-
-            ContactListView.ItemsSource = contactListVMs;
-            ContactListView.Footer = new Label() { Text = contactListVMs.Count + " contacts", HorizontalTextAlignment = TextAlignment.Center, VerticalOptions = LayoutOptions.Center };
-
-            LoadingIndicator.IsVisible = false;
-            LoadingIndicator.IsRunning = false;
-
-            return contactListVMs;
+            catch (Exception err)
+            {
+                await this.DisplayAlert(CPopup.GenericErrorTitle, CPopup.OpenMailAppErrorMessage, CPopup.GenericCancel);
+            }
         }
-
-        private async Task<List<JobContactListViewModel>> GetData(string searchNameOrRolePhone, bool forceRefresh = false)
-        {
-            var searchedContactListVMs = contactListVMs.Where(x => x.Role.Description.ToLower().Contains(searchNameOrRolePhone.ToLower())
-                || x.Employee.ToLower().Contains(searchNameOrRolePhone.ToLower())
-                || x.Company.ToLower().Contains(searchNameOrRolePhone.ToLower())
-                || x.Location.ToLower().Contains(searchNameOrRolePhone.ToLower())
-                || x.OfficePhoneNumbers.Any(y => y.ToLower().Contains(searchNameOrRolePhone.ToLower()))
-                || x.MobileNumbers.Any(z => z.ToLower().Contains(searchNameOrRolePhone.ToLower())));
-
-            return searchedContactListVMs.ToList();
-        }
-
         private async void JobNumberNavButton_Clicked(object sender, EventArgs e)
         {
-            var lastJobNumber = await SecureStorageHelper.GetLocalValueOnly("LastEmployeeJobNumber");
+            if (this.IsPageBusy)
+                return;
 
-            if (JobTextListPopup.JobTextPopupList.Any(x => x.JobNumber.Equals(ContentHelper.CheckForValue(lastJobNumber))))
+            this.IsPageBusy = true;
+
+            this.ContactListView.ItemsSource = new List<CContact>();
+
+            ShowLoadingIndicator();
+
+            await Navigation.PushModalAsync(new JobListPage(false, true));
+        }
+
+        public void ShowLoadingIndicator()
+        {
+            this.ContactListView.IsRefreshing = true;
+        }
+
+        public void HideLoadingIndicator()
+        {
+            this.ContactListView.IsRefreshing = false;
+        }
+
+        private void DialPhone_Tapped(object sender, EventArgs e)
+        {
+            if (this.IsPageBusy)
+                return;
+
+            this.IsPageBusy = true;
+
+            string PhoneNumber = ((Label)sender).Text;
+            string PhoneNumberToDial = "";
+
+            // If the label text contains " ext ", 
+            if (PhoneNumber.Contains(" ext "))
             {
-                JobTextPopup myPopup = new JobTextPopup(ContentHelper.CheckForValue(lastJobNumber));
-                Navigation.ShowPopup(myPopup);
+                // Then only take the substring of the characters preceeding the " ext " string.
+                PhoneNumberToDial = PhoneNumber.Substring(0, PhoneNumber.IndexOf(" ext "));
             }
             else
             {
-                JobTextPopup myPopup = new JobTextPopup("0");
-                Navigation.ShowPopup(myPopup);
+                // Otherwise, use the whole phone number.
+                PhoneNumberToDial = PhoneNumber;
             }
+
+            try
+            {
+                PhoneDialer.Open(PhoneNumberToDial);
+            }
+            catch (Exception err)
+            {
+                this.DisplayAlert(CPopup.GenericErrorTitle, "Failed to open your phone's dialer app.", CPopup.GenericCancel);
+            }
+
+            this.IsPageBusy = false;
         }
 
-
-
-        private async void ContactSearchBar_TextChanged(object sender, TextChangedEventArgs e)
+        private void ContactSearchBar_TextChanged(object sender, Xamarin.Forms.TextChangedEventArgs e)
         {
-            LoadingIndicator.IsVisible = true;
-            LoadingIndicator.IsRunning = true;
 
-            this.BindingContext = ContactListView.ItemsSource = await GetData(e.NewTextValue);
+            Interlocked.Exchange(ref this.throttleCts, new CancellationTokenSource()).Cancel();
 
-            LoadingIndicator.IsVisible = false;
-            LoadingIndicator.IsRunning = false;
+            Task.Delay(TimeSpan.FromMilliseconds(500), this.throttleCts.Token)
+                .ContinueWith(t => PerformSearch(e.NewTextValue),
+                              CancellationToken.None,
+                              TaskContinuationOptions.OnlyOnRanToCompletion,
+                              TaskScheduler.FromCurrentSynchronizationContext());
+        }
+        private async void PerformSearch(string FilterString)
+        {
+            int searchId = ++this.searchVersion;
+            ShowLoadingIndicator();
+
+            if (!CDevice.IsDeviceConnectedToInternet())
+            {
+                this.HideLoadingIndicator();
+                await this.DisplayAlert(CPopup.GenericErrorTitle, CPopup.NoInternetMessage, CPopup.GenericCancel);
+                return;
+            }
+
+            this.ContactList = new List<CContact>();
+
+            this.ContactListView.ItemsSource = this.ContactList;
+
+            if (CJob.IsValidJobNumber(this.JobNumberNavButton.Text))
+            {
+                List<CContact> Contacts = await CContact.QueryApiForJobContacts(this.JobNumberNavButton.Text, FilterString ?? "");
+                if (searchId != this.searchVersion)
+                    return;
+
+                this.ContactList = Contacts;
+            }
+            else
+            {
+                if (FilterString != null && FilterString.Length >= 2)
+                {
+                    List<CContact> Contacts = await CContact.QueryApiForContacts(FilterString, "");
+                    if (searchId != this.searchVersion)
+                        return;
+                    this.ContactList = Contacts;
+                }
+            }
+
+            this.HideLoadingIndicator();
+
+            this.ContactListView.ItemsSource = this.ContactList;
+        }
+
+        async void Email_Tapped(object sender, EventArgs e)
+        {
+            if (this.IsPageBusy)
+                return;
+
+            this.IsPageBusy = true;
+
+            Label EmailLabel = (Label)sender;
+
+            try
+            {
+                await Email.ComposeAsync(new EmailMessage
+                {
+                    To = new List<string> { EmailLabel.Text },
+                    Subject = "",
+                    Body = "",
+                });
+            }
+            catch (FeatureNotSupportedException err)
+            {
+                await this.DisplayAlert(CPopup.GenericErrorTitle, CPopup.OpenMailAppErrorMessage, CPopup.GenericCancel);
+                // Email is not supported on this device
+            }
+            catch (Exception err)
+            {
+                await this.DisplayAlert(CPopup.GenericErrorTitle, CPopup.OpenMailAppErrorMessage, CPopup.GenericCancel);
+                // Some other exception occurred
+            }
+
+            this.IsPageBusy = false;
+        }
+
+        protected override async void OnAppearing()
+        {
+            CDevice.IsOnAppearingAllowedToExecute = true;
+
+            this.JobNumberNavButton.Text = Settings.GetSelectedJobNumber();
+
+            PerformSearch("");
+
+            this.IsPageBusy = false;
+        }
+
+        protected override bool OnBackButtonPressed()
+        {
+            this.Navigation.PopAsync();
+            return true;
         }
     }
 }
