@@ -72,23 +72,23 @@ namespace PrileLix.Tests
             Phone.OpenList("RFIs", "24-1001");
             Assert.Equal(new[] { "Slab edge embed spacing", "Lobby ceiling height conflict" }, Phone.RowSubjects());
 
-            Phone.Tap("DeficiencySortIcon");
+            Phone.Tap("RFISortIcon");
             Assert.Equal(new[] { "Doc Number", "Descending" }, new[] { "SortByPicker", "SortOrderPicker" }.Select(Phone.Picked));
             Phone.Pick("SortByPicker", "Date Created");
             Phone.Pick("SortOrderPicker", "Ascending");
             Phone.Tap("Apply");
             Assert.Equal(new[] { "Lobby ceiling height conflict", "Slab edge embed spacing" }, Phone.RowSubjects());
-            Assert.Equal(Color.DarkGray, Phone.Find<Label>("DeficiencySortIcon").TextColor);
+            Assert.Equal(Color.DarkGray, Phone.Find<Label>("RFISortIcon").TextColor);
 
-            Phone.Tap("DeficiencySortIcon");
+            Phone.Tap("RFISortIcon");
             Phone.Tap("Filter By Status");
             Phone.PickItems("Issued For Response");
             Assert.Equal("1 Items Selected", Phone.Texts().Last(t => t.Contains("Selected")));
             Phone.Tap("Apply");
             Assert.Equal(new[] { "Slab edge embed spacing" }, Phone.RowSubjects());
-            Assert.Equal(Color.Orange, Phone.Find<Label>("DeficiencySortIcon").TextColor);
+            Assert.Equal(Color.Orange, Phone.Find<Label>("RFISortIcon").TextColor);
 
-            Phone.Tap("DeficiencySortIcon");
+            Phone.Tap("RFISortIcon");
             Phone.Tap("Filter By Type");
             Phone.PickItems("External");
             Phone.Tap("Apply");

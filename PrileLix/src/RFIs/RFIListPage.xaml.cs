@@ -345,11 +345,11 @@ namespace PrileLix.RFIs
 
             if (ActiveFilters)
             {
-                DeficiencySortIcon.TextColor = Color.Orange;
+                RFISortIcon.TextColor = Color.Orange;
             }
             else
             {
-                DeficiencySortIcon.TextColor = Color.DarkGray;
+                RFISortIcon.TextColor = Color.DarkGray;
             }
         }
 
