@@ -4,7 +4,7 @@ namespace PrileLix.Contacts
 {
     public partial class ContactListPage : ContentPage
     {
-        private sealed partial class abh
+        private sealed partial class ContactRowTemplate
         {
             private const string EmailIconGlyph = "\uF0E0";
 
