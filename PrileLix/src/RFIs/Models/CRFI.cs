@@ -257,7 +257,7 @@ namespace PrileLix.RFIs
                     DeletableRFIAnswers.AddRange(t.Answers);
                 });
 
-                string ChildRecordTypeString = System.Convert.ToString(7);
+                string ParentRecordTypeString = ((int)CRecordRelation.eRecordType.RFI).ToString();
                 string DatabaseIDs = String.Join(", ", TableRFIs.Select(t => t.SQLiteID));
                 string RFIIDs = String.Join(", ", TableRFIs.Select(t => t.RFIID));
                 string RFIAnswerIDs = String.Join(", ", DeletableRFIAnswers.Select(t => t.SQLiteID));
@@ -268,7 +268,7 @@ namespace PrileLix.RFIs
                 if (TableRFIs.Count > 0)
                 {
                     DatabaseConnection.Execute("DELETE FROM tRFIs WHERE _id IN ( " + DatabaseIDs + ");");
-                    DatabaseConnection.Execute("DELETE FROM tRecordRelations WHERE ParentRecordType = " + ChildRecordTypeString + " AND ParentRecordID IN ( " + RFIIDs + ");");
+                    DatabaseConnection.Execute("DELETE FROM tRecordRelations WHERE ParentRecordType = " + ParentRecordTypeString + " AND ParentRecordID IN ( " + RFIIDs + ");");
                 }
 
                 if (DeletableRFIAnswers.Count > 0)
