@@ -257,14 +257,9 @@ namespace PrileLix.Forms
                     }
 
                     Database.Table<CForm>().Delete(t => t.IsSynchronized == true);
-                    Database.CreateTable<CForm>();
                     Database.InsertAll(Output, true);
 
-                    foreach (CFormData StoredData in Database.Table<CFormData>().ToList().Where(d => !KeptFormIDs.Contains(d.FormID)))
-                    {
-                        Database.Delete(StoredData);
-                    }
-                    Database.CreateTable<CFormData>();
+                    Database.Table<CFormData>().Delete(d => !KeptFormIDs.Contains(d.FormID));
                     Database.InsertAll(AllFormData, true);
 
                     Database.CreateTable<CFileAttachment>();
