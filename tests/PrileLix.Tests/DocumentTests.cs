@@ -1,8 +1,11 @@
 // Submittals, site instructions, specifications and drawings on the phone against the server stand-in: lists,
 // search, sort and filter, details and the documents they open.
+using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using FFImageLoading.Forms;
 using PrileLix.Device;
+using PrileLix.Utility;
 using Xamarin.Forms;
 using Xunit;
 
@@ -89,6 +92,30 @@ namespace PrileLix.Tests
             Phone.Answer("OK");
             Phone.Network(true);
             Assert.Equal(new[] { Color.White, Color.Orange }, Phone.Rows("SiteInstructionListView").Select(r => ((Grid)r).BackgroundColor));
+
+            // A stored photo's link that expired an hour ago is fetched again, on a phone west of UTC too, and opens.
+            Phone.Tap("JobNumberNavButton");
+            Phone.Select("JobsListView", "24-1002");
+            var photo = CSQLite.GetSQLiteConnectionObject().Table<CFileAttachment>().Single(f => f.FileID == 2516);
+            photo.PreSignedURL = photo.ImageURL = Regex.Replace(photo.PreSignedURL, @"Expires=\d+", "Expires=" + DateTimeOffset.UtcNow.AddHours(-1).ToUnixTimeSeconds());
+            CSQLite.GetSQLiteConnectionObject().Update(photo);
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/Toronto");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Phone.Back();
+                Phone.Tap("Site Instructions");
+                Phone.Select("SiteInstructionListView", "SI-001");
+                Assert.Contains(Phone.Reports, r => r.EndsWith("/SI-001.jpg"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+            Phone.Tap("JobNumberNavButton");
+            Phone.Select("JobsListView", "24-1001");
 
             Phone.Tap("SortIcon");
             Phone.Pick("SortByPicker", "Date");

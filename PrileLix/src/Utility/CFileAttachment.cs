@@ -634,7 +634,7 @@ namespace PrileLix.Utility
                 {
                     DateTime baseDate = new DateTime(1970, 1, 1, 0, 0, 0, 0);
                     baseDate = baseDate.AddSeconds(System.Convert.ToDouble(queryCollection["Expires"]));
-                    if (baseDate > DateTime.Now)
+                    if (baseDate > DateTime.UtcNow)
                     {
 
                         ImagePreviewImageSource = ImageSource.FromUri(CUri.ParseUriForWebBrowser(ImageURL));
@@ -659,7 +659,7 @@ namespace PrileLix.Utility
                 {
                     DateTime baseDate = new DateTime(1970, 1, 1, 0, 0, 0, 0);
                     baseDate = baseDate.AddSeconds(System.Convert.ToDouble(queryCollection["Expires"]));
-                    if (baseDate > DateTime.Now)
+                    if (baseDate > DateTime.UtcNow)
                     {
 
                         ImagePreviewImageSource = ImageSource.FromUri(CUri.ParseUriForWebBrowser(PreSignedURL));
